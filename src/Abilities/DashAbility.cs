@@ -354,8 +354,8 @@ internal sealed class DashAbility
     {
         if (block == AbilityBlock.Locked)
         {
-            return Localization.instance.Localize("$vampirizm_ability_locked",
-                Localization.instance.Localize("$vampirizm_action_dash"),
+            return global::Localization.instance.Localize("$vampirizm_ability_locked",
+                global::Localization.instance.Localize("$vampirizm_action_dash"),
                 UnityEngine.Mathf.CeilToInt(level).ToString());
         }
 

@@ -248,7 +248,7 @@ namespace Vampirizm.Abilities
                 StopDraining(null);
                 return;
             }
-            if (status != DrainStatus.OK)
+            if (status != DrainStatus.Ok)
             {
                 End(StatusMessage(status));
                 return;

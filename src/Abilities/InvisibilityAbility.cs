@@ -181,8 +181,8 @@ namespace Vampirizm.Abilities
             if(block == AbilityBlock.Cooldown) return "$vampirizm_invisibility_cooldown";
             if(block == AbilityBlock.NoBlood) return "$vampirizm_ability_no_blood";
             if(block == AbilityBlock.Locked)
-                return Localization.instance.Localize("$vampirizm_ability_locked",
-                    Localization.instance.Localize("$vampirizm_action_invisibility"),
+                return global::Localization.instance.Localize("$vampirizm_ability_locked",
+                    global::Localization.instance.Localize("$vampirizm_action_invisibility"),
                     Mathf.CeilToInt(level).ToString());
             return "$vampirizm_unavailable";
         }

@@ -87,7 +87,7 @@ namespace Vampirizm.Abilities
                 {
                     _holdsSpiritMaterial = true;
                     LoadResult result = _spiritMaterial.Load();
-                    Material material = result == LoadResult.Success ? _spiritMaterial.Asset : null;
+                    Material material = result == LoadResult.Succeeded ? _spiritMaterial.Asset : null;
                     Shader shader = material != null ? material.shader : null;
                     diagnostic = $"material load={result}, shader={shader?.name ?? "null"}, supported={shader?.isSupported == true}";
                     if (shader != null && shader.name == SpiritShader && shader.isSupported)

@@ -5,7 +5,6 @@ using System.Reflection;
 using UnityEngine;
 using Vampirizm.Configuration;
 using Vampirizm.Core;
-using Vampirizm.Progression;
 
 namespace Vampirizm.Building;
 public static class BloodAltarRules
@@ -106,10 +105,10 @@ public static class BloodAltarTransaction
         // A confirmation must quote both the operation and the revision stamped by BeginPayment,
         // so a late or repeated reply cannot add gold twice.
         if (s == null || s.Operation == null || s.Operation != operation || s.Revision != revision
-            || (s.Stage != SacrificeStage.Open && s.Stage != SacrificeStage.AwaitingGold)) return false;
-        // When nothing was consumed while still Open, the state is left untouched and the caller
+            || (s.Stage != SacrificeStage.Preparing && s.Stage != SacrificeStage.AwaitingGold)) return false;
+        // When nothing was consumed while still Preparing, the state is left untouched and the caller
         // is told to clear the record.
-        if (!consumed && s.Stage == SacrificeStage.Open) { clear = true; return true; }
+        if (!consumed && s.Stage == SacrificeStage.Preparing) { clear = true; return true; }
         // Example: 40 of 50 paid plus a consumed payment of 10 gives 50, so the stage moves to
         // AwaitingBlood.
         if (consumed && s.Stage == SacrificeStage.AwaitingGold) s.GoldPaid += s.Payment;

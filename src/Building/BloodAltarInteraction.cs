@@ -140,7 +140,7 @@ namespace Vampirizm.Building
             var state = State;
             if (_corrupt) return Text("protected");
             var key = state == null ? "ready" :
-                state.Stage == SacrificeStage.AwaitingGold || state.Stage == SacrificeStage.AwaitingPayment ? "gold" :
+                state.Stage == SacrificeStage.AwaitingGold || state.Stage == SacrificeStage.Preparing ? "gold" :
                 state.Stage == SacrificeStage.AwaitingBlood ? "blood" :
                 state.Stage == SacrificeStage.Refunding ? "returning" : "accepted";
             var text = $"$piece_vampirizm_blood_altar\n{Text(key)}";

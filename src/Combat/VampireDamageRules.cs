@@ -26,15 +26,15 @@ public static class VampireDamageRules
     // Which damage class the hit is scaled in.
     //
     //   silver                    whole hit
-    //   spirit, spirit ignored    whole hit
-    //   spirit otherwise          spirit damage only
+    //   spirit, WholeHit          whole hit
+    //   spirit, SpiritOnly        spirit damage only
     //   anything else             unchanged
     public static DamageScale Scale(bool silver, bool hasSpirit, SpiritRule rule, float multiplier)
     {
         // The multiplier is kept within 1..100 so scaling never lowers damage. 0.5 becomes 1, 250
         // becomes 100, and NaN or infinity becomes 1.
         float applied = BloodRules.IsFinite(multiplier) ? Math.Max(1f, Math.Min(multiplier, 100f)) : 1f;
-        if (silver || (hasSpirit && rule == SpiritRule.IgnoreSpirit))
+        if (silver || (hasSpirit && rule == SpiritRule.WholeHit))
         {
             return new DamageScale(applied, 1f);
         }

@@ -121,7 +121,7 @@ namespace Vampirizm.Controls
                 // The first text outside the key's button is the row's label.
                 bool insideButton = button != null && text.transform.IsChildOf(button.transform);
                 if (insideButton) continue;
-                text.text = Localization.instance.Localize(binding.LabelToken);
+                text.text = global::Localization.instance.Localize(binding.LabelToken);
                 break;
             }
 

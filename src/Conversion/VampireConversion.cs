@@ -68,7 +68,7 @@ namespace Vampirizm.Conversion
             if (!controller.Convert()) return BiteConversionResult.Unavailable;
 
             ShowConversion(victim,
-                Localization.instance.Localize("$vampirizm_converted_bite", attackerName));
+                global::Localization.instance.Localize("$vampirizm_converted_bite", attackerName));
             return BiteConversionResult.Converted;
         }
 

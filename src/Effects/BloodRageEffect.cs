@@ -53,10 +53,10 @@ namespace Vampirizm.Effects
         /// <summary>
         /// The skills counted as buffed by rage. Every other skill is unaffected.
         /// </summary>
-        internal static bool Buffs(Skills.SkillType skill) =>
-            skill == Skills.SkillType.Run || skill == Skills.SkillType.Jump || skill == Skills.SkillType.Dodge ||
-            skill == Skills.SkillType.Blocking || skill == Skills.SkillType.Unarmed ||
-            skill == Skills.SkillType.Swim || skill == Skills.SkillType.Sneak;
+        internal static bool Buffs(global::Skills.SkillType skill) =>
+            skill == global::Skills.SkillType.Run || skill == global::Skills.SkillType.Jump || skill == global::Skills.SkillType.Dodge ||
+            skill == global::Skills.SkillType.Blocking || skill == global::Skills.SkillType.Unarmed ||
+            skill == global::Skills.SkillType.Swim || skill == global::Skills.SkillType.Sneak;
 
         internal static void Clear()
         {

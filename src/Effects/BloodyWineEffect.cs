@@ -12,10 +12,10 @@ namespace Vampirizm.Effects
         internal static readonly int EffectHash = EffectName.GetStableHashCode();
 
         internal static bool IsActive(Player player) => player.GetSEMan().HaveStatusEffect(EffectHash);
-        public override void ModifySkillLevel(Skills.SkillType skill, ref float level)
+        public override void ModifySkillLevel(global::Skills.SkillType skill, ref float level)
         {
-            if (skill == Skills.SkillType.Run) level += 20f;
-            if (skill == Skills.SkillType.BloodMagic) level += 15f;
+            if (skill == global::Skills.SkillType.Run) level += 20f;
+            if (skill == global::Skills.SkillType.BloodMagic) level += 15f;
         }
 
         public override void UpdateStatusEffect(float dt)

@@ -84,7 +84,7 @@ namespace Vampirizm.Feeding
             player.GetZAnim().SetTrigger("eat");
             // Shows the accepted amount, not the offered one.
             player.Message(MessageHud.MessageType.Center,
-                Localization.instance.Localize("$vampirizm_blood_gained",
+                global::Localization.instance.Localize("$vampirizm_blood_gained",
                     accepted.ToString("0.#", CultureInfo.InvariantCulture)));
         }
 
@@ -98,28 +98,28 @@ namespace Vampirizm.Feeding
             if (controller == null || !controller.IsActiveVampire) return null;
             if (BloodItemRegistry.TryGetBlood(item, out float blood))
             {
-                string tooltip = Localization.instance.Localize("$vampirizm_tooltip_blood",
+                string tooltip = global::Localization.instance.Localize("$vampirizm_tooltip_blood",
                     blood.ToString("0.#", CultureInfo.InvariantCulture));
                 var skills = Items.VampireFoods.BuffsFor(item);
                 if (skills == null) return tooltip;
                 foreach (var skill in skills)
-                    tooltip += "\n" + Localization.instance.Localize("$vampirizm_tooltip_skill",
+                    tooltip += "\n" + global::Localization.instance.Localize("$vampirizm_tooltip_skill",
                         15f.ToString("0", CultureInfo.InvariantCulture),
-                        Localization.instance.Localize("$skill_" + skill.ToString().ToLower()));
+                        global::Localization.instance.Localize("$skill_" + skill.ToString().ToLower()));
                 float eitr = Items.VampireFoods.EitrFor(item);
                 if (eitr > 0f)
-                    tooltip += "\n" + Localization.instance.Localize("$vampirizm_tooltip_eitr",
+                    tooltip += "\n" + global::Localization.instance.Localize("$vampirizm_tooltip_eitr",
                         eitr.ToString("0", CultureInfo.InvariantCulture));
                 float regen = Items.VampireFoods.EitrRegenFor(item);
                 if (regen > 0f)
-                    tooltip += "\n" + Localization.instance.Localize("$vampirizm_tooltip_eitr_regen",
+                    tooltip += "\n" + global::Localization.instance.Localize("$vampirizm_tooltip_eitr_regen",
                         (regen * 100f).ToString("0", CultureInfo.InvariantCulture));
                 return tooltip;
             }
             float slime = Effects.SlimeProtection.GetDuration(item);
-            if (slime > 0f) return Localization.instance.Localize("$vampirizm_tooltip_slime",
+            if (slime > 0f) return global::Localization.instance.Localize("$vampirizm_tooltip_slime",
                 slime.ToString("0.#", CultureInfo.InvariantCulture));
-            return BloodItemRegistry.IsForbiddenConsumable(item) ? Localization.instance.Localize("$vampirizm_tooltip_forbidden") : null;
+            return BloodItemRegistry.IsForbiddenConsumable(item) ? global::Localization.instance.Localize("$vampirizm_tooltip_forbidden") : null;
         }
     }
 

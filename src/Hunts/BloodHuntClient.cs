@@ -200,7 +200,7 @@ internal static class BloodHuntClient
             // Payment is refused unless this is our own pending request and no hunt is held.
             if (!Assigning || _assignment != id || Current != null)
             {
-                BloodHuntNetwork.ConfirmPayment(id, approved: false);
+                BloodHuntNetwork.ConfirmPayment(id, paid: false);
                 return;
             }
             var controller = VampireController.Local;
@@ -208,7 +208,7 @@ internal static class BloodHuntClient
             if (controller == null || !controller.SpendBlood(cost))
             {
                 Notify("no_blood", cost.ToString());
-                BloodHuntNetwork.ConfirmPayment(id, approved: false);
+                BloodHuntNetwork.ConfirmPayment(id, paid: false);
                 return;
             }
             // The hunt and its paid id are stored together, so a reload after this save cannot
@@ -225,7 +225,7 @@ internal static class BloodHuntClient
         }
         // Approval goes out only after ProfileSaved has cleared the flag. Until then a repeat call
         // for the same id saves again without charging.
-        if (!_unsavedPayment) BloodHuntNetwork.ConfirmPayment(id, approved: true);
+        if (!_unsavedPayment) BloodHuntNetwork.ConfirmPayment(id, paid: true);
     }
 
     /// Delivers feeding rewards through the inventory first and only then records quest progress.

@@ -68,7 +68,7 @@ namespace Vampirizm.Items
         private static void ConfigureShared(ItemDrop.ItemData.SharedData shared)
         {
             shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
-            shared.m_skillType = Skills.SkillType.BloodMagic;
+            shared.m_skillType = global::Skills.SkillType.BloodMagic;
             shared.m_maxQuality = 3;
 
             shared.m_useDurability = true;

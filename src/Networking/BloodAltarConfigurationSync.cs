@@ -3,7 +3,6 @@ using System.Collections;
 using System.IO;
 using HarmonyLib;
 using Jotunn.Managers;
-using Vampirizm.Buildings;
 
 namespace Vampirizm.Networking;
 [HarmonyPatch]

@@ -32,7 +32,7 @@ namespace Vampirizm.Patches
         {
             // Coffins show their piece name instead of the bed's name.
             if (__instance.GetComponent<CoffinBed>() != null)
-                __result = Localization.instance.Localize(__instance.GetComponent<Piece>().m_name);
+                __result = global::Localization.instance.Localize(__instance.GetComponent<Piece>().m_name);
         }
 
         [HarmonyPostfix]
@@ -40,7 +40,7 @@ namespace Vampirizm.Patches
         private static void AfterHoverText(Bed __instance, ref string __result)
         {
             if (__instance.GetComponent<CoffinBed>() != null)
-                __result = Localization.instance.Localize(__instance.GetComponent<Piece>().m_name) + "\n" + __result;
+                __result = global::Localization.instance.Localize(__instance.GetComponent<Piece>().m_name) + "\n" + __result;
         }
     }
 }

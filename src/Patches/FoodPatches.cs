@@ -182,7 +182,7 @@ internal static class FoodPatches
 
     [HarmonyPatch(typeof(SEMan), nameof(SEMan.ModifySkillLevel))]
     [HarmonyPostfix]
-    private static void AfterModifySkillLevel(Character ___m_character, Skills.SkillType skill, ref float level)
+    private static void AfterModifySkillLevel(Character ___m_character, global::Skills.SkillType skill, ref float level)
     {
         if (ActiveVampire(___m_character) != null)
         {
@@ -205,7 +205,7 @@ internal static class FoodPatches
         {
             var controller = VampireController.Local;
             if (controller != null && controller.IsActiveVampire)
-                __result += "\n" + Localization.instance.Localize("$vampirizm_essence_progress",
+                __result += "\n" + global::Localization.instance.Localize("$vampirizm_essence_progress",
                     controller.State.Essences.Count(kind).ToString(), 10.ToString());
         }
         string line = BloodFeeding.Tooltip(item);

@@ -138,7 +138,7 @@ namespace Vampirizm.Patches
                 var gained = controller.AddBlood(blood);
                 if (gained > 0)
                 {
-                    __instance.Message(MessageHud.MessageType.TopLeft, Localization.instance.Localize("$vampirizm_blood_gained", gained.ToString("0.#", CultureInfo.InvariantCulture)));
+                    __instance.Message(MessageHud.MessageType.TopLeft, global::Localization.instance.Localize("$vampirizm_blood_gained", gained.ToString("0.#", CultureInfo.InvariantCulture)));
                 }
             }
 

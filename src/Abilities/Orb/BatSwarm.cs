@@ -426,16 +426,16 @@ namespace Vampirizm.Abilities.Orb
             HitData hit = new HitData();
             // Pierce damage is the configured base scaled by the caster's Blood Magic level.
             hit.m_damage.m_pierce = config.OrbBatDamage.Value *
-                Combat.VampireDamageRules.OrbMultiplier(_player.GetSkillLevel(Skills.SkillType.BloodMagic));
+                Combat.VampireDamageRules.OrbMultiplier(_player.GetSkillLevel(global::Skills.SkillType.BloodMagic));
             hit.m_point = point;
             hit.m_dir = dir;
-            hit.m_skill = Skills.SkillType.BloodMagic;
+            hit.m_skill = global::Skills.SkillType.BloodMagic;
             hit.m_hitType = target is Player ? HitData.HitType.EnemyHit : HitData.HitType.PlayerHit;
             // The attacker is the bat. Intercept skips attackers carrying SwarmBat, so bites are
             // never absorbed by a shield.
             hit.SetAttacker(bat.Character);
             target.Damage(hit);
-            _player.RaiseSkill(Skills.SkillType.BloodMagic, config.OrbSkillPerBite.Value);
+            _player.RaiseSkill(global::Skills.SkillType.BloodMagic, config.OrbSkillPerBite.Value);
 
             // The splash faces back toward the bat.
             BloodSplashEffect.Play(point, Quaternion.LookRotation(-dir));
@@ -507,7 +507,7 @@ namespace Vampirizm.Abilities.Orb
         {
             if (_bloodGained > 0f)
             {
-                _player.Message(MessageHud.MessageType.TopLeft, Localization.instance.Localize("$vampirizm_blood_gained", Mathf.RoundToInt(_bloodGained).ToString()));
+                _player.Message(MessageHud.MessageType.TopLeft, global::Localization.instance.Localize("$vampirizm_blood_gained", Mathf.RoundToInt(_bloodGained).ToString()));
             }
 
             Mode = SwarmMode.None;

@@ -47,7 +47,7 @@ namespace Vampirizm.Abilities.Orb
             VampireConfig config = Plugin.Instance.Settings;
             float cost = OrbRules.EitrCost(
                 config.OrbBaseEitr.Value,
-                _player.GetSkillFactor(Skills.SkillType.BloodMagic),
+                _player.GetSkillFactor(global::Skills.SkillType.BloodMagic),
                 config.OrbSkillEitrReduction.Value);
             float maxEitr = _player.GetMaxEitr();
 
@@ -81,8 +81,8 @@ namespace Vampirizm.Abilities.Orb
                 orb.m_durability = Mathf.Max(0f, orb.m_durability - orb.m_shared.m_useDurabilityDrain * Game.m_durabilityRate);
             }
 
-            _player.RaiseSkill(Skills.SkillType.BloodMagic, config.OrbSkillPerCast.Value);
-            _controller.Invisibility.End(immediate: true);
+            _player.RaiseSkill(global::Skills.SkillType.BloodMagic, config.OrbSkillPerCast.Value);
+            _controller.Invisibility.End(true);
 
             _player.GetZAnim().SetTrigger("interact");
             _lockedUntil = Time.time + CastLock;
@@ -265,7 +265,7 @@ namespace Vampirizm.Abilities.Orb
                     break;
                 case OrbBlock.NoEitr:
                     // Cost is shown with no decimals and the maximum with up to two.
-                    _player.Message(MessageHud.MessageType.TopLeft, Localization.instance.Localize(
+                    _player.Message(MessageHud.MessageType.TopLeft, global::Localization.instance.Localize(
                         "$vampirizm_orb_eitr_capacity",
                         cost.ToString("0", CultureInfo.InvariantCulture),
                         maxEitr.ToString("0.##", CultureInfo.InvariantCulture)));

@@ -1,0 +1,12 @@
+namespace Vampirizm.Conversion
+{
+    public enum RitualResult
+    {
+        Ok,
+        Unavailable,
+        AlreadyVampire,
+        NotNight,
+        BadWeather,
+        NoOpenSky
+    }
+}

@@ -1,0 +1,9 @@
+namespace Vampirizm.Effects
+{
+    public enum SunEvent
+    {
+        None,
+        Warning,
+        Damage
+    }
+}

@@ -1,0 +1,10 @@
+namespace Vampirizm.Feeding
+{
+    public enum DrainVerdict
+    {
+        Accepted,
+        Busy,
+        Stale,
+        Expired
+    }
+}

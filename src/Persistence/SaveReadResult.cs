@@ -1,0 +1,11 @@
+namespace Vampirizm.Persistence
+{
+    public enum SaveReadResult
+    {
+        Loaded,
+        Migrated,
+        Missing,
+        Invalid,
+        UnsupportedVersion
+    }
+}

@@ -75,7 +75,7 @@ internal static class BloodHuntClient
     }
 
     private static bool AtAssignedHunt(Player player) => player != null && Here &&
-        Current.Phase == HuntPhase.Active && !player.IsDead() && !player.IsTeleporting() &&
+        Current.Phase == HuntPhase.Assigned && !player.IsDead() && !player.IsTeleporting() &&
         Utils.DistanceXZ(player.transform.position, Current.Center) <= 50f;
 
     private static void Sync()
@@ -190,7 +190,7 @@ internal static class BloodHuntClient
     {
         if (Profile == null || _player == null || _player != Player.m_localPlayer ||
             snapshot == null || snapshot.Type < 0 || snapshot.Type >= HuntDefinition.All.Length ||
-            snapshot.Phase != HuntPhase.Active || snapshot.World != ZNet.instance.GetWorldUID() ||
+            snapshot.Phase != HuntPhase.Assigned || snapshot.World != ZNet.instance.GetWorldUID() ||
             string.IsNullOrEmpty(snapshot.Id)) return;
         string id = snapshot.Id;
         // When this id is already paid, charging is skipped and only the save and confirmation are

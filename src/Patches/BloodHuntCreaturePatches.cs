@@ -13,7 +13,7 @@ namespace Vampirizm.Patches
         /// MonsterAI or AnimalAI override, which would re-enter the prefixes below.
         /// </summary>
         private static readonly System.Func<BaseAI, float, bool> BaseUpdate =
-            AccessTools.MethodDelegate<System.Func<BaseAI, float, bool>>(AccessTools.Method(typeof(BaseAI), "UpdateAI"), null, false);
+            AccessTools.MethodDelegate<System.Func<BaseAI, float, bool>>(AccessTools.Method(typeof(BaseAI), "UpdateAI"), null, false, new[] { typeof(BaseAI), typeof(float) });
         private static readonly System.Action<MonsterAI> Wakeup =
             AccessTools.MethodDelegate<System.Action<MonsterAI>>(AccessTools.Method(typeof(MonsterAI), "Wakeup"));
 

@@ -22,13 +22,20 @@ namespace Jotunn.Managers
 
         /// <summary>
         /// Delivered in process, as a coroutine of Jotunn's plug-in on a copy of the package. On the
-        /// server a package for itself runs the server handler and one for a peer (or everybody)
-        /// the client handler; a client's packages go to the server handler. The sender is this process.
+        /// server a package for itself runs the server handler, one for a listed peer goes onto that
+        /// peer's connection (m_rpcData), one for everybody runs the client handler; a client's
+        /// packages go to the server handler. The sender is this process.
         /// </summary>
         internal void Send(CustomRPC rpc, long target, ZPackage package)
         {
             long self = ZNet.GetUID();
             bool server = ZNet.instance == null || ZNet.instance.IsServer();
+            ZNetPeer peer = server && target != self ? ZNet.instance?.GetPeer(target) : null;
+            if (peer != null)
+            {
+                peer.m_rpcData.Add(new KeyValuePair<string, ZPackage>(rpc.Name, new ZPackage(package.GetArray())));
+                return;
+            }
             Deliver(server && target != self ? rpc.OnClientReceive : rpc.OnServerReceive, self, package);
         }
 
@@ -54,18 +61,25 @@ namespace Jotunn.Managers
 
         /// <summary>
         /// On the server each joining peer is sent the packages; on a client, the server peer joining
-        /// (the connection) delivers them to the client handlers with the server as sender.
+        /// (the connection) delivers the data it brings (m_rpcData) to the client handlers with the
+        /// server as sender.
         /// </summary>
         internal void OnPeerJoined(ZNetPeer peer)
         {
             bool server = ZNet.instance == null || ZNet.instance.IsServer();
             if (!server && !peer.m_server) return;
+            if (!server)
+            {
+                foreach (KeyValuePair<string, ZPackage> data in peer.m_rpcData)
+                    if (NetworkManager.Instance.Rpcs.TryGetValue(data.Key, out CustomRPC rpc))
+                        NetworkManager.Deliver(rpc.OnClientReceive, peer.m_uid, data.Value);
+                return;
+            }
             foreach (KeyValuePair<CustomRPC, Func<ZPackage>> sync in _initial)
             {
                 try
                 {
-                    if (server) sync.Key.SendPackage(peer.m_uid, sync.Value());
-                    else NetworkManager.Deliver(sync.Key.OnClientReceive, peer.m_uid, sync.Value());
+                    sync.Key.SendPackage(peer.m_uid, sync.Value());
                 }
                 catch (Exception error) { Main.Log.LogError($"Initial synchronization {sync.Key.Name} failed: {error}"); }
             }

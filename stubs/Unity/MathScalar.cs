@@ -310,9 +310,12 @@ namespace UnityEngine
     /// <summary>The engine's global random source (one seeded generator).</summary>
     public static partial class Random
     {
-        private static readonly System.Random s_random = new System.Random(12345);
+        private static System.Random s_random = new System.Random(12345);
 
         public static float value => (float)s_random.NextDouble();
+
+        /// <summary>Restarts the generator from the seed.</summary>
+        public static void InitState(int seed) => s_random = new System.Random(seed);
 
         /// <summary>Float range, both ends included.</summary>
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;

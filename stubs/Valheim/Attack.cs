@@ -128,7 +128,8 @@ public partial class Attack
     public void DoMeleeAttack()
     {
         GetMeleeAttackDir(out Transform originJoint, out Vector3 attackDir);
-        Vector3 origin = m_character.transform.position + Vector3.up * m_attackHeight + attackDir * m_attackOffset;
+        // The swing starts at the origin joint (the character itself when it names none).
+        Vector3 origin = originJoint.position + Vector3.up * m_attackHeight + attackDir * m_attackOffset;
         bool hitSomething = false;
         foreach (Character target in new List<Character>(Character.GetAllCharacters()))
         {

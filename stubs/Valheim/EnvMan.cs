@@ -75,11 +75,14 @@ public partial class EnvMan : MonoBehaviour
         m_skipTime = true;
     }
 
-    /// <summary>Sleeping is allowed at night, away from the start of the day.</summary>
+    /// <summary>Sleeping is allowed at night, away from the start of the day, once the local
+    /// player's last wake is m_sleepCooldownSeconds past.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool CalculateCanSleep()
     {
         float fraction = GetDayFraction();
+        Player player = Player.m_localPlayer;
+        if (player != null && ZNet.instance != null && ZNet.instance.GetTimeSeconds() <= player.m_wakeupTime + m_sleepCooldownSeconds) return false;
         return fraction > 0.75f || fraction < 0.25f;
     }
 

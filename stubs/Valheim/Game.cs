@@ -111,8 +111,8 @@ public partial class Game : MonoBehaviour
     /// <summary>Harder worlds scale damage to players; the stand-in world has the default difficulty.</summary>
     public float GetDifficultyDamageScalePlayer(Vector3 pos) => 1f;
 
-    /// <summary>The server sleeps when every player is in bed and sleeping is allowed, and wakes
-    /// everybody once the skip to morning is done.</summary>
+    /// <summary>The server sleeps when every player is in bed at night, and wakes everybody once
+    /// the skip to morning is done.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void UpdateSleeping()
     {
@@ -124,7 +124,7 @@ public partial class Game : MonoBehaviour
             ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "SleepStop");
             return;
         }
-        if (!EverybodyIsTryingToSleep() || !EnvMan.instance.CalculateCanSleep()) return;
+        if (!EverybodyIsTryingToSleep() || EnvMan.IsDay()) return;
         EnvMan.instance.SkipToMorning();
         m_sleeping = true;
         m_lastSleepTime = ZNet.instance.GetTimeSeconds();

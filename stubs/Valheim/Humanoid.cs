@@ -255,6 +255,10 @@ public partial class Humanoid : Character
     {
         if (inventory == null) inventory = m_inventory;
         if (item == null || !inventory.ContainsItem(item)) return;
+        // A hotbar use offers the item first to what the player looks at (an item stand takes it).
+        GameObject hover = !fromInventoryGui && this is Player player ? player.GetHoverObject() : null;
+        Interactable target = hover != null ? hover.GetComponentInParent<Interactable>() : null;
+        if (target != null && target.UseItem(this, item)) return;
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
         {
             ConsumeItem(inventory, item, false);

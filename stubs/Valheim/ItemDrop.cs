@@ -195,6 +195,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public float m_useDurabilityDrain = 1f;
+            public float m_armor;
 
             public float m_food;
             public float m_foodStamina;

@@ -59,7 +59,6 @@ public partial class Player : Humanoid
     protected Vector3 m_detachOffset;
     protected string m_emoteState = "";
     protected bool m_emoteOneShot;
-    protected bool m_crouchToggled;
     protected bool m_inDodge;
     protected float m_dodgeTimer;
     protected bool m_teleporting;
@@ -608,11 +607,13 @@ public partial class Player : Humanoid
 
     // ---- armor ----
 
-    /// <summary>What the worn armor gives (none in the stand-in's items) plus the status effects' armor.</summary>
+    /// <summary>What the worn armor gives plus the status effects' armor.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override float GetBodyArmor()
     {
         float armor = 0f;
+        foreach (ItemDrop.ItemData worn in new[] { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem })
+            if (worn != null) armor += worn.m_shared.m_armor;
         m_seman.ApplyArmorMods(ref armor);
         return armor;
     }

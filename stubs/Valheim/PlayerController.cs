@@ -49,7 +49,9 @@ public partial class PlayerController : MonoBehaviour
         if (dodge) jump = false;
         m_character.SetControls(movedir, attack, attackHold, secondaryAttack, secondaryAttackHold, block, blockHold,
             jump, crouch, run, m_autoRun, dodge);
-        if (ZInput.GetButtonDown("Use")) m_character.Interact(m_character.GetHoverObject(), false, false);
+        // Shift held with Use is the alternative use (e.g. "Shift + Use" to cancel).
+        bool alt = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
+        if (ZInput.GetButtonDown("Use")) m_character.Interact(m_character.GetHoverObject(), false, alt);
     }
 
     /// <summary>Whether the game lets keys through: no console, menu or inventory in the way.</summary>

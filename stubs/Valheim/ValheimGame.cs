@@ -9,6 +9,9 @@ public static class ValheimGame
     public static event Action PrefabsLoaded;
 
     private static readonly List<GameObject> s_objects = new List<GameObject>();
+    private static List<GameObject> s_vanillaPrefabs, s_vanillaItems;
+    private static List<Recipe> s_vanillaRecipes;
+    private static List<StatusEffect> s_vanillaEffects;
 
     /// <summary>
     /// Starts a world (the saved one, if a session saved before): ObjectDB and ZNetScene with the
@@ -24,8 +27,24 @@ public static class ValheimGame
         sceneRoot.SetActive(false);
         ZNetScene scene = sceneRoot.AddComponent<ZNetScene>();
         ZNetScene.instance = scene;
-        VanillaItems.Create(db, scene);
-        VanillaCreatures.Create(db, scene);
+        // The vanilla prefabs are assets made once per process: a later world lists the same objects.
+        if (s_vanillaPrefabs == null)
+        {
+            VanillaItems.Create(db, scene);
+            VanillaCreatures.Create(db, scene);
+            s_vanillaPrefabs = new List<GameObject>(scene.m_prefabs);
+            s_vanillaItems = new List<GameObject>(db.m_items);
+            s_vanillaRecipes = new List<Recipe>(db.m_recipes);
+            s_vanillaEffects = new List<StatusEffect>(db.m_StatusEffects);
+        }
+        else
+        {
+            scene.m_prefabs.AddRange(s_vanillaPrefabs);
+            db.m_items.AddRange(s_vanillaItems);
+            db.m_recipes.AddRange(s_vanillaRecipes);
+            db.m_StatusEffects.AddRange(s_vanillaEffects);
+            db.UpdateRegisters();
+        }
         PrefabsLoaded?.Invoke();
         sceneRoot.SetActive(true);
 

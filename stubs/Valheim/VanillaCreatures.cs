@@ -109,11 +109,25 @@ public static class VanillaCreatures
         SkinnedMeshRenderer body = HumanVisual(prefab, "body");
         VisEquipment equipment = prefab.AddComponent<VisEquipment>();
         equipment.m_bodyModel = body;
+        body.sharedMaterials[0].mainTexture = SkinTexture();
         equipment.m_playerComponent = player;
         equipment.m_rightHand = FindBone(body, "RightHand");
         equipment.m_leftHand = FindBone(body, "LeftHand");
         equipment.m_backRight = equipment.m_backLeft = FindBone(body, "Spine2");
         equipment.m_helmet = FindBone(body, "Head");
+    }
+
+    /// <summary>The body's skin atlas: plain skin with blue eyes in the atlas's eye region (0.45-0.51, 0.89-0.93).</summary>
+    private static Texture2D SkinTexture()
+    {
+        var skin = new Texture2D(64, 64) { name = "body_skin" };
+        var pixels = new Color[64 * 64];
+        for (int i = 0; i < pixels.Length; i++) pixels[i] = new Color(0.8f, 0.6f, 0.5f, 1f);
+        for (int y = 57; y < 60; y++)
+            for (int x = 29; x < 33; x++) pixels[y * 64 + x] = new Color(0.2f, 0.3f, 0.8f, 1f);
+        skin.SetPixels(pixels);
+        skin.Apply();
+        return skin;
     }
 
     // ---- creatures ----

@@ -24,6 +24,8 @@ public partial class VisEquipment : MonoBehaviour
     private void Awake()
     {
         if (m_playerComponent == null) m_playerComponent = GetComponent<Player>();
+        // Each body draws with its own instance of the skin material, so one player's look is not every player's.
+        if (m_bodyModel != null) m_bodyModel.sharedMaterials = m_bodyModel.materials;
     }
 
     private void Update() => UpdateVisuals();

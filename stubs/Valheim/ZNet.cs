@@ -30,6 +30,8 @@ public partial class ZNet : MonoBehaviour
     public static long s_worldUID = "World".GetStableHashCode() & 0x7FFFFFFFL;
 
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    /// <summary>False makes this process a client: its server is the peer marked m_server.</summary>
+    public bool m_isServer = true;
     private double m_netTime = StartTime;
     private ZDOMan m_zdoMan;
     private ZRoutedRpc m_routedRpc;
@@ -65,7 +67,7 @@ public partial class ZNet : MonoBehaviour
         m_netTime += Time.deltaTime;
     }
 
-    public bool IsServer() => true;
+    public bool IsServer() => m_isServer;
     public bool IsDedicated() => false;
     public static long GetUID() => ZDOMan.GetSessionID();
     public long GetWorldUID() => s_worldUID;

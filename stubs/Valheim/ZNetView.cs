@@ -68,11 +68,14 @@ public partial class ZNetView : MonoBehaviour
         if (IsValid()) InvokeRPC(m_zdo.GetOwner(), method, parameters);
     }
 
-    /// <summary>To one peer or to Everybody; every peer here is this process.</summary>
+    /// <summary>To one peer or to Everybody; each machine reached (this one, clients joined here) handles it as its own.</summary>
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {
-        if (!IsValid() || targetID != Everybody && targetID != ZNet.GetUID()) return;
-        HandleRPC(ZNet.GetUID(), method.GetStableHashCode(), RpcArgs.Pack(parameters));
+        if (!IsValid()) return;
+        long sender = ZNet.GetUID();
+        ZPackage args = RpcArgs.Pack(parameters);
+        foreach (long machine in ZNet.Machines(targetID))
+            ZNet.RunOnPeer(machine, () => HandleRPC(sender, method.GetStableHashCode(), args));
     }
 
     internal void HandleRPC(long sender, int methodHash, ZPackage args)

@@ -21,20 +21,26 @@ public partial class ZRoutedRpc
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = RoutedMethod.Of(f);
     public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f) => m_functions[name.GetStableHashCode()] = RoutedMethod.Of(f);
 
-    /// <summary>To the server, which is this process.</summary>
+    /// <summary>To the server, which is this process (its session id is ZNet.LocalUID).</summary>
     public void InvokeRoutedRPC(string methodName, params object[] parameters)
-        => InvokeRoutedRPC(ZNet.GetUID(), methodName, parameters);
+        => InvokeRoutedRPC(ZNet.LocalUID, methodName, parameters);
 
     /// <summary>To one peer or to Everybody; the only peer here is the local one.</summary>
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
         => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
 
-    /// <summary>With a target object, the call goes to that object's ZNetView handlers.</summary>
+    /// <summary>With a target object, the call goes to that object's ZNetView handlers; each machine reached
+    /// (this one, clients joined here) handles it as its own.</summary>
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
     {
-        if (targetPeerID != Everybody && targetPeerID != ZNet.GetUID()) return;
         ZPackage args = RpcArgs.Pack(parameters);
         long sender = ZNet.GetUID();
+        foreach (long machine in ZNet.Machines(targetPeerID))
+            ZNet.RunOnPeer(machine, () => Deliver(sender, targetZDO, methodName, args));
+    }
+
+    private void Deliver(long sender, ZDOID targetZDO, string methodName, ZPackage args)
+    {
         if (!targetZDO.IsNone())
         {
             ZNetView view = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(targetZDO)?.GetComponent<ZNetView>() : null;

@@ -64,6 +64,8 @@ namespace Vampirizm.Tests
             double midnight = (Math.Floor(time / day) + 1) * day;
             ZNet.instance.SetNetTime(midnight);
             Engine.Step(1);
+            // Wet from an earlier rain outlasts the weather that gave it.
+            player.GetSEMan().RemoveStatusEffect(SEMan.s_statusEffectWet, true);
             ZNet.instance.SetNetTime(midnight + fraction * day);
             player.SetHealth(player.GetMaxHealth());
             return player;

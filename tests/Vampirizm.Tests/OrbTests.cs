@@ -106,6 +106,8 @@ namespace Vampirizm.Tests
                 for (int i = 0; i < 150 && neck != null; i++) Engine.Step(1);
                 Assert.True(neck == null);
                 Assert.True(boar != null);
+                // The neck's drops would stand in the line of sight to the boar.
+                foreach (ItemDrop drop in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)) UnityEngine.Object.Destroy(drop.gameObject);
 
                 Refill(player);
                 Assert.Contains("Your guard bats rush at the prey.", Press("Attack", 20));
@@ -284,6 +286,8 @@ namespace Vampirizm.Tests
             player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(Orb), 1);
             ItemDrop.ItemData orb = player.GetInventory().GetAllItems().FindLast(item => item.m_dropPrefab != null && item.m_dropPrefab.name == Orb);
             player.EquipItem(orb);
+            // A spot of its own, clear of what other tests leave in the world.
+            player.transform.position = new Vector3(-600f, 35f, 600f);
             player.transform.rotation = Quaternion.identity;
             player.SetLookDir(Vector3.forward);
             // The 0.8 s cast lock of an earlier test's cast runs out, and so does an attack, stagger or seat.

@@ -13,9 +13,6 @@ namespace Jotunn.Managers
         /// <summary>The canvas (1920 x 1080) custom windows are put on; made when the game starts.</summary>
         public static GameObject CustomGUIFront { get; private set; }
 
-        /// <summary>True while some window blocks the player's input.</summary>
-        internal static bool IsInputBlocked => _inputBlocks > 0;
-
         public Font AveriaSerifBold { get; } = new Font("AveriaSerifLibre-Bold");
 
         /// <summary>Each BlockInput(true) needs its BlockInput(false).</summary>

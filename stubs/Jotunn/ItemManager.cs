@@ -80,7 +80,6 @@ namespace Jotunn.Managers
             recipe.m_enabled = true;
             recipe.m_minStationLevel = config.MinStationLevel;
             recipe.m_craftingStation = GameRegistry.FindStation(config.CraftingStation);
-            recipe.m_repairStation = GameRegistry.FindStation(config.RepairStation);
             recipe.m_resources = GameRegistry.Resolve(config.Requirements, item.ItemPrefab.name);
             GameRegistry.AddRecipe(recipe);
         }

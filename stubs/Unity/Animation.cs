@@ -140,11 +140,6 @@ namespace UnityEngine
     public sealed partial class AnimationEvent
     {
         public float time;
-        public string functionName = "";
-        public string stringParameter = "";
-        public float floatParameter;
-        public int intParameter;
-        public Object objectReferenceParameter;
     }
 
     // A clip keeps its name, length and events; sampling poses nothing, since no curves are kept.
@@ -167,19 +162,13 @@ namespace UnityEngine
 
     public struct AnimatorStateInfo
     {
-        internal int m_Name, m_Tag;
         internal float m_Length, m_NormalizedTime, m_Speed;
         internal bool m_Loop;
 
-        public int fullPathHash => m_Name;
-        public int shortNameHash => m_Name;
-        public int tagHash => m_Tag;
         public float length => m_Length;
         public float normalizedTime => m_NormalizedTime;
         public float speed => m_Speed;
         public bool loop => m_Loop;
-        public bool IsName(string name) => Animator.StringToHash(name) == m_Name;
-        public bool IsTag(string tag) => Animator.StringToHash(tag) == m_Tag;
     }
 
     // Holds parameters and a current state per layer that the host side can set; bones of a
@@ -191,8 +180,7 @@ namespace UnityEngine
         private Dictionary<int, bool> _bools = new Dictionary<int, bool>();
         private HashSet<int> _triggers = new HashSet<int>();
         private Dictionary<HumanBodyBones, Transform> _bones = new Dictionary<HumanBodyBones, Transform>();
-        private Dictionary<int, (string name, string tag, float length, float started)> _states =
-            new Dictionary<int, (string, string, float, float)>();
+        private Dictionary<int, (float length, float started)> _states = new Dictionary<int, (float, float)>();
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public bool isHuman { get; set; }
@@ -224,7 +212,7 @@ namespace UnityEngine
             if (runtimeAnimatorController != null)
                 foreach (var clip in runtimeAnimatorController.animationClips)
                     if (clip != null && clip.name == stateName) length = clip.length;
-            _states[Math.Max(0, layer)] = (stateName, "", length, Time.time - normalizedTime * length);
+            _states[Math.Max(0, layer)] = (length, Time.time - normalizedTime * length);
         }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
@@ -232,7 +220,7 @@ namespace UnityEngine
             if (!_states.TryGetValue(layerIndex, out var state)) return new AnimatorStateInfo { m_Speed = speed, m_Length = 1f };
             return new AnimatorStateInfo
             {
-                m_Name = StringToHash(state.name), m_Tag = StringToHash(state.tag), m_Length = state.length, m_Speed = speed,
+                m_Length = state.length, m_Speed = speed,
                 m_NormalizedTime = state.length > 0f ? (Time.time - state.started) * speed / state.length : 0f
             };
         }
@@ -245,7 +233,6 @@ namespace UnityEngine
         public float GetFloat(int id) => _floats.TryGetValue(id, out var value) ? value : 0f;
         public void SetInteger(string name, int value) => _ints[StringToHash(name)] = value;
         public void SetInteger(int id, int value) => _ints[id] = value;
-        public int GetInteger(string name) => _ints.TryGetValue(StringToHash(name), out var value) ? value : 0;
         public void SetBool(string name, bool value) => _bools[StringToHash(name)] = value;
         public void SetBool(int id, bool value) => _bools[id] = value;
         public bool GetBool(string name) => GetBool(StringToHash(name));

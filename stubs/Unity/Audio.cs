@@ -31,15 +31,6 @@ namespace UnityEngine
             Array.Copy(data, 0, _data, offsetSamples * channels, data.Length);
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0) return false;
-            int start = offsetSamples * channels;
-            int count = Math.Min(data.Length, Math.Max(0, _data.Length - start));
-            Array.Copy(_data, start, data, 0, count);
-            return true;
-        }
     }
 
     // Playing lasts the clip's length divided by the pitch, unless looped; one-shots play alongside.
@@ -52,7 +43,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float maxDistance { get; set; } = 500f;
 

@@ -418,8 +418,6 @@ namespace UnityEngine
             {
                 case WaitForEndOfFrame _:
                     return phase == CoroutinePhase.EndOfFrame;
-                case WaitForFixedUpdate _:
-                    return phase == CoroutinePhase.FixedUpdate;
                 case WaitForSeconds _:
                     return phase == CoroutinePhase.Update && Time.time >= co.ResumeTime;
                 case Coroutine other:
@@ -451,7 +449,6 @@ namespace UnityEngine
         public static float fixedDeltaTime { get => s_FixedDeltaTime; set => s_FixedDeltaTime = value; }
         public static int frameCount { get; internal set; }
         public static double realtimeSinceStartupAsDouble { get; internal set; }
-        public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
     }
 
     public partial class YieldInstruction
@@ -487,40 +484,5 @@ namespace UnityEngine
 
     public sealed partial class WaitForEndOfFrame : YieldInstruction
     {
-    }
-
-    public sealed partial class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
-    public partial class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private float m_End = -1f;
-
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-
-        public float waitTime { get; set; }
-
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (m_End < 0f)
-                    m_End = Time.unscaledTime + waitTime;
-                if (Time.unscaledTime < m_End)
-                    return true;
-                m_End = -1f;
-                return false;
-            }
-        }
-    }
-
-    /// <summary>A yield that waits while keepWaiting is true (checked once per frame).</summary>
-    public abstract partial class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
     }
 }

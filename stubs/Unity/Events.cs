@@ -10,7 +10,6 @@ namespace UnityEngine.Events
 
     public abstract partial class UnityEventBase
     {
-        public int GetPersistentEventCount() => 0;
     }
 
     // Listeners added at run time; a copy made by Instantiate starts without them, as in Unity.
@@ -19,8 +18,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> _calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke() { foreach (var call in _calls.ToArray()) call(); }
     }
 
@@ -29,8 +26,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke(T0 arg0) { foreach (var call in _calls.ToArray()) call(arg0); }
     }
 }

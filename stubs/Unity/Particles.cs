@@ -37,7 +37,6 @@ namespace UnityEngine
         {
             public Vector3 position;
             public Vector3 velocity;
-            public Vector3 rotation3D;
             public float rotation;
             public float startSize;
             public Vector3 startSize3D;
@@ -68,19 +67,14 @@ namespace UnityEngine
         {
             public float time;
             public MinMaxCurve count;
-            public int cycleCount;
-            public float repeatInterval;
             public float probability;
 
             public Burst(float _time, short _count) : this(_time, new MinMaxCurve(_count)) { }
             public Burst(float _time, short _minCount, short _maxCount) : this(_time, new MinMaxCurve(_minCount, _maxCount)) { }
             public Burst(float _time, MinMaxCurve _count)
             {
-                time = _time; count = _count; cycleCount = 1; repeatInterval = 0.01f; probability = 1f;
+                time = _time; count = _count; probability = 1f;
             }
-
-            public short minCount { get => (short)count.constantMin; set => count.constantMin = value; }
-            public short maxCount { get => (short)count.constantMax; set => count.constantMax = value; }
         }
 
         public struct MinMaxCurve
@@ -176,7 +170,6 @@ namespace UnityEngine
         internal bool m_StartSize3D;
         internal MinMaxCurve m_StartRotation = 0f, m_GravityModifier = 0f;
         internal MinMaxGradient m_StartColor = Color.white;
-        internal float m_SimulationSpeed = 1f;
         internal bool m_UseUnscaledTime;
         internal int m_MaxParticles = 1000;
 
@@ -195,7 +188,7 @@ namespace UnityEngine
         internal MinMaxCurve m_SizeOverLifetime = 1f;
         internal bool m_VelocityEnabled;
         internal ParticleSystemSimulationSpace m_VelocitySpace;
-        internal MinMaxCurve m_VelocityX = 0f, m_VelocityY = 0f, m_VelocityZ = 0f, m_OrbitalX = 0f, m_OrbitalY = 0f, m_OrbitalZ = 0f, m_Radial = 0f, m_SpeedModifier = 1f;
+        internal MinMaxCurve m_VelocityX = 0f, m_VelocityY = 0f, m_VelocityZ = 0f, m_OrbitalX = 0f, m_OrbitalY = 0f, m_OrbitalZ = 0f, m_Radial = 0f;
         internal bool m_RotationEnabled;
         internal MinMaxCurve m_RotationX = 0f, m_RotationY = 0f, m_RotationZ = 0f;
         internal bool m_NoiseEnabled;
@@ -318,7 +311,7 @@ namespace UnityEngine
             float elapsed = now - _lastSync;
             _lastSync = now;
             if (elapsed <= 0f || m_GameObject == null || !gameObject.activeInHierarchy) return;
-            Simulate(elapsed * m_SimulationSpeed, 0.05f);
+            Simulate(elapsed, 0.05f);
         }
 
         private void Simulate(float seconds, float step)
@@ -481,7 +474,6 @@ namespace UnityEngine
             public MinMaxCurve startRotation { get => _s.m_StartRotation; set => _s.m_StartRotation = value; }
             public MinMaxGradient startColor { get => _s.m_StartColor; set => _s.m_StartColor = value; }
             public MinMaxCurve gravityModifier { get => _s.m_GravityModifier; set => _s.m_GravityModifier = value; }
-            public float simulationSpeed { get => _s.m_SimulationSpeed; set => _s.m_SimulationSpeed = value; }
             public bool useUnscaledTime { get => _s.m_UseUnscaledTime; set => _s.m_UseUnscaledTime = value; }
             public int maxParticles { get => _s.m_MaxParticles; set => _s.m_MaxParticles = value; }
         }
@@ -544,7 +536,6 @@ namespace UnityEngine
             public MinMaxCurve orbitalY { get => _s.m_OrbitalY; set => _s.m_OrbitalY = value; }
             public MinMaxCurve orbitalZ { get => _s.m_OrbitalZ; set => _s.m_OrbitalZ = value; }
             public MinMaxCurve radial { get => _s.m_Radial; set => _s.m_Radial = value; }
-            public MinMaxCurve speedModifier { get => _s.m_SpeedModifier; set => _s.m_SpeedModifier = value; }
         }
 
         public struct RotationOverLifetimeModule

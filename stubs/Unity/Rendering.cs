@@ -168,7 +168,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
 
-        public bool isEmpty => _values.Count == 0;
         public void Clear() => _values.Clear();
 
         public void SetColor(string name, Color value) => _values[name] = value;
@@ -380,20 +379,6 @@ namespace UnityEngine
 
         public static CameraCallback onPreCull;
         public static CameraCallback onPostRender;
-
-        // Renders every enabled camera on an active object, as the engine does after LateUpdate.
-        internal static void RenderAll()
-        {
-            foreach (var camera in FindObjectsByType<Camera>(FindObjectsSortMode.InstanceID))
-                if (camera.isActiveAndEnabled) camera.Render();
-        }
-
-        // A render draws nothing; it raises the callbacks in the order a real render does.
-        public void Render()
-        {
-            onPreCull?.Invoke(this);
-            onPostRender?.Invoke(this);
-        }
     }
 
     public static partial class Graphics

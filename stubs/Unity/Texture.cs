@@ -83,7 +83,6 @@ namespace UnityEngine
         }
 
         public Color[] GetPixels() { CheckReadable(); return (Color[])m_pixels.Clone(); }
-        public Color GetPixel(int x, int y) { CheckReadable(); return Sample(Mathf.Clamp(x, 0, width - 1), Mathf.Clamp(y, 0, height - 1)); }
 
         public Color32[] GetPixels32()
         {
@@ -105,12 +104,6 @@ namespace UnityEngine
             CheckReadable();
             if (colors.Length != m_pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < colors.Length; i++) m_pixels[i] = colors[i];
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x >= 0 && y >= 0 && x < width && y < height) m_pixels[y * width + x] = color;
         }
 
         // Reads the rectangle from RenderTexture.active into this texture at (destX, destY).

@@ -36,21 +36,6 @@ namespace UnityEngine.EventSystems
 
     public partial class BaseEventData
     {
-        private readonly EventSystem _system;
-        public BaseEventData(EventSystem eventSystem) { _system = eventSystem; }
-        public GameObject selectedObject
-        {
-            get => _system != null ? _system.currentSelectedGameObject : null;
-            set => _system?.SetSelectedGameObject(value);
-        }
-    }
-
-    public partial class PointerEventData : BaseEventData
-    {
-        public enum InputButton { Left, Right, Middle }
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public InputButton button { get; set; }
-        public Vector2 position { get; set; }
     }
 
     public partial class EventSystem : UIBehaviour
@@ -63,7 +48,6 @@ namespace UnityEngine.EventSystems
         public GameObject currentSelectedGameObject => _selected;
 
         public void SetSelectedGameObject(GameObject selected) => _selected = selected;
-        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer) => _selected = selected;
 
         private void OnEnable() { current = this; }
         private void OnDisable() { if (current == this) current = null; }
@@ -79,7 +63,6 @@ namespace UnityEngine.UI
         public virtual Color color { get => _color; set => _color = value; }
         public bool raycastTarget { get; set; } = true;
         public virtual Material material { get; set; }
-        public RectTransform rectTransform => transform as RectTransform;
     }
 
     public partial class Image : Graphic
@@ -101,13 +84,11 @@ namespace UnityEngine.UI
     public struct ColorBlock
     {
         public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
 
         public static ColorBlock defaultColorBlock => new ColorBlock
         {
             normalColor = Color.white, highlightedColor = new Color(0.96f, 0.96f, 0.96f, 1f), pressedColor = new Color(0.78f, 0.78f, 0.78f, 1f),
-            selectedColor = new Color(0.96f, 0.96f, 0.96f, 1f), disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f),
-            colorMultiplier = 1f, fadeDuration = 0.1f
+            selectedColor = new Color(0.96f, 0.96f, 0.96f, 1f), disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f)
         };
     }
 
@@ -130,13 +111,7 @@ namespace UnityEngine.UI
 
         public ButtonClickedEvent onClick => m_OnClick;
 
-        // A click or submit presses the button when it is active and interactable.
-        public virtual void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData != null && eventData.button != PointerEventData.InputButton.Left) return;
-            Press();
-        }
-
+        // A submit presses the button when it is active and interactable.
         public virtual void OnSubmit(BaseEventData eventData) => Press();
 
         private void Press()

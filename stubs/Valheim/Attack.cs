@@ -16,7 +16,6 @@ public partial class Attack
     public float m_attackHeight = 1f;
     public float m_attackOffset;
     public float m_attackAngle = 90f;
-    public float m_attackRayWidth;
     public float m_attackStamina = 20f;
     public float m_attackEitr;
     public float m_staminaReturnPerMissingHP;

@@ -209,7 +209,6 @@ public partial class MonsterAI : BaseAI
 {
     public bool m_attackPlayerObjects = true;
     public float m_fallAsleepDistance;
-    public float m_alertRange = 9999f;
     public bool m_enableHuntPlayer;
 
     protected Character m_targetCreature;

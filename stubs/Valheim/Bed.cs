@@ -83,7 +83,6 @@ public partial class Bed : MonoBehaviour, Hoverable, Interactable
 public partial class Fireplace : MonoBehaviour
 {
     public float m_startFuel = 3f;
-    public float m_maxFuel = 10f;
     public float m_secPerFuel = 3f;
     public bool m_infiniteFuel;
     public GameObject m_enabledObject;

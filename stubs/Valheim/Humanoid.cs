@@ -21,7 +21,6 @@ public partial class Humanoid : Character
     protected ItemDrop.ItemData m_hiddenLeftItem;
     protected VisEquipment m_visEquipment;
     protected Attack m_currentAttack;
-    protected bool m_currentAttackIsSecondary;
     protected float m_lastCombatTimer = 999f;
     protected bool m_blocking;
 
@@ -230,7 +229,6 @@ public partial class Humanoid : Character
         if (!attack.Start(this, m_body, m_zanim, weapon)) return false;
         weapon.m_lastAttackTime = Time.time;
         m_currentAttack = attack;
-        m_currentAttackIsSecondary = secondaryAttack;
         m_lastCombatTimer = 0f;
         return true;
     }

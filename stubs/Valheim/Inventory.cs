@@ -6,14 +6,12 @@ public partial class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     private string m_name;
-    private Sprite m_bkg;
     private int m_width;
     private int m_height;
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
         m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }

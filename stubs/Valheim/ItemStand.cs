@@ -13,7 +13,6 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
     public class OrientationSettings
     {
         public Orientation m_orientations;
-        public Vector3 m_offset;
         public Vector3 m_rotation;
     }
 

@@ -12,7 +12,6 @@ public partial class Localization
 
     public static Localization instance => s_instance ??= new Localization();
 
-    public string GetSelectedLanguage() => m_language;
     public void SetLanguage(string language) => m_language = language;
 
     private Dictionary<string, string> Table(string language)
@@ -21,9 +20,6 @@ public partial class Localization
             m_languages[language] = table = new Dictionary<string, string>();
         return table;
     }
-
-    /// <summary>Adds a translation to the selected language.</summary>
-    public void AddWord(string key, string value) => Table(m_language)[key] = value;
 
     /// <summary>Adds translations to a language (the mod library's tables land here).</summary>
     public void AddWords(string language, IDictionary<string, string> words)

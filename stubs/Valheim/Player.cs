@@ -58,7 +58,6 @@ public partial class Player : Humanoid
     protected Transform m_attachPoint;
     protected Vector3 m_detachOffset;
     protected string m_emoteState = "";
-    protected bool m_emoteOneShot;
     protected bool m_inDodge;
     protected float m_dodgeTimer;
     protected bool m_teleporting;
@@ -246,7 +245,6 @@ public partial class Player : Humanoid
     {
         if (!Enum.TryParse(emote, true, out Emotes _) || InAttack() || IsAttached() || IsDead()) return false;
         m_emoteState = emote.ToLowerInvariant();
-        m_emoteOneShot = oneshot;
         m_zanim?.SetTrigger("emote_" + m_emoteState);
         return true;
     }

@@ -43,16 +43,6 @@ public partial class PrivateArea : MonoBehaviour
         return false;
     }
 
-    public void AddPermitted(long playerID, string playerName)
-    {
-        ZDO zdo = Zdo;
-        if (zdo == null || IsPermitted(playerID)) return;
-        int count = zdo.GetInt("permitted", 0);
-        zdo.Set("pu_id" + count, playerID);
-        zdo.Set("pu_name" + count, playerName);
-        zdo.Set("permitted", count + 1);
-    }
-
     private bool HaveLocalAccess()
     {
         long id = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;

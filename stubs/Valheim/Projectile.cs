@@ -8,7 +8,6 @@ public partial class Projectile : MonoBehaviour
     public HitData.DamageTypes m_damage;
     public float m_gravity;
     public float m_ttl = 4f;
-    public float m_rayRadius;
     public float m_aoe;
     public GameObject m_spawnOnHit;
 

@@ -12,12 +12,10 @@ public partial class Terminal : MonoBehaviour
     public partial class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Context = context;
             Args = line.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
         }
@@ -32,16 +30,8 @@ public partial class Terminal : MonoBehaviour
         public string Command;
         public string Description;
         public bool IsCheat;
-        public bool IsNetwork;
-        public bool OnlyServer;
         public bool IsSecret;
-        public bool AllowInDevBuild;
-        public bool RemoteCommand;
-        public bool AlwaysRefreshTabOptions;
-        public bool OnlyAdmin;
-        public bool IsDebug;
         private readonly ConsoleEvent m_action;
-        private readonly ConsoleOptionsFetcher m_tabOptionsFetcher;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false,
             bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false,
@@ -52,19 +42,9 @@ public partial class Terminal : MonoBehaviour
             Description = description;
             m_action = action;
             IsCheat = isCheat;
-            IsNetwork = isNetwork;
-            OnlyServer = onlyServer;
             IsSecret = isSecret;
-            AllowInDevBuild = allowInDevBuild;
-            RemoteCommand = remoteCommand;
-            m_tabOptionsFetcher = optionsFetcher;
-            AlwaysRefreshTabOptions = alwaysRefreshTabOptions;
-            OnlyAdmin = onlyAdmin;
-            IsDebug = isDebug;
             commands[Command] = this;
         }
-
-        public List<string> GetTabOptions() => m_tabOptionsFetcher?.Invoke();
 
         public bool IsValid(Terminal context) => !IsCheat || m_cheat;
 

@@ -152,7 +152,7 @@ public static class VanillaItems
         firePiece.m_comfort = 1;
         firePiece.m_comfortGroup = Piece.ComfortGroup.Fire;
         Fireplace fireplace = firePit.AddComponent<Fireplace>();
-        fireplace.m_startFuel = fireplace.m_maxFuel = 10f;
+        fireplace.m_startFuel = 10f;
         fireplace.m_secPerFuel = 300f;
         fireplace.m_enabledObject = Child(firePit, "_enabled", Vector3.zero).gameObject;
         GameObject heat = Child(fireplace.m_enabledObject, "heat", Vector3.zero).gameObject;

@@ -14,7 +14,6 @@ public partial class VisEquipment : MonoBehaviour
     public Transform m_helmet;
 
     private int m_rightItem, m_leftItem, m_rightBackItem, m_leftBackItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem;
-    private int m_leftItemVariant, m_rightBackItemVariant, m_leftBackItemVariant, m_shoulderItemVariant;
     private int m_currentRightItem, m_currentLeftItem, m_currentRightBackItem, m_currentLeftBackItem, m_currentChestItem, m_currentLegItem, m_currentHelmetItem;
     private GameObject m_rightItemInstance, m_leftItemInstance, m_rightBackItemInstance, m_leftBackItemInstance;
     private List<GameObject> m_chestItemInstances = new List<GameObject>();
@@ -31,13 +30,13 @@ public partial class VisEquipment : MonoBehaviour
     private void Update() => UpdateVisuals();
 
     public void SetRightItem(int hash) => m_rightItem = hash;
-    public void SetLeftItem(int hash, int variant) { m_leftItem = hash; m_leftItemVariant = variant; }
-    public void SetRightBackItem(int hash, int variant) { m_rightBackItem = hash; m_rightBackItemVariant = variant; }
-    public void SetLeftBackItem(int hash, int variant) { m_leftBackItem = hash; m_leftBackItemVariant = variant; }
+    public void SetLeftItem(int hash, int variant) => m_leftItem = hash;
+    public void SetRightBackItem(int hash, int variant) => m_rightBackItem = hash;
+    public void SetLeftBackItem(int hash, int variant) => m_leftBackItem = hash;
     public void SetChestItem(int hash) => m_chestItem = hash;
     public void SetLegItem(int hash) => m_legItem = hash;
     public void SetHelmetItem(int hash) => m_helmetItem = hash;
-    public void SetShoulderItem(int hash, int variant) { m_shoulderItem = hash; m_shoulderItemVariant = variant; }
+    public void SetShoulderItem(int hash, int variant) => m_shoulderItem = hash;
     public void SetUtilityItem(int hash) => m_utilityItem = hash;
 
     /// <summary>Swaps the shown item objects for those that were set since the last update.</summary>

@@ -92,12 +92,6 @@ public partial class ZoneSystem : MonoBehaviour
 
     public float GetGroundHeight(Vector3 p) => m_groundHeight;
 
-    public bool GetSolidHeight(Vector3 p, out float height)
-    {
-        height = m_groundHeight;
-        return true;
-    }
-
     public void GetGroundData(ref Vector3 p, out Vector3 normal, out Heightmap.Biome biome, out Heightmap.BiomeArea biomeArea, out Heightmap hmap)
     {
         p.y = m_groundHeight;

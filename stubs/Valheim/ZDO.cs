@@ -121,7 +121,6 @@ public partial class ZDO
         return user == 0L && id == 0L ? ZDOID.None : new ZDOID(user, (uint)id);
     }
 
-    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) => m_connections[type] = target;
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => m_connections.TryGetValue(type, out ZDOID id) ? id : ZDOID.None;
 
     internal void Save(ZPackage pkg)

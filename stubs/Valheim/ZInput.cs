@@ -67,7 +67,6 @@ public partial class ZInput
 
     public static bool GetButton(string name) => instance.GetButtonDef(name)?.Held ?? false;
     public static bool GetButtonDown(string name) => instance.GetButtonDef(name)?.Down ?? false;
-    public static bool GetButtonUp(string name) => instance.GetButtonDef(name)?.Up ?? false;
 
     /// <summary>The host presses (true) or releases (false) a button; Down/Up show in the next frame.</summary>
     public static void SetButton(string name, bool down)

@@ -111,9 +111,6 @@ public partial class ZNet : MonoBehaviour
         Debug.Log("World saved");
     }
 
-    /// <summary>Forgets the saved world, so the next session starts a new one.</summary>
-    public static void ResetWorldSave() => s_worldSave = null;
-
     public static void SetExternalError(ConnectionStatus error) => m_externalError = error;
 
     public void Disconnect(ZNetPeer peer)

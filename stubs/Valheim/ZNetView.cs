@@ -12,7 +12,6 @@ public partial class ZNetView : MonoBehaviour
     public bool m_persistent;
     public bool m_distant;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
     private ZDO m_zdo;
     private readonly Dictionary<int, RoutedMethod> m_functions = new Dictionary<int, RoutedMethod>();
 
@@ -51,10 +50,6 @@ public partial class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public void ClaimOwnership()
-    {
-        if (IsValid() && !IsOwner()) m_zdo.SetOwner(ZNet.GetUID());
-    }
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = RoutedMethod.Of(f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = RoutedMethod.Of(f);

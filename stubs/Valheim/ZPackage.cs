@@ -56,7 +56,6 @@ public partial class ZPackage
     public byte[] GetArray() => m_stream.ToArray();
     public int Size() => (int)m_stream.Length;
     public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Clear()
     {

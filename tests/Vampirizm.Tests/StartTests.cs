@@ -57,6 +57,20 @@ namespace Vampirizm.Tests
         }
 
         [Fact]
+        public void EngineAwakensAndDestroysThePluginsComponentsAtFrameEnd()
+        {
+            Player player = TestGame.Start();
+            GameObject altar = Object.Instantiate(ZNetScene.instance.GetPrefab("blood_altar"), player.transform.position + new Vector3(0f, 0f, 20f), Quaternion.identity);
+            var interaction = altar.GetComponent<Building.BloodAltarInteraction>();
+            Assert.Contains(interaction, Building.BloodAltarInteraction.Instances);
+            Object.Destroy(altar);
+            Assert.Contains(interaction, Building.BloodAltarInteraction.Instances);
+            Engine.Step(1);
+            Assert.DoesNotContain(interaction, Building.BloodAltarInteraction.Instances);
+            Assert.True(altar == null);
+        }
+
+        [Fact]
         public void EngineFramesRunTheControllersUpdateAndUpkeepPatches()
         {
             VampireController controller = TestGame.Vampire();

@@ -35,23 +35,7 @@ namespace Vampirizm.Tests
         }
 
         /// <summary>Presses the plug-in's button for a frame, releases it, steps the frames and returns what the game showed.</summary>
-        private static string Press(string action, int frames = 1) => PressButton("Vampirizm" + action, frames);
-
-        private static string PressButton(string button, int frames)
-        {
-            TextWriter original = System.Console.Out;
-            var output = new StringWriter();
-            System.Console.SetOut(output);
-            try
-            {
-                ZInput.SetButton(button, true);
-                Engine.Step(1);
-                ZInput.SetButton(button, false);
-                Engine.Step(frames);
-            }
-            finally { System.Console.SetOut(original); }
-            return output.ToString();
-        }
+        private static string Press(string action, int frames = 1) => TestGame.Press("Vampirizm" + action, frames);
 
         private static string Text(string token) => global::Localization.instance.Localize(token);
 
@@ -173,7 +157,7 @@ namespace Vampirizm.Tests
                 EndsOn(() => p.UseItem(null, mead, false));
                 EndsOn(() => p.Dodge(Vector3.back));
                 Engine.Step(40);
-                EndsOn(() => PressButton("Attack", 0));
+                EndsOn(() => TestGame.Press("Attack", 0));
                 Engine.Step(60);
                 EndsOn(() => Press("Dash", 0));
                 Engine.Step(20);
@@ -294,11 +278,11 @@ namespace Vampirizm.Tests
                 Press("BatForm");
                 Assert.True(v.BatForm.Active);
                 int before = Pieces();
-                string shown = PressButton("Attack", 2);
+                string shown = TestGame.Press("Attack", 2);
                 Assert.Equal(before, Pieces());
                 Assert.DoesNotContain(Text("$msg_missingrequirement"), shown);
                 Press("BatForm");
-                shown = PressButton("Attack", 2);
+                shown = TestGame.Press("Attack", 2);
                 Assert.True(Pieces() > before || shown.Contains(Text("$msg_missingrequirement")));
             }
             finally { v.BatForm.End(false); p.UnequipItem(hammer); p.GetInventory().RemoveItem(hammer); }

@@ -26,7 +26,7 @@ namespace Vampirizm.Tests
                 foreach (string broken in new[] { "version: 9\n", "# " + new string('x', BloodAltarConfigLoader.MaxYamlBytes) + "\n" + Edited() })
                 {
                     File.WriteAllText(file, broken);
-                    string shown = Shown(() => service.Load(file));
+                    string shown = TestGame.Shown(() => service.Load(file));
                     Assert.Contains("Blood altar YAML preserved; using defaults", shown);
                     Assert.Equal(broken, File.ReadAllText(file));
                     Assert.Equal("Coins", service.Current.CurrencyPrefab);
@@ -63,7 +63,7 @@ namespace Vampirizm.Tests
                 var package = new ZPackage();
                 package.Write("version: 9\n");
                 bad.m_rpcData.Add(new System.Collections.Generic.KeyValuePair<string, ZPackage>(SyncRpc, package));
-                string shown = Shown(() => { net.AddPeer(bad); UnityEngine.Engine.Step(1); });
+                string shown = TestGame.Shown(() => { net.AddPeer(bad); UnityEngine.Engine.Step(1); });
                 Assert.Contains("Server altar configuration rejected; disconnecting", shown);
                 Assert.Equal("Coins", service.Current.CurrencyPrefab);
                 Assert.Null(net.GetPeer(bad.m_uid));
@@ -98,14 +98,5 @@ namespace Vampirizm.Tests
         private static void Restore(BloodAltarConfigurationService service)
             => service.Load(Path.Combine(BepInEx.Paths.ConfigPath, Plugin.PluginGuid + ".blood_altar.yaml"));
 
-        private static string Shown(Action action)
-        {
-            TextWriter original = System.Console.Out;
-            var output = new StringWriter();
-            System.Console.SetOut(output);
-            try { action(); }
-            finally { System.Console.SetOut(original); }
-            return output.ToString();
-        }
     }
 }

@@ -48,7 +48,7 @@ namespace Vampirizm.Tests
                 ward.AddComponent<ZNetView>();
                 ward.AddComponent<Piece>();
                 ward.AddComponent<PrivateArea>().SetEnabled(true);
-                string shown = Shown(() => Press(false));
+                string shown = TestGame.Shown(() => Press(false));
                 UnityEngine.Object.DestroyImmediate(ward);
                 Assert.False(BloodHuntMenu.IsOpen);
                 Assert.Contains("Ready for sacrifice", shown);
@@ -77,7 +77,7 @@ namespace Vampirizm.Tests
             {
                 Offer("TrophyUlv", 2);
                 Assert.Equal(SacrificeStage.AwaitingGold, altar.State.Stage);
-                Shown(() => player.UseItem(null, Give("Coins", 50), false));
+                TestGame.Shown(() => player.UseItem(null, Give("Coins", 50), false));
                 Assert.Equal(30, Count("Coins"));
                 Assert.Equal(SacrificeStage.AwaitingBlood, altar.State.Stage);
                 boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), altar.transform.position + Vector3.right * 3f, Quaternion.identity).GetComponent<Character>();
@@ -95,7 +95,7 @@ namespace Vampirizm.Tests
                 Assert.True(player.GetComponent<Rigidbody>().linearVelocity.y < 1f);
                 player.Dodge(Vector3.forward);
                 Assert.False(player.InDodge());
-                string shown = Shown(() => Engine.Step(220));
+                string shown = TestGame.Shown(() => Engine.Step(220));
                 Assert.Contains("Sacrifice reward: +2% run speed (permanent)", shown);
                 Assert.False(BloodAltarRitualEffect.Locked);
                 Assert.Equal(2f, vampire.State.Sacrifices.Bonus("run_speed_percent"));
@@ -144,7 +144,7 @@ namespace Vampirizm.Tests
             try
             {
                 Offer("TrophyBjorn", 3);
-                Shown(() => player.UseItem(null, Give("Coins", 12), false));
+                TestGame.Shown(() => player.UseItem(null, Give("Coins", 12), false));
                 Assert.Equal(0, Count("Coins"));
                 altar.GetComponent<WearNTear>().Destroy();
                 Assert.Contains(BloodAltarInteraction.Instances, a => a.Recovery && a.State?.Stage == SacrificeStage.Refunding);
@@ -202,7 +202,7 @@ namespace Vampirizm.Tests
 
         /// <summary>Uses a stack from the hotbar while looking at the altar; returns what the game showed.</summary>
         private static string Offer(string prefab, int count)
-            => Shown(() => { Player.m_localPlayer.UseItem(null, Give(prefab, count), false); Engine.Step(2); });
+            => TestGame.Shown(() => { Player.m_localPlayer.UseItem(null, Give(prefab, count), false); Engine.Step(2); });
 
         /// <summary>Presses Use (with Shift for the alternative use) for a frame.</summary>
         private static void Press(bool shift)
@@ -215,14 +215,5 @@ namespace Vampirizm.Tests
             Engine.Step(1);
         }
 
-        private static string Shown(Action action)
-        {
-            TextWriter original = System.Console.Out;
-            var output = new StringWriter();
-            System.Console.SetOut(output);
-            try { action(); }
-            finally { System.Console.SetOut(original); }
-            return output.ToString();
-        }
     }
 }

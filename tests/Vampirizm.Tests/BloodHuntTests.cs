@@ -54,7 +54,7 @@ namespace Vampirizm.Tests
                 Assert.Contains(Minimap.instance.m_pins, pin => pin.m_name == "Hunt the Bear" && pin.m_pos == hunt.Center);
                 Assert.Contains(Minimap.instance.m_pins, pin => pin.m_type == Minimap.PinType.EventArea && pin.m_pos == hunt.Center);
                 SetDayFraction(0.5);
-                Assert.Contains("Return at night to begin the hunt", Output(() => { p.transform.position = hunt.Center; Engine.Step(2); }));
+                Assert.Contains("Return at night to begin the hunt", TestGame.Shown(() => { p.transform.position = hunt.Center; Engine.Step(2); }));
                 Assert.Equal(HuntPhase.Assigned, BloodHuntClient.Current.Phase);
             });
         }
@@ -133,7 +133,7 @@ namespace Vampirizm.Tests
                 InventoryGui.instance.Show();
                 Engine.Step(2);
                 Button claim = Buttons().Single(b => b.GetComponentInChildren<Text>().text == "Claim blood essence (5)");
-                string output = Output(() => { claim.OnSubmit(null); Engine.Step(100); });
+                string output = TestGame.Shown(() => { claim.OnSubmit(null); Engine.Step(100); });
                 InventoryGui.instance.Hide();
                 Assert.Contains("Blood hunt rewards claimed", output);
                 Assert.Equal(5, p.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == "VampirizmBloodEssenceBear").Sum(i => i.m_stack));
@@ -207,7 +207,7 @@ namespace Vampirizm.Tests
         {
             if (!BloodHuntMenu.IsOpen) Use(p);
             Button start = Buttons().Single(b => b.GetComponentInChildren<Text>().text == "Start hunt");
-            return Output(() => { start.OnSubmit(null); Engine.Step(3); });
+            return TestGame.Shown(() => { start.OnSubmit(null); Engine.Step(3); });
         }
 
         private static void Press(KeyCode key)
@@ -236,14 +236,5 @@ namespace Vampirizm.Tests
         private static Button[] Buttons() => Jotunn.Managers.GUIManager.CustomGUIFront.GetComponentsInChildren<Button>();
         private static string[] Texts() => Jotunn.Managers.GUIManager.CustomGUIFront.GetComponentsInChildren<Text>().Select(t => t.text).ToArray();
 
-        private static string Output(Action action)
-        {
-            TextWriter original = System.Console.Out;
-            var output = new StringWriter();
-            System.Console.SetOut(output);
-            try { action(); }
-            finally { System.Console.SetOut(original); }
-            return output.ToString();
-        }
     }
 }

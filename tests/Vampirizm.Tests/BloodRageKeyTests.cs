@@ -42,22 +42,6 @@ namespace Vampirizm.Tests
         private static void ResetCooldown(VampireController v)
             => typeof(BloodRageAbility).GetField("_clock", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(v.BloodRage, new BloodRageRules());
 
-        private static string Press(string button, int frames = 1)
-        {
-            TextWriter original = System.Console.Out;
-            var output = new StringWriter();
-            System.Console.SetOut(output);
-            try
-            {
-                ZInput.SetButton(button, true);
-                Engine.Step(1);
-                ZInput.SetButton(button, false);
-                Engine.Step(frames);
-            }
-            finally { System.Console.SetOut(original); }
-            return output.ToString();
-        }
-
         private static Character Neck(Vector3 at)
         {
             var neck = Object.Instantiate(ZNetScene.instance.GetPrefab("Neck"), at, Quaternion.LookRotation(Spot - at)).GetComponent<Character>();
@@ -84,7 +68,7 @@ namespace Vampirizm.Tests
             Character neck = Neck(Spot + new Vector3(-0.4f, 0f, 1.4f)), second = Neck(Spot + new Vector3(0.4f, 0f, 1.4f));
             try
             {
-                string shown = Press("VampirizmBloodRage");
+                string shown = TestGame.Press("VampirizmBloodRage");
                 Assert.True(v.BloodRage.Active, shown);
                 Assert.Equal(35f, v.State.Blood, 0);
                 Assert.True(p.GetSEMan().HaveStatusEffect("VampirizmBloodRage".GetStableHashCode()));
@@ -97,7 +81,7 @@ namespace Vampirizm.Tests
 
                 float health = neck.GetHealth(), blood = v.State.Blood;
                 var xp = UnarmedXp(p);
-                Press("Attack", 30);
+                TestGame.Press("Attack", 30);
                 Assert.True(neck.GetHealth() < health && second.GetHealth() < health);
                 Assert.Equal(blood + BloodRageCombatRules.Reward, v.State.Blood, 0);
                 Assert.NotEqual(xp, UnarmedXp(p));
@@ -115,7 +99,7 @@ namespace Vampirizm.Tests
                 Assert.False(VampireNetwork.IsBloodRage(p));
                 Assert.Equal(club, p.RightItem);
                 Assert.True(v.BloodRage.OnCooldown);
-                Assert.Contains(global::Localization.instance.Localize("$vampirizm_bloodrage_cooldown"), Press("VampirizmBloodRage"));
+                Assert.Contains(global::Localization.instance.Localize("$vampirizm_bloodrage_cooldown"), TestGame.Press("VampirizmBloodRage"));
             }
             finally
             {
@@ -136,9 +120,9 @@ namespace Vampirizm.Tests
             Character neck = Neck(Spot + new Vector3(1f, 0f, 4f));
             try
             {
-                Press("VampirizmBloodRage");
+                TestGame.Press("VampirizmBloodRage");
                 float health = neck.GetHealth();
-                Press("SecondaryAttack", 40);
+                TestGame.Press("SecondaryAttack", 40);
                 Assert.True(Vector3.Distance(p.transform.position, neck.transform.position) < 3f);
                 Assert.True(neck.GetHealth() < health);
             }
@@ -150,14 +134,14 @@ namespace Vampirizm.Tests
         {
             string Text(string token) => global::Localization.instance.Localize(token);
             VampireController v = Ready(level: 19f);
-            Assert.Contains(global::Localization.instance.Localize("$vampirizm_ability_locked", Text("$vampirizm_action_bloodrage"), "20"), Press("VampirizmBloodRage"));
+            Assert.Contains(global::Localization.instance.Localize("$vampirizm_ability_locked", Text("$vampirizm_action_bloodrage"), "20"), TestGame.Press("VampirizmBloodRage"));
             v = Ready(blood: 24f);
-            Assert.Contains(Text("$vampirizm_ability_no_blood"), Press("VampirizmBloodRage"));
+            Assert.Contains(Text("$vampirizm_ability_no_blood"), TestGame.Press("VampirizmBloodRage"));
             Assert.Equal(24f, v.State.Blood, 0);
             v = Ready();
-            Press("VampirizmBatForm");
+            TestGame.Press("VampirizmBatForm");
             Assert.True(v.BatForm.Active);
-            Assert.Contains(Text("$vampirizm_bloodrage_busy"), Press("VampirizmBloodRage"));
+            Assert.Contains(Text("$vampirizm_bloodrage_busy"), TestGame.Press("VampirizmBloodRage"));
             v.BatForm.End(false);
             Assert.False(v.BloodRage.Active);
         }

@@ -31,7 +31,7 @@ namespace Vampirizm.Tests
                 ZNet.RunOnPeer(GuestUid, () => player.GetComponent<ZNetView>().InvokeRPC(ZNetView.Everybody, RitualEffect.RitualRpc));
                 Assert.Null(player.GetComponentInChildren<RitualEffect>());
                 ItemDrop.ItemData rune = GiveRune(player);
-                string shown = Output(() => player.UseItem(player.GetInventory(), rune, true));
+                string shown = TestGame.Shown(() => player.UseItem(player.GetInventory(), rune, true));
                 Assert.True(controller.State.IsVampire);
                 Assert.Equal(0, player.GetInventory().CountItems(rune.m_shared.m_name));
                 Assert.Contains("The rune drinks your blood. You are a vampire now.", shown);
@@ -92,7 +92,7 @@ namespace Vampirizm.Tests
             Player guest = JoinGuest(player);
             try
             {
-                string shown = Output(() =>
+                string shown = TestGame.Shown(() =>
                 {
                     ZInput.SetButton("SecondaryAttack", true);
                     Engine.Step(2);
@@ -131,7 +131,7 @@ namespace Vampirizm.Tests
                 Assert.Contains("The bite did not take hold.", Bite(guest, player));
                 ZNet.RunOnPeer(GuestUid, () => guestZdo.Set(ZDOVars.s_dead, false));
                 // A bite in nobody's name, from too far, or from a human fails the check.
-                Assert.Contains("The bite did not take hold.", Output(() => DrainNetwork.RequestBite(guest, ZDOID.None, "Nobody")));
+                Assert.Contains("The bite did not take hold.", TestGame.Shown(() => DrainNetwork.RequestBite(guest, ZDOID.None, "Nobody")));
                 player.transform.position += Vector3.right * 10f;
                 Assert.Contains("The bite did not take hold.", Bite(guest, player));
                 player.transform.position -= Vector3.right * 10f;
@@ -156,7 +156,7 @@ namespace Vampirizm.Tests
         private static string Bite(Player guest, Player attacker)
         {
             Engine.Step(1);
-            return Output(() => DrainNetwork.RequestBite(guest, attacker.GetZDOID(), attacker.GetPlayerName()));
+            return TestGame.Shown(() => DrainNetwork.RequestBite(guest, attacker.GetZDOID(), attacker.GetPlayerName()));
         }
 
         /// <summary>A second client joins with its character just in front of the local player, who looks at it.</summary>
@@ -178,7 +178,7 @@ namespace Vampirizm.Tests
         }
 
         private static string Use(Player player, ItemDrop.ItemData item)
-            => Output(() => player.UseItem(player.GetInventory(), item, true));
+            => TestGame.Shown(() => player.UseItem(player.GetInventory(), item, true));
 
         /// <summary>Night at 0.9 of the current day, day at its noon.</summary>
         private static void SetNight(bool night)
@@ -187,14 +187,5 @@ namespace Vampirizm.Tests
             ZNet.instance.SetNetTime(day + EnvMan.instance.m_dayLengthSec * (night ? 0.9 : 0.5));
         }
 
-        private static string Output(Action action)
-        {
-            TextWriter original = System.Console.Out;
-            var output = new StringWriter();
-            System.Console.SetOut(output);
-            try { action(); }
-            finally { System.Console.SetOut(original); }
-            return output.ToString();
-        }
     }
 }

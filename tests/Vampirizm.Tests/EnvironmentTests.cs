@@ -72,15 +72,7 @@ namespace Vampirizm.Tests
         }
 
         /// <summary>Steps the frames and returns what the game showed.</summary>
-        private static string Run(int frames)
-        {
-            TextWriter original = System.Console.Out;
-            var output = new StringWriter();
-            System.Console.SetOut(output);
-            try { Engine.Step(frames); }
-            finally { System.Console.SetOut(original); }
-            return output.ToString();
-        }
+        private static string Run(int frames) => TestGame.Shown(() => Engine.Step(frames));
 
         private static float Tick(Player player) => 2f + 0.02f * player.GetMaxHealth();
 
@@ -194,12 +186,7 @@ namespace Vampirizm.Tests
         private static string Use(Player player, string prefab)
         {
             Inventory inventory = player.GetInventory();
-            TextWriter original = System.Console.Out;
-            var output = new StringWriter();
-            System.Console.SetOut(output);
-            try { player.UseItem(inventory, inventory.GetAllItems().Find(i => i.m_dropPrefab.name == prefab), true); }
-            finally { System.Console.SetOut(original); }
-            return output.ToString();
+            return TestGame.Shown(() => player.UseItem(inventory, inventory.GetAllItems().Find(i => i.m_dropPrefab.name == prefab), true));
         }
 
         [Fact]

@@ -34,7 +34,7 @@ namespace Vampirizm.Tests
             try
             {
                 float blood = vampire.State.Blood, xp = Xp();
-                Bite(55);   // the grab at once, the first drink a second later
+                TestGame.Press("SecondaryAttack", 55);   // the grab at once, the first drink a second later
                 Assert.True(vampire.State.Blood > blood + 5f);
                 Assert.True(Xp() > xp);
                 Assert.True(hare.GetHealth() < 100f);
@@ -56,14 +56,14 @@ namespace Vampirizm.Tests
             try
             {
                 float blood = vampire.State.Blood;
-                Bite(52);
+                TestGame.Press("SecondaryAttack", 52);
                 float lost = 100f - hare.GetHealth();
                 Assert.True(lost > 0f);
                 Assert.Equal(blood + lost * Plugin.Instance.Settings.BloodPerDamage.Value, vampire.State.Blood, 0);
                 vampire.Drain.End();
                 DrainVictim.Ensure(hare).Ledger.Accept(12345L, 7, 1, Time.time, 30f, 5);   // another vampire holds it
                 blood = vampire.State.Blood;
-                Assert.Contains("Someone else is already drinking from it.", Bite(3));
+                Assert.Contains("Someone else is already drinking from it.", TestGame.Press("SecondaryAttack", 3));
                 Assert.False(vampire.Drain.Active);
                 Assert.Equal(blood, vampire.State.Blood, 1);
             }
@@ -77,14 +77,14 @@ namespace Vampirizm.Tests
             foreach ((string prefab, float distance) in new[] { ("Ulv", 1.3f), ("Hare", 4f) })
             {
                 Character other = Spawn(prefab, distance, 100f);
-                try { Assert.Contains("Nothing to bite here.", Bite(3)); Assert.Equal(100f, other.GetHealth()); }
+                try { Assert.Contains("Nothing to bite here.", TestGame.Press("SecondaryAttack", 3)); Assert.Equal(100f, other.GetHealth()); }
                 finally { Remove(other); }
             }
             Character hare = Spawn("Hare", 1.3f, 100f);
             try
             {
                 vampire.AddBlood(10000f);
-                Assert.Contains("Your blood is full.", Bite(3));
+                Assert.Contains("Your blood is full.", TestGame.Press("SecondaryAttack", 3));
                 Assert.False(vampire.Drain.Active);
             }
             finally { Remove(hare); }
@@ -300,15 +300,6 @@ namespace Vampirizm.Tests
             Engine.Step(1);
         }
 
-        /// <summary>Presses the secondary attack for a frame, steps the frames and returns what the game showed.</summary>
-        private static string Bite(int frames) => Shown(() =>
-        {
-            ZInput.SetButton("SecondaryAttack", true);
-            Engine.Step(1);
-            ZInput.SetButton("SecondaryAttack", false);
-            Engine.Step(frames);
-        });
-
         private static ItemDrop.ItemData Give(string prefab, int amount)
         {
             Inventory inventory = Player.m_localPlayer.GetInventory();
@@ -317,7 +308,7 @@ namespace Vampirizm.Tests
         }
 
         /// <summary>Uses the item from the inventory as the hotbar does and returns what the game showed.</summary>
-        private static string Use(ItemDrop.ItemData item) => Shown(() => Player.m_localPlayer.UseItem(null, item, true));
+        private static string Use(ItemDrop.ItemData item) => TestGame.Shown(() => Player.m_localPlayer.UseItem(null, item, true));
 
         private static void Clear()
         {
@@ -326,14 +317,5 @@ namespace Vampirizm.Tests
             player.ClearFood();
         }
 
-        private static string Shown(Action action)
-        {
-            TextWriter original = System.Console.Out;
-            var output = new StringWriter();
-            System.Console.SetOut(output);
-            try { action(); }
-            finally { System.Console.SetOut(original); }
-            return output.ToString();
-        }
     }
 }

@@ -48,7 +48,7 @@ namespace Vampirizm.Tests
             try
             {
                 float eitr = player.GetEitr();
-                Press("Attack", 10);
+                TestGame.Press("Attack", 10);
                 Assert.Empty(Bats());
                 Engine.Step(10);
                 Assert.Equal(SwarmMode.Attack, vampire.Orb.Swarm.Mode);
@@ -60,7 +60,7 @@ namespace Vampirizm.Tests
 
                 float blood = vampire.State.Blood, wounded = 0f;
                 var states = new HashSet<BatState>();
-                string shown = Output(() =>
+                string shown = TestGame.Shown(() =>
                 {
                     for (int i = 0; i < 400 && vampire.Orb.Swarm.Mode != SwarmMode.None; i++)
                     {
@@ -87,7 +87,7 @@ namespace Vampirizm.Tests
             Character boar = Spawn("Boar", new Vector3(0f, 0f, 13f));
             try
             {
-                Assert.Contains("Bats circle around you.", Press("SecondaryAttack", 60));
+                Assert.Contains("Bats circle around you.", TestGame.Press("SecondaryAttack", 60));
                 Assert.InRange(vampire.Orb.Swarm.Remaining, 195f, 200f);
                 SwarmBat[] bats = Bats();
                 Assert.Equal(7, bats.Length);
@@ -110,7 +110,7 @@ namespace Vampirizm.Tests
                 foreach (ItemDrop drop in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)) UnityEngine.Object.Destroy(drop.gameObject);
 
                 Refill(player);
-                Assert.Contains("Your guard bats rush at the prey.", Press("Attack", 20));
+                Assert.Contains("Your guard bats rush at the prey.", TestGame.Press("Attack", 20));
                 Assert.Equal(SwarmMode.Attack, vampire.Orb.Swarm.Mode);
                 Assert.Equal(7, Bats().Length);
                 Assert.All(Bats(), bat => Assert.True(bat.State == BatState.Seek || bat.State == BatState.Orbit));
@@ -128,23 +128,23 @@ namespace Vampirizm.Tests
             try
             {
                 vampire.Cure();
-                Assert.Contains("The orb answers only to vampire blood.", Press("Attack", 50));
+                Assert.Contains("The orb answers only to vampire blood.", TestGame.Press("Attack", 50));
                 vampire.Convert();
-                Assert.Contains("eitrrequired", Press("Attack", 50));
+                Assert.Contains("eitrrequired", TestGame.Press("Attack", 50));
                 orb.m_durability = 0f;
-                Assert.Contains("The orb is drained. Repair it at a Galdr table.", Press("Attack", 50));
+                Assert.Contains("The orb is drained. Repair it at a Galdr table.", TestGame.Press("Attack", 50));
                 orb.m_durability = 200f;
                 Skills.VampirismSkill.SetLevel(player, 50f);
                 Refill(player);
-                Assert.Contains("The orb needs 55 eitr. Your maximum is 50.", Press("Attack", 50));
+                Assert.Contains("The orb needs 55 eitr. Your maximum is 50.", TestGame.Press("Attack", 50));
                 Skills.VampirismSkill.SetLevel(player, 60f);
                 Refill(player);
                 player.UseEitr(50f);
-                Assert.Equal("", Press("Attack", 50).Trim());
+                Assert.Equal("", TestGame.Press("Attack", 50).Trim());
                 Refill(player);
                 seat.transform.position = player.transform.position;
                 player.AttachStart(seat.transform, null, false, false, false, "attach_chair", Vector3.zero);
-                Assert.Contains("You can't use the orb right now.", Press("Attack", 50));
+                Assert.Contains("You can't use the orb right now.", TestGame.Press("Attack", 50));
                 player.AttachStop();
                 // Nothing was paid for the refused casts.
                 Assert.Equal(200f, orb.m_durability);
@@ -152,11 +152,11 @@ namespace Vampirizm.Tests
                 Assert.Empty(Bats());
 
                 // With no prey in the cone the bats scatter, and a shield cannot be cast meanwhile.
-                Assert.Contains("No prey in sight. The bats scatter.", Press("Attack", 50));
+                Assert.Contains("No prey in sight. The bats scatter.", TestGame.Press("Attack", 50));
                 Assert.Equal(7, Bats().Length);
                 Assert.All(Bats(), bat => Assert.Equal(BatState.Leave, bat.State));
-                Assert.Contains("Your swarm is still hunting.", Press("SecondaryAttack", 1));
-                string after = Output(() =>
+                Assert.Contains("Your swarm is still hunting.", TestGame.Press("SecondaryAttack", 1));
+                string after = TestGame.Shown(() =>
                 {
                     for (int i = 0; i < 250 && vampire.Orb.Swarm.Mode != SwarmMode.None; i++) Engine.Step(1);
                 });
@@ -177,16 +177,16 @@ namespace Vampirizm.Tests
             try
             {
                 duration.Value = 1f;
-                Press("SecondaryAttack", 30);
+                TestGame.Press("SecondaryAttack", 30);
                 Assert.Equal(SwarmMode.Shield, vampire.Orb.Swarm.Mode);
-                Assert.Contains("Your guard bats fly away.", Output(() => Engine.Step(40)));
+                Assert.Contains("Your guard bats fly away.", TestGame.Shown(() => Engine.Step(40)));
                 Assert.Equal(SwarmMode.None, vampire.Orb.Swarm.Mode);
                 Assert.All(Bats(), bat => Assert.Equal(BatState.Leave, bat.State));
                 duration.Value = before;
 
                 vampire.Orb.End(true);
                 Refill(player);
-                Press("SecondaryAttack", 45);
+                TestGame.Press("SecondaryAttack", 45);
                 Assert.Equal(SwarmMode.Shield, vampire.Orb.Swarm.Mode);
                 teleporting(player) = true;
                 Engine.Step(1);
@@ -196,7 +196,7 @@ namespace Vampirizm.Tests
 
                 vampire.Orb.End(true);
                 Refill(player);
-                Press("SecondaryAttack", 45);
+                TestGame.Press("SecondaryAttack", 45);
                 Assert.Equal(SwarmMode.Shield, vampire.Orb.Swarm.Mode);
                 vampire.Cure();
                 Assert.Equal(SwarmMode.None, vampire.Orb.Swarm.Mode);
@@ -215,7 +215,7 @@ namespace Vampirizm.Tests
             float before = absorb.Value;
             try
             {
-                Press("SecondaryAttack", 60);
+                TestGame.Press("SecondaryAttack", 60);
                 absorb.Value = 0.75f;
                 float health = player.GetHealth();
                 player.Damage(Hit(null, 8f));
@@ -324,18 +324,5 @@ namespace Vampirizm.Tests
         private static SwarmBat[] Bats() => UnityEngine.Object.FindObjectsByType<SwarmBat>(FindObjectsSortMode.None);
 
         /// <summary>Presses a button for one frame, steps the frames after it and returns what the game showed.</summary>
-        private static string Press(string button, int frames) => Output(() =>
-        {
-            ZInput.SetButton(button, true); Engine.Step(1); ZInput.SetButton(button, false); Engine.Step(frames);
-        });
-
-        private static string Output(Action action)
-        {
-            TextWriter original = System.Console.Out;
-            var output = new StringWriter();
-            System.Console.SetOut(output);
-            try { action(); } finally { System.Console.SetOut(original); }
-            return output.ToString();
-        }
     }
 }

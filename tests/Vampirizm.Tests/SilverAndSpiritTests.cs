@@ -45,15 +45,7 @@ namespace Vampirizm.Tests
         }
 
         /// <summary>Steps the frames and returns what the game showed.</summary>
-        private static string Run(int frames)
-        {
-            TextWriter original = System.Console.Out;
-            var output = new StringWriter();
-            System.Console.SetOut(output);
-            try { Engine.Step(frames); }
-            finally { System.Console.SetOut(original); }
-            return output.ToString();
-        }
+        private static string Run(int frames) => TestGame.Shown(() => Engine.Step(frames));
 
         private void Carry(Player player, params string[] prefabs)
         {

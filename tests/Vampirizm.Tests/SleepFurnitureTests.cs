@@ -295,7 +295,7 @@ namespace Vampirizm.Tests
         }
 
         /// <summary>Looks at the target and presses the Use key; returns what the game showed.</summary>
-        private static string Use(GameObject target) => Run(() =>
+        private static string Use(GameObject target) => TestGame.Shown(() =>
         {
             LookAt(target);
             ZInput.SetButton("Use", true);
@@ -305,7 +305,7 @@ namespace Vampirizm.Tests
         });
 
         /// <summary>Looks at the target and uses the item from the hotbar; returns what the game showed.</summary>
-        private static string Offer(GameObject target, ItemDrop.ItemData item) => Run(() =>
+        private static string Offer(GameObject target, ItemDrop.ItemData item) => TestGame.Shown(() =>
         {
             LookAt(target);
             Player.m_localPlayer.UseItem(null, item, false);
@@ -313,7 +313,7 @@ namespace Vampirizm.Tests
         });
 
         /// <summary>Steps until the player wakes; returns what the game showed.</summary>
-        private static string SleepThrough() => Run(() => StepWhile(() => Player.m_localPlayer.IsSleeping()));
+        private static string SleepThrough() => TestGame.Shown(() => StepWhile(() => Player.m_localPlayer.IsSleeping()));
 
         /// <summary>Steps coarse frames (a slow machine: the 12 s skip takes 60) while the condition holds.</summary>
         private static void StepWhile(Func<bool> condition)
@@ -324,23 +324,13 @@ namespace Vampirizm.Tests
             finally { Time.fixedDeltaTime = step; }
         }
 
-        /// <summary>Runs the action and returns what the game printed meanwhile.</summary>
-        private static string Run(Action action)
-        {
-            TextWriter original = System.Console.Out;
-            var output = new StringWriter();
-            System.Console.SetOut(output);
-            try { action(); }
-            finally { System.Console.SetOut(original); }
-            return output.ToString();
-        }
 
         /// <summary>Gets the player out of bed, lets a running time skip end, removes the objects and puts the time of day back.</summary>
         private static void Leave(float fraction, params GameObject[] placed)
         {
             Player player = Player.m_localPlayer;
             player.AttachStop();
-            Run(() => { StepWhile(() => EnvMan.instance.IsTimeSkipping()); Engine.Step(1); });
+            TestGame.Shown(() => { StepWhile(() => EnvMan.instance.IsTimeSkipping()); Engine.Step(1); });
             foreach (GameObject go in placed)
                 if (go != null && go.GetComponent<ZNetView>() != null) ZNetScene.instance.Destroy(go);
                 else if (go != null) UnityEngine.Object.Destroy(go);

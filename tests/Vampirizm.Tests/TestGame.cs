@@ -23,19 +23,14 @@ namespace Vampirizm.Tests
             if (!s_started)
             {
                 s_started = true;
-                TextWriter original = System.Console.Out;
-                var output = new StringWriter();
-                System.Console.SetOut(output);
-                try
+                StartLog = Shown(() =>
                 {
                     Chainloader.Initialize(Root);
                     Chainloader.LoadPlugin(typeof(Plugin));
                     ValheimGame.StartWorld();
                     ValheimGame.SpawnLocalPlayer();
                     Engine.Step(5);
-                }
-                finally { System.Console.SetOut(original); }
-                StartLog = output.ToString();
+                });
             }
             return Player.m_localPlayer;
         }
@@ -62,10 +57,25 @@ namespace Vampirizm.Tests
         internal static string Console(string line, int frames = 2)
         {
             Start();
+            return Shown(() => { global::Console.instance.TryRunCommand(line); Engine.Step(frames); });
+        }
+
+        /// <summary>Holds a button of the game's input for one frame, then steps the frames; returns what the game showed.</summary>
+        internal static string Press(string button, int frames = 1) => Shown(() =>
+        {
+            ZInput.SetButton(button, true);
+            Engine.Step(1);
+            ZInput.SetButton(button, false);
+            Engine.Step(frames);
+        });
+
+        /// <summary>Runs the action and returns what the game printed meanwhile.</summary>
+        internal static string Shown(Action action)
+        {
             TextWriter original = System.Console.Out;
             var output = new StringWriter();
             System.Console.SetOut(output);
-            try { global::Console.instance.TryRunCommand(line); Engine.Step(frames); }
+            try { action(); }
             finally { System.Console.SetOut(original); }
             return output.ToString();
         }

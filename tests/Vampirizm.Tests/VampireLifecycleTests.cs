@@ -147,7 +147,7 @@ namespace Vampirizm.Tests
             Assert.Contains(global::Skills.s_customSkills, def => def.m_skill == VampirismSkill.Type && def.m_description == "$vampirizm_skill_description");
             Assert.Contains("/110, skill 5.", TestGame.Console("vampirizm level 5", 0));
             Assert.Equal(5f, player.GetSkillLevel(VampirismSkill.Type));
-            Assert.Contains("Dash unlocks at Vampirism level 10.", Output(() => PressDash()));
+            Assert.Contains("Dash unlocks at Vampirism level 10.", TestGame.Shown(() => PressDash()));
             Assert.True(controller.State.Blood > 0f && !controller.Dash.Active);
 
             // Drinking a blood item raises the skill's experience.
@@ -160,7 +160,7 @@ namespace Vampirizm.Tests
 
             Vector3 position = player.transform.position;
             Assert.Contains("/120, skill 10.", TestGame.Console("vampirizm level 10", 0));
-            Assert.DoesNotContain("unlocks", Output(() => PressDash()));
+            Assert.DoesNotContain("unlocks", TestGame.Shown(() => PressDash()));
             Assert.True(controller.Dash.Active);
             Engine.Step(30);
             player.transform.position = position;
@@ -178,7 +178,7 @@ namespace Vampirizm.Tests
                 global::Localization.instance.SetLanguage("English");
                 Assert.Contains("Vampire: blood", TestGame.Console("vampirizm status", 0));
                 Assert.Equal("Vampirism", global::Localization.instance.Localize("$vampirizm_skill"));
-                Assert.DoesNotContain("$vampirizm", Output(() => Player.m_localPlayer.Message(MessageHud.MessageType.Center, "$vampirizm_first_evening")));
+                Assert.DoesNotContain("$vampirizm", TestGame.Shown(() => Player.m_localPlayer.Message(MessageHud.MessageType.Center, "$vampirizm_first_evening")));
             }
             finally { global::Localization.instance.SetLanguage("English"); }
         }
@@ -247,17 +247,8 @@ namespace Vampirizm.Tests
             if (raw != null) donor.m_customData[VampireSaveData.Key] = raw;
             donor.Save(pkg);
             UnityEngine.Object.DestroyImmediate(donor.gameObject);
-            return Output(() => player.Load(new ZPackage(pkg.GetArray())));
+            return TestGame.Shown(() => player.Load(new ZPackage(pkg.GetArray())));
         }
 
-        private static string Output(Action action)
-        {
-            TextWriter original = System.Console.Out;
-            var output = new StringWriter();
-            System.Console.SetOut(output);
-            try { action(); }
-            finally { System.Console.SetOut(original); }
-            return output.ToString();
-        }
     }
 }

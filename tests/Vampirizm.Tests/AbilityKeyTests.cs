@@ -17,19 +17,9 @@ namespace Vampirizm.Tests
         private static VampireController Ready(float level = 60f, float blood = 1000f)
         {
             VampireController v = TestGame.Vampire();
-            Player p = Player.m_localPlayer;
-            ZNet.instance.SetNetTime(System.Math.Floor(ZNet.instance.GetTimeSeconds() / 1200.0 + 1) * 1200.0 + 60.0);
             v.SetLevel(level);
             v.AddBlood(blood);
-            p.transform.position = Spot;
-            p.transform.rotation = Quaternion.identity;
-            p.SetLookDir(Vector3.forward);
-            p.GetComponent<Rigidbody>().linearVelocity = Vector3.zero;
-            // Whatever an earlier test left in hand, in a seat or mid-emote would make the abilities busy.
-            p.UnequipItem(p.RightItem, false);
-            p.UnequipItem(p.LeftItem, false);
-            if (p.IsAttached()) p.AttachStop();
-            if (p.InEmote()) p.SetControls(Vector3.forward, false, false, false, false, false, false, false, false, false, false, false);
+            Player p = TestGame.Idle(Spot);
             for (int i = 0; i < 40 && (v.Dash.OnCooldown || v.Invisibility.OnCooldown || v.BatForm.OnCooldown || !p.IsOnGround()); i++) Engine.Step(5);
             return v;
         }

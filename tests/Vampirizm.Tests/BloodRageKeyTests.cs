@@ -17,21 +17,11 @@ namespace Vampirizm.Tests
         private static VampireController Ready(float level = 60f, float blood = 60f)
         {
             VampireController v = TestGame.Vampire();
-            Player p = Player.m_localPlayer;
-            ZNet.instance.SetNetTime(System.Math.Floor(ZNet.instance.GetTimeSeconds() / 1200.0 + 1) * 1200.0 + 60.0);
             v.SetLevel(level);
             v.AddBlood(1000f);
             v.State.Drain(v.State.Blood - blood);
             ResetCooldown(v);
-            p.transform.position = Spot;
-            p.transform.rotation = Quaternion.identity;
-            p.SetLookDir(Vector3.forward);
-            p.GetComponent<Rigidbody>().linearVelocity = Vector3.zero;
-            // Whatever an earlier test left in hand, in a seat or mid-emote would make the abilities busy.
-            p.UnequipItem(p.RightItem, false);
-            p.UnequipItem(p.LeftItem, false);
-            if (p.IsAttached()) p.AttachStop();
-            if (p.InEmote()) p.SetControls(Vector3.forward, false, false, false, false, false, false, false, false, false, false, false);
+            Player p = TestGame.Idle(Spot);
             typeof(Player).GetField("m_stamina", BindingFlags.Instance | BindingFlags.NonPublic)
                 .SetValue(p, typeof(Player).GetField("m_maxStamina", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(p));
             Engine.Step(2);

@@ -10,23 +10,9 @@ using Xunit;
 namespace Vampirizm.Tests
 {
     /// <summary>Sunlight, slime protection and cold on the local vampire, through the player's own frames.</summary>
-    public class EnvironmentTests : IDisposable
+    public class EnvironmentTests : UndoingTests
     {
         private const string Warning = "The sun burns your skin!";
-        private readonly List<Action> _undo = new List<Action>();
-
-        public void Dispose()
-        {
-            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
-        }
-
-        private void Set<T>(ConfigEntry<T> entry, T value)
-        {
-            T old = entry.Value;
-            _undo.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
-
         /// <summary>
         /// The local vampire at full health, outdoors in Meadows at the day fraction in the given
         /// weather, with a 0.1 s warning, 0.5 s ticks and no blood drain or regeneration (health shows only burns).

@@ -7,15 +7,8 @@ using Xunit;
 namespace Vampirizm.Tests
 {
     /// <summary>Creatures on the friendly list (default "Bat") leave vampires alone.</summary>
-    public class FriendlyCreatureTests : IDisposable
+    public class FriendlyCreatureTests : UndoingTests
     {
-        private readonly List<Action> _undo = new List<Action>();
-
-        public void Dispose()
-        {
-            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
-        }
-
         /// <summary>Spawns the creature facing the local player, at midnight so that bats stay out.</summary>
         private MonsterAI Spawn(string prefab, float distance, bool thinking = true)
         {

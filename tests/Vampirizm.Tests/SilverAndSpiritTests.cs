@@ -10,23 +10,9 @@ using Xunit;
 namespace Vampirizm.Tests
 {
     /// <summary>Silver contact, silver and spirit hits and the unarmed bonus, through the game's damage and attack paths.</summary>
-    public class SilverAndSpiritTests : IDisposable
+    public class SilverAndSpiritTests : UndoingTests
     {
         private const string Warning = "Silver burns your skin!";
-        private readonly List<Action> _undo = new List<Action>();
-
-        public void Dispose()
-        {
-            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
-        }
-
-        private void Set<T>(ConfigEntry<T> entry, T value)
-        {
-            T old = entry.Value;
-            _undo.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
-
         /// <summary>The local player (a vampire or not) at midnight, out of the sun, at full health with no blood drain or regeneration.</summary>
         private Player AtNight(bool vampire)
         {

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using BepInEx.Configuration;
 using BepInEx.Bootstrap;
 using UnityEngine;
 using Vampirizm.Core;
@@ -69,6 +71,25 @@ namespace Vampirizm.Tests
             Engine.Step(frames);
         });
 
+        /// <summary>
+        /// Puts the local player at the spot at night, facing +z and standing still, with empty hands and
+        /// out of any seat or emote that an earlier test left, which would make the abilities busy.
+        /// </summary>
+        internal static Player Idle(Vector3 spot)
+        {
+            Player p = Player.m_localPlayer;
+            ZNet.instance.SetNetTime(Math.Floor(ZNet.instance.GetTimeSeconds() / 1200.0 + 1) * 1200.0 + 60.0);
+            p.transform.position = spot;
+            p.transform.rotation = Quaternion.identity;
+            p.SetLookDir(Vector3.forward);
+            p.GetComponent<Rigidbody>().linearVelocity = Vector3.zero;
+            p.UnequipItem(p.RightItem, false);
+            p.UnequipItem(p.LeftItem, false);
+            if (p.IsAttached()) p.AttachStop();
+            if (p.InEmote()) p.SetControls(Vector3.forward, false, false, false, false, false, false, false, false, false, false, false);
+            return p;
+        }
+
         /// <summary>Runs the action and returns what the game printed meanwhile.</summary>
         internal static string Shown(Action action)
         {
@@ -78,6 +99,24 @@ namespace Vampirizm.Tests
             try { action(); }
             finally { System.Console.SetOut(original); }
             return output.ToString();
+        }
+    }
+
+    /// <summary>A test class whose tests register how to put back what they change; it is put back in reverse order after each test.</summary>
+    public abstract class UndoingTests : IDisposable
+    {
+        protected readonly List<Action> _undo = new List<Action>();
+
+        public void Dispose()
+        {
+            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
+        }
+
+        protected void Set<T>(ConfigEntry<T> entry, T value)
+        {
+            T old = entry.Value;
+            _undo.Add(() => entry.Value = old);
+            entry.Value = value;
         }
     }
 }

@@ -85,8 +85,8 @@ public partial class Skills : MonoBehaviour
 
     public float GetSkillLevel(SkillType skillType)
     {
-        if (!m_skillData.TryGetValue(skillType, out Skill skill)) return 0f;
-        float level = skill.m_level;
+        // A skill never raised is at level 0, and the status effects still modify it.
+        float level = m_skillData.TryGetValue(skillType, out Skill skill) ? skill.m_level : 0f;
         if (m_player != null) m_player.GetSEMan().ModifySkillLevel(skillType, ref level);
         return level;
     }

@@ -64,10 +64,9 @@ namespace Vampirizm.Tests
                 Assert.True(p.GetSEMan().HaveStatusEffect("VampirizmBloodRage".GetStableHashCode()));
                 Assert.True(VampireNetwork.IsBloodRage(p));
                 Assert.Null(p.RightItem);
-                float run = 10f, swords = 10f;
-                p.GetSEMan().ModifySkillLevel(global::Skills.SkillType.Run, ref run);
+                float swords = 10f;
                 p.GetSEMan().ModifySkillLevel(global::Skills.SkillType.Swords, ref swords);
-                Assert.Equal((30f, 10f), (run, swords));
+                Assert.Equal((20f, 10f), (p.GetSkillLevel(global::Skills.SkillType.Run), swords));
 
                 float health = neck.GetHealth(), blood = v.State.Blood;
                 var xp = UnarmedXp(p);

@@ -118,9 +118,8 @@ namespace Vampirizm.Tests
             Assert.Contains("+45 blood", Use(Give("VampirizmSeekerBloodJelly", 1)));
             Assert.Equal(blood + 80f, vampire.State.Blood, 1);
             Assert.Equal(0, player.GetInventory().CountItems("$item_vampirizm_bloody_stew"));
-            float magic = 0f;
-            player.GetSEMan().ModifySkillLevel(global::Skills.SkillType.BloodMagic, ref magic);
-            Assert.Equal(15f, magic);
+            // Jump is never trained here: the jelly's buff still shows on its level.
+            Assert.Equal(15f, player.GetSkillLevel(global::Skills.SkillType.Jump));
             player.UpdateFood(0f, true);
             Assert.Equal(settings.MaxEitr(60f) + 20f, player.GetMaxEitr(), 1);
             // A pudding placed on the table is eaten where it stands.
@@ -191,10 +190,9 @@ namespace Vampirizm.Tests
                 Use(Give("VampirizmBloodyWine", 1));
                 StatusEffect wine = player.GetSEMan().GetStatusEffect(BloodyWineEffect.EffectHash);
                 Assert.Equal(900f, wine.m_ttl);
-                float run = 0f, magic = 0f;
-                player.GetSEMan().ModifySkillLevel(global::Skills.SkillType.Run, ref run);
+                float magic = 0f;
                 player.GetSEMan().ModifySkillLevel(global::Skills.SkillType.BloodMagic, ref magic);
-                Assert.Equal((20f, 15f), (run, magic));
+                Assert.Equal((20f, 15f), (player.GetSkillLevel(global::Skills.SkillType.Run), magic));
                 player.UpdateFood(0f, true);
                 Assert.Equal(Plugin.Instance.Settings.MaxEitr(60f) + 100f, player.GetMaxEitr(), 1);
                 player.SetHealth(10f);

@@ -160,7 +160,11 @@ public partial class Player : Humanoid
 
     // ---- controls ----
 
-    /// <summary>What the controller hands over each frame: movement and the action keys.</summary>
+    /// <summary>
+    /// What the controller hands over each frame: movement relative to the view (x to the right,
+    /// z forward) and the action keys. The movement is turned into a world direction by where the
+    /// player looks.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold,
         bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
@@ -169,12 +173,13 @@ public partial class Player : Humanoid
         if (IsAttached() && (movedir.sqrMagnitude > 0.01f || jump) && !IsSleeping()) AttachStop();
         if (InEmote() && (movedir.sqrMagnitude > 0.01f || attack || jump || dodge)) StopEmote();
         if (crouch) SetCrouch(!m_crouchToggled);
-        SetMoveDir(IsAttached() ? Vector3.zero : movedir);
+        Vector3 view = new Vector3(m_lookDir.x, 0f, m_lookDir.z);
+        Vector3 move = view.sqrMagnitude > 0.0001f ? Quaternion.LookRotation(view.normalized) * movedir : movedir;
+        SetMoveDir(IsAttached() ? Vector3.zero : move);
         SetRun(run && !m_crouchToggled);
-        if (movedir.sqrMagnitude > 0.01f && !InAttack()) SetLookDir(movedir);
         m_blocking = blockHold;
         m_attackPressed = attack;
-        if (dodge && movedir.sqrMagnitude > 0.01f) Dodge(movedir);
+        if (dodge && movedir.sqrMagnitude > 0.01f) Dodge(move);
         else if (jump) Jump();
         if (InPlaceMode()) return;
         if (attack) StartAttack(null, false);

@@ -22,18 +22,15 @@ public partial class PlayerController : MonoBehaviour
             m_character.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
             return;
         }
-        // Movement is relative to where the camera (or else the player) looks, flattened on the ground.
-        Vector3 forward = GameCamera.instance != null ? GameCamera.instance.transform.forward : m_character.transform.forward;
-        forward.y = 0f;
-        forward = forward.sqrMagnitude > 0.0001f ? forward.normalized : Vector3.forward;
-        Vector3 right = Vector3.Cross(Vector3.up, forward);
+        // The keys' direction relative to the view (x to the right, z forward); the player turns it
+        // into a world direction by where it looks.
         Vector3 input = Vector3.zero;
-        if (ZInput.GetButton("Forward")) input += forward;
-        if (ZInput.GetButton("Backward")) input -= forward;
-        if (ZInput.GetButton("Right")) input += right;
-        if (ZInput.GetButton("Left")) input -= right;
+        if (ZInput.GetButton("Forward")) input += Vector3.forward;
+        if (ZInput.GetButton("Backward")) input -= Vector3.forward;
+        if (ZInput.GetButton("Right")) input += Vector3.right;
+        if (ZInput.GetButton("Left")) input -= Vector3.right;
         if (ZInput.GetButtonDown("Forward") || ZInput.GetButtonDown("Backward")) m_autoRun = false;
-        if (m_autoRun) input += forward;
+        if (m_autoRun) input += Vector3.forward;
         Vector3 movedir = input.sqrMagnitude > 1f ? input.normalized : input;
         bool run = ZInput.GetButton("Run");
         bool attack = ZInput.GetButtonDown("Attack");

@@ -226,6 +226,16 @@ namespace Vampirizm.Tests
             Engine.Step(10);
             ZInput.SetButton("Crouch", false);
             Assert.True(p.transform.position.y < high - 1f);
+            // Forward flies where the player looks, here -x.
+            p.transform.rotation = Quaternion.LookRotation(-Vector3.right);
+            p.SetLookDir(-Vector3.right);
+            Engine.Step(1);
+            Vector3 from = p.transform.position;
+            ZInput.SetButton("Forward", true);
+            Engine.Step(10);
+            ZInput.SetButton("Forward", false);
+            Vector3 flown = p.transform.position - from;
+            Assert.True(flown.x < -1f && Mathf.Abs(flown.z) < 0.1f, flown.ToString());
             float blood = v.State.Blood;
             Engine.Step(51);
             float perSecond = 2f * Plugin.Instance.Settings.BatFormDrainPerMinute.Value / 60f;

@@ -88,6 +88,8 @@ namespace Vampirizm.Tests
                 HuntSnapshot hunt = BeginHunt(p);
                 BloodHuntMovement[] targets = Targets();
                 Assert.Equal(5, targets.Length);
+                // Each target fights with claws of its own, not with a share of one inventory.
+                Assert.All(targets, t => Assert.Single(t.GetComponent<Humanoid>().GetInventory().GetAllItems()));
                 Vector3[] spawns = targets.Select(t => t.transform.position).ToArray();
                 Engine.Step(250);
                 for (int i = 0; i < targets.Length; i++)

@@ -85,6 +85,8 @@ namespace Vampirizm.Tests
             (VampireController vampire, Player player, ItemDrop.ItemData orb) = Ready();
             Character neck = Spawn("Neck", new Vector3(0f, 0f, 30f));
             Character boar = Spawn("Boar", new Vector3(0f, 0f, 13f));
+            // The boar stays ahead as the prey: walking up to bite the player it would drop below the orb's cone.
+            boar.GetComponent<BaseAI>().enabled = false;
             try
             {
                 Assert.Contains("Bats circle around you.", TestGame.Press("SecondaryAttack", 60));

@@ -116,13 +116,7 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(itemHash) : null;
         if (prefab == null) return;
         m_visualItemDrop = prefab.GetComponent<ItemDrop>();
-        // The model is the prefab's "attach" child when it has one, else an empty marker.
-        Transform parent = m_attachOther != null ? m_attachOther : transform;
-        Transform attach = prefab.transform.Find("attach");
-        m_visualItem = attach != null ? UnityEngine.Object.Instantiate(attach.gameObject, parent) : new GameObject(prefab.name);
-        m_visualItem.transform.SetParent(parent, false);
-        m_visualItem.transform.localPosition = Vector3.zero;
-        m_visualItem.transform.localRotation = Quaternion.identity;
+        m_visualItem = VisEquipment.ItemModel(prefab, m_attachOther != null ? m_attachOther : transform);
     }
 
     public string GetHoverText()

@@ -70,13 +70,23 @@ public partial class VisEquipment : MonoBehaviour
         if (attached != null) instances.Add(attached);
     }
 
-    /// <summary>A plain object named after the item, parented where the item is worn.</summary>
     private static GameObject AttachItem(int hash, Transform parent)
     {
         GameObject prefab = hash != 0 && ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(hash) : null;
-        if (prefab == null) return null;
-        GameObject instance = new GameObject(prefab.name);
+        return prefab != null ? ItemModel(prefab, parent) : null;
+    }
+
+    /// <summary>
+    /// The item's model where it is worn or held: a copy of the prefab's "attach" child, whose
+    /// components wake as on the ground, else an empty marker named after the item.
+    /// </summary>
+    internal static GameObject ItemModel(GameObject prefab, Transform parent)
+    {
+        Transform attach = prefab.transform.Find("attach");
+        GameObject instance = attach != null ? Instantiate(attach.gameObject, parent) : new GameObject(prefab.name);
         instance.transform.SetParent(parent, false);
+        instance.transform.localPosition = Vector3.zero;
+        instance.transform.localRotation = Quaternion.identity;
         return instance;
     }
 }

@@ -47,6 +47,8 @@ namespace Vampirizm.Tests
             Character boar = Spawn("Boar", new Vector3(0f, 0f, 8f));
             try
             {
+                // The orb in the hand glows as it does on the ground.
+                Assert.NotNull(player.GetComponentInChildren<Vampirizm.Items.OrbGlow>());
                 float eitr = player.GetEitr();
                 TestGame.Press("Attack", 10);
                 Assert.Empty(Bats());

@@ -17,11 +17,12 @@ namespace Vampirizm.Abilities {
         private double _nextAttack;
         private double _secondaryReady;
         internal int Session => _session;
-        internal bool Cancel(int session, int sequence, double now) {
+        internal bool Cancel(int session, int sequence) {
             if (session != _session || sequence != _sequence) return false;
+            // A cancelled attack must not delay the next one, which may start from the cancelled
+            // one's start on, in the same client start times that Attack compares.
+            if (_attacks.TryGetValue(sequence, out var cancelled)) _nextAttack = cancelled.Start;
             _attacks.Remove(sequence);
-            // The server clock owns recovery: a cancelled attack must not delay the next one.
-            _nextAttack = now;
             return true;
         }
         internal void Begin(int session, double now) {

@@ -268,9 +268,9 @@ namespace Vampirizm.Building
             }
             if (!View.IsOwner()) return;
             var state = State;
-            var player = Recipient(report.Recipient);
-            // Reports must come from the recipient's own peer and match ritual, revision and
-            // operation exactly.
+            var player = state != null ? Recipient(state.Recipient) : null;
+            // Reports must come from the stored recipient's own peer and match ritual, revision
+            // and operation exactly.
             if (state == null || !Authenticate(sender, player) || state.RitualId != report.RitualId || state.Revision != report.Revision || state.Operation != report.Operation) return;
             if (kind == "consumed")
             {

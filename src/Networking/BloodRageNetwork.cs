@@ -129,7 +129,7 @@ internal static class BloodRageNetwork
             }
             int session = package.ReadInt();
             int sequence = package.ReadInt();
-            if (!state.Cancel(session, sequence, LocalTime))
+            if (!state.Cancel(session, sequence))
             {
                 return;
             }

@@ -11,6 +11,8 @@ namespace Vampirizm.Tests
 {
     public class BloodAltarTests
     {
+        private const long GuestUid = 2L;
+
         [Fact]
         public void AltarPieceIsAStrippedWorkbenchOnTheHammerWithItsRecoveryPrefab()
         {
@@ -77,6 +79,26 @@ namespace Vampirizm.Tests
             {
                 Offer("TrophyUlv", 2);
                 Assert.Equal(SacrificeStage.AwaitingGold, altar.State.Stage);
+                // While a payment is in flight, another client's "consumed" report that names itself
+                // as the recipient settles nothing; the owner's next tick rejects that payment.
+                BloodAltarState inFlight = altar.State;
+                BloodAltarTransaction.BeginPayment(inFlight, Guid.NewGuid().ToString("N"), 20);
+                altar.Write(inFlight);
+                Player guest = ZNet.JoinClient(GuestUid, "Guest", altar.transform.position + Vector3.right * 2f);
+                try
+                {
+                    inFlight.Recipient = guest.GetPlayerID();
+                    var report = new ZPackage();
+                    report.Write("consumed");
+                    report.Write(inFlight.Serialize());
+                    report.Write(true);
+                    ZNet.RunOnPeer(GuestUid, () => altar.View.InvokeRPC(BloodAltarInteraction.Rpc, report));
+                    Assert.Equal(0, altar.State.GoldPaid);
+                    Assert.NotNull(altar.State.Operation);
+                }
+                finally { ZNet.LeaveClient(GuestUid); }
+                Engine.Step(2);
+                Assert.Null(altar.State.Operation);
                 TestGame.Shown(() => player.UseItem(null, Give("Coins", 50), false));
                 Assert.Equal(30, Count("Coins"));
                 Assert.Equal(SacrificeStage.AwaitingBlood, altar.State.Stage);

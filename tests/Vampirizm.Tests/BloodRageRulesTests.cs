@@ -21,5 +21,17 @@ namespace Vampirizm.Tests
             rage.End(130f);
             Assert.Equal(160f, rage.ReadyAt);
         }
+
+        [Fact]
+        public void AnAttackStartedRightAfterACancelIsAcceptedWhateverTheCancelsDelay()
+        {
+            var ledger = new BloodRageAttackLedger();
+            ledger.Begin(1, 100d);
+            Assert.True(ledger.Attack(1, 1, 0, 1f, 100d, 100.1d));
+            Assert.False(ledger.Attack(1, 2, 1, 1f, 100.2d, 100.3d));
+            // The client cancels at 100.2 and starts the next attack at once; the cancel arrives 0.1 s later.
+            Assert.True(ledger.Cancel(1, 1));
+            Assert.True(ledger.Attack(1, 2, 1, 1f, 100.2d, 100.3d));
+        }
     }
 }

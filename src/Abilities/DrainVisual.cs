@@ -41,12 +41,13 @@ namespace Vampirizm.Abilities
                 _nextSplat = _nextSound = Time.time;
             }
             if (_target.IsNone()) return;
-            // The lookup is retried every frame while the target's instance is not loaded here.
+            // The lookup is retried every frame while the target's instance is not loaded here or
+            // is dead.
             if (_victim == null)
             {
                 var found = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(_target) : null;
                 _victim = found != null ? found.GetComponent<Character>() : null;
-                if (_victim == null || _victim.IsDead()) return;
+                if (_victim == null || _victim.IsDead()) { _victim = null; return; }
             }
 
             var settings = Plugin.Instance.Settings;

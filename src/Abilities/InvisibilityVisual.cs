@@ -149,8 +149,8 @@ namespace Vampirizm.Abilities
             catch (System.Exception ex)
             {
                 // Any render error tears the visual down fully, and the warning is logged once.
-                SetActive(false);
                 if (!_warned) Plugin.Warn($"Invisibility visual restored after a render error: {ex}");
+                SetActive(false);
                 _warned = true;
             }
         }

@@ -265,6 +265,7 @@ namespace Vampirizm.Abilities.Orb
             Mode = SwarmMode.None;
             _target = null;
             _ending = false;
+            _bloodGained = 0f;
         }
 
         // Returns false once the bat should leave the list: despawned, or already home

@@ -242,19 +242,19 @@ internal sealed class BatFormAbility
     {
         // The local player's model is switched by Toggle and End instead.
         if (_player == null || _player == Player.m_localPlayer) return;
-        bool shape = VampireNetwork.IsBatForm(_player);
-        if (shape != _remoteBat || !_remoteSynced)
+        bool batForm = VampireNetwork.IsBatForm(_player);
+        if (batForm != _remoteBat || !_remoteSynced)
         {
             // The first sync only records state, so a player already in bat form when first seen
             // plays no transformation burst.
             if (_remoteSynced && Plugin.Instance != null) PlayTransformation(false);
-            if (shape && Plugin.Instance != null) ScheduleAmbient();
-            _remoteBat = shape;
+            if (batForm && Plugin.Instance != null) ScheduleAmbient();
+            _remoteBat = batForm;
             _remoteSynced = true;
         }
         // Nothing to do when the model's presence already matches the replicated flag.
-        if (shape == (_batVisual != null)) return;
-        if (shape)
+        if (batForm == (_batVisual != null)) return;
+        if (batForm)
         {
             _humanVisual = _player.GetVisual();
             _batVisual = CreateBatVisual();

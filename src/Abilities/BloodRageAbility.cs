@@ -42,14 +42,14 @@ internal sealed class BloodRageAbility
             _player.IsAttached() || _player.IsSwimming() || _player.IsTeleporting() || _player.InEmote() ||
             _player.InPlaceMode();
         var block = AbilityRules.Check(_controller.IsActiveVampire, _controller.Level, cfg.BloodRageLevel.Value,
-            busy, Time.time, _clock.ReadyAt, _controller.State.Blood, 25f);
+            busy, Time.time, _clock.ReadyAt, _controller.State.Blood, BloodRageRules.Cost);
         if (block != AbilityBlock.None) { _player.Message(MessageHud.MessageType.TopLeft, block == AbilityBlock.NoBlood ? "$vampirizm_ability_no_blood" : block == AbilityBlock.Cooldown ? "$vampirizm_bloodrage_cooldown" : block == AbilityBlock.Locked ? global::Localization.instance.Localize("$vampirizm_ability_locked", global::Localization.instance.Localize("$vampirizm_action_bloodrage"), Mathf.CeilToInt(cfg.BloodRageLevel.Value).ToString()) : "$vampirizm_bloodrage_busy"); return; }
         // Without an unarmed weapon the rage silently does not start, and no blood is spent.
         if (_player.m_unarmedWeapon == null) return;
         if (!BloodRageEffect.Apply(_player)) return;
         // The effect is applied before payment and removed if payment fails, so a rage never runs
         // unpaid.
-        if (!_controller.SpendBlood(25f)) { BloodRageEffect.Remove(_player); return; }
+        if (!_controller.SpendBlood(BloodRageRules.Cost)) { BloodRageEffect.Remove(_player); return; }
         _controller.Invisibility.End(true); _controller.Orb.End(true); _clock.Begin(); Combat.Begin();
         VampireNetwork.SetBloodRage(_player.GetComponent<ZNetView>(), true);
         BloodRageNetwork.PublishSession(_player, Combat.Session);

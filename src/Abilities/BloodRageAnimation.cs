@@ -35,7 +35,7 @@ namespace Vampirizm.Abilities
         private Vector3 _rightEntry, _leftEntry;
         private bool _hasHandEntry, _active;
         private bool _sounded;
-        private bool _dashEffects;
+        private bool _trailsActive;
         private ParticleSystem _bodyTrail;
         private BloodRageClawTrail _rightClaws, _leftClaws;
         private Animator _animator;
@@ -47,7 +47,7 @@ namespace Vampirizm.Abilities
         internal static AnimationClip FindSource(Animator animator, int phase)
         {
             // Phases 2 and 4 never sample a clip and always use the procedural pose.
-            if (phase == 2 || phase == 4 || animator == null || animator.runtimeAnimatorController == null) return null;
+            if (phase == 2 || phase == BloodRageCombatRules.Secondary || animator == null || animator.runtimeAnimatorController == null) return null;
             string name = BloodRageCombatRules.PrimaryClipName(phase);
             foreach (AnimationClip clip in animator.runtimeAnimatorController.animationClips)
                 if (clip.name == name) return clip;
@@ -55,7 +55,7 @@ namespace Vampirizm.Abilities
         }
 
         internal bool Playing => _active && Time.time - _start < _duration;
-        internal bool PrimaryPlaying => Playing && _phase != 4;
+        internal bool PrimaryPlaying => Playing && _phase != BloodRageCombatRules.Secondary;
 
         /// <summary>
         /// Progress reads as complete whenever the strike is not playing.
@@ -84,7 +84,7 @@ namespace Vampirizm.Abilities
             _hasHandEntry = false;
             // Hand entry is stored in attack-frame space so the first fifth of the strike can
             // blend the hands from where they were.
-            if (phase != 4) CaptureHandEntry();
+            if (phase != BloodRageCombatRules.Secondary) CaptureHandEntry();
             Restore();
             _sounded = false;
             _hitStop.Clear();
@@ -121,7 +121,7 @@ namespace Vampirizm.Abilities
                 return;
             }
 
-            bool heavy = _phase == 4;
+            bool heavy = _phase == BloodRageCombatRules.Secondary;
             // The swing sound is decided once per strike: if the first frame past TrailStart is
             // already past TrailEnd, the strike stays silent.
             if (!_sounded && raw >= BloodRageCombatRules.TrailStart(_phase))
@@ -140,7 +140,7 @@ namespace Vampirizm.Abilities
                 }
             }
 
-            if (_dashEffects && raw >= BloodRageCombatRules.TrailEnd(_phase)) StopTrails();
+            if (_trailsActive && raw >= BloodRageCombatRules.TrailEnd(_phase)) StopTrails();
             // Without a body rig nothing is posed and trails stop, though the strike timer keeps
             // running.
             if (!EnsureRig()) { StopTrails(); return; }
@@ -232,10 +232,10 @@ namespace Vampirizm.Abilities
         private void ApplySecondary(float t)
         {
             float sweep = BloodRageMotion.SecondarySweepProgress(t);
-            const float sweepStart = 0.12f;
+            const float fadeIn = 0.12f;
             float end = BloodRageCombatRules.TrailEnd(_phase);
             // Same envelope as PrimaryWeight, with a slower fade-in over the first 12%.
-            float active = Mathf.SmoothStep(0f, 1f, t / sweepStart) * (1f - Mathf.SmoothStep(0f, 1f, (t - end) / (1f - end)));
+            float active = Mathf.SmoothStep(0f, 1f, t / fadeIn) * (1f - Mathf.SmoothStep(0f, 1f, (t - end) / (1f - end)));
             // Feet are sampled before the hip shift for the same reason as in ApplyPrimary.
             Vector3 left = _leftFoot != null ? _leftFoot.position : Vector3.zero, right = _rightFoot != null ? _rightFoot.position : Vector3.zero;
             Quaternion leftRotation = _leftFoot != null ? _leftFoot.rotation : Quaternion.identity, rightRotation = _rightFoot != null ? _rightFoot.rotation : Quaternion.identity;
@@ -282,15 +282,15 @@ namespace Vampirizm.Abilities
                 progress >= BloodRageCombatRules.TrailEnd(_phase) ||
                 SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null)
             {
-                if (_dashEffects) StopTrails();
+                if (_trailsActive) StopTrails();
                 return;
             }
 
             bool strong = _phase >= 3;
-            if (!_dashEffects)
+            if (!_trailsActive)
             {
-                _dashEffects = true;
-                if (_phase == 4)
+                _trailsActive = true;
+                if (_phase == BloodRageCombatRules.Secondary)
                 {
                     _bodyTrail = DashTrailEffect.Play(_player.transform, Vector3.up * .9f, 1.4f, 10f,
                         new Color(.55f, .015f, .045f, .25f), false, false);
@@ -406,7 +406,7 @@ namespace Vampirizm.Abilities
         internal bool TryPrimaryHands(float progress, out Vector3 right, out Vector3 left)
         {
             right = left = Vector3.zero;
-            if (_phase == 4 || _source == null || !EnsureRig() || _rightHand == null || _leftHand == null) return false;
+            if (_phase == BloodRageCombatRules.Secondary || _source == null || !EnsureRig() || _rightHand == null || _leftHand == null) return false;
             // The clip is sampled only to read where the hands end up; the finally block rolls
             // back just the entries added here and leaves the frame's own pose intact.
             int first = _applied.Count;
@@ -490,9 +490,9 @@ namespace Vampirizm.Abilities
         private void Offset(Transform bone, Vector3 angles, float weight)
         {
             if (bone == null || angles.sqrMagnitude < 0.0001f) return;
-            Quaternion up = _attackFrame;
+            Quaternion frame = _attackFrame;
             Quaternion local = Quaternion.Slerp(Quaternion.identity, Quaternion.Euler(angles), weight);
-            Save(bone, up * local * Quaternion.Inverse(up) * bone.rotation);
+            Save(bone, frame * local * Quaternion.Inverse(frame) * bone.rotation);
         }
 
         /// <summary>
@@ -601,7 +601,7 @@ namespace Vampirizm.Abilities
 
         private void StopTrails()
         {
-            _dashEffects = false;
+            _trailsActive = false;
             if (_rightClaws != null) _rightClaws.Stop();
             if (_leftClaws != null) _leftClaws.Stop();
             _rightClaws = _leftClaws = null;

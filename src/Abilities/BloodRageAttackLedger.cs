@@ -30,7 +30,7 @@ namespace Vampirizm.Abilities {
             // ledger mid-session; session 0 always resets. The session expires after 92 s, the 90
             // s ability plus 2 s of slack.
             if (session != 0 && session == _session) return;
-            _session = session; _sequence = 0; _expires = now + 90d + 2d; _nextAttack = _secondaryReady = 0d;
+            _session = session; _sequence = 0; _expires = now + BloodRageRules.Duration + 2d; _nextAttack = _secondaryReady = 0d;
             _attacks.Clear();
         }
         internal bool Attack(int session, int sequence, int phase, float duration, double started, double now) {
@@ -38,9 +38,9 @@ namespace Vampirizm.Abilities {
             // start may come up to 0.06 s before the previous animation ends, and the secondary
             // phase allows 0.02 s against its own cooldown.
             if (session == 0 || session != _session || now > _expires || sequence <= _sequence ||
-                phase < 0 || phase > 4 || float.IsNaN(duration) || duration < 0.1f || duration > 3f ||
+                phase < 0 || phase > BloodRageCombatRules.Secondary || float.IsNaN(duration) || duration < 0.1f || duration > 3f ||
                 double.IsNaN(started) || double.IsInfinity(started) || Math.Abs(now - started) > 4d || started + 0.06d < _nextAttack ||
-                phase == 4 && started + 0.02d < _secondaryReady) {
+                phase == BloodRageCombatRules.Secondary && started + 0.02d < _secondaryReady) {
                 return false;
             }
             var stale = new List<int>();
@@ -51,10 +51,10 @@ namespace Vampirizm.Abilities {
             if (_attacks.Count >= 64) return false;
             _sequence = sequence;
             _nextAttack = started + duration;         // At most one new phase starts per client animation.
-            if (phase == 4) {
+            if (phase == BloodRageCombatRules.Secondary) {
                 // The secondary cooldown scales with its animation and is never under 1 s: 0.65 s
                 // gives 1 s, and 1.3 s gives 2 s.
-                _secondaryReady = started + 1f * Math.Max(1f, duration / 0.65f);
+                _secondaryReady = started + BloodRageCombatRules.SecondaryCooldown * Math.Max(1f, duration / BloodRageCombatRules.SecondaryDuration);
             }
             _attacks[sequence] = new Ticket { Phase = phase, Start = started, Duration = duration };
             return true;

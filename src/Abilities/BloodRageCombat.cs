@@ -112,7 +112,7 @@ namespace Vampirizm.Abilities
             _heldPrimary = primaryHold; _heldSecondary = secondaryHold;
             // A press during a swing buffers the next combo swing, except during the lunge (phase
             // 4).
-            if (_attacking) { if (primary && _phase != 4) _buffered = true; return; }
+            if (_attacking) { if (primary && _phase != BloodRageCombatRules.Secondary) _buffered = true; return; }
             if (secondary || secondaryHold) { TryStart(true); return; }
             if (primary || primaryHold) TryStart(false);
         }
@@ -136,7 +136,7 @@ namespace Vampirizm.Abilities
             _controller.Invisibility.End(true);
             // A lunge is always phase 4. Because NextPhase only advances 0 to 2, the next primary
             // after a lunge restarts at 0.
-            _phase = secondary ? 4 : BloodRageCombatRules.NextPhase(_phase, Time.time - _finishedAt);
+            _phase = secondary ? BloodRageCombatRules.Secondary : BloodRageCombatRules.NextPhase(_phase, Time.time - _finishedAt);
             float attackSpeed = _controller.State.Essences.AttackSpeed(true);
             // With the 0.40 s fallback clip and attack speed 1: 0.40 / 1.125 ≈ 0.356 s. A lunge
             // lasts 0.65 / attackSpeed.
@@ -153,7 +153,7 @@ namespace Vampirizm.Abilities
             if (target != null) _direction = BloodRageMotion.Forward(target.GetCenterPoint() - _player.GetCenterPoint(), _direction);
             _player.transform.rotation = Quaternion.LookRotation(_direction);
             _damage = MakeHit(fist, secondary);
-            if (secondary) { _secondaryReady = Time.time + 1f / attackSpeed; _lunge.Begin(_direction, target, attackSpeed); }
+            if (secondary) { _secondaryReady = Time.time + BloodRageCombatRules.SecondaryCooldown / attackSpeed; _lunge.Begin(_direction, target, attackSpeed); }
             else _lunge.BeginStep(_direction, _phase, _duration);
             // World time is published so observers can place the swing on the same timeline.
             double worldStart = BloodRageNetwork.WorldTime;

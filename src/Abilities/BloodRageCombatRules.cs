@@ -19,12 +19,12 @@ namespace Vampirizm.Abilities
         public const float LightHitStop = .045f, HeavyHitStop = .085f;
         public const float SecondaryHopAt = .12f, SecondaryDashAt = .18f, SecondaryHopSpeed = 3.5f, SecondaryRakeDuration = .14f;
         public const float SecondarySwingEnd = .7384616f, SecondaryRakeEnd = .4923077f;
-        public static string PrimaryClipName(int phase) { switch(phase) { case 1: return "Knife Attack Combo (2)"; case 3: return "Knife Attack Combo (3)"; case 4: return string.Empty; default: return "Knife Attack Combo (1)"; } }
+        public static string PrimaryClipName(int phase) { switch(phase) { case 1: return "Knife Attack Combo (2)"; case 3: return "Knife Attack Combo (3)"; case Secondary: return string.Empty; default: return "Knife Attack Combo (1)"; } }
         public static float PrimaryClipDuration(int phase) { switch(phase) { case 3: return .50f; default: return .40f; } }
-        public static float TrailStart(int phase) { switch(phase) { case 1: return .118f; case 2: return HitStart; case 3: return .272f; case 4: return .2769231f; default: return .142f; } }
-        public static float TrailEnd(int phase) { switch(phase) { case 1: return .763f; case 2: return HitEnd; case 3: return .58f; case 4: return SecondarySwingEnd; default: return .832f; } }
-        public static float HitWindowStart(int phase) { switch(phase) { case 3: return .32f; case 2: return .33f; case 4: return .2769231f; default: return .405f; } }
-        public static float HitWindowEnd(int phase) { switch(phase) { case 2: return HitEnd; case 3: return .52f; case 4: return SecondarySwingEnd; default: return .60f; } }
+        public static float TrailStart(int phase) { switch(phase) { case 1: return .118f; case 2: return HitStart; case 3: return .272f; case Secondary: return .2769231f; default: return .142f; } }
+        public static float TrailEnd(int phase) { switch(phase) { case 1: return .763f; case 2: return HitEnd; case 3: return .58f; case Secondary: return SecondarySwingEnd; default: return .832f; } }
+        public static float HitWindowStart(int phase) { switch(phase) { case 3: return .32f; case 2: return .33f; case Secondary: return .2769231f; default: return .405f; } }
+        public static float HitWindowEnd(int phase) { switch(phase) { case 2: return HitEnd; case 3: return .52f; case Secondary: return SecondarySwingEnd; default: return .60f; } }
         public static float Duration(int phase, float sourceDuration) => phase == Secondary ? SecondaryDuration : sourceDuration / PrimaryAnimationSpeed;
         /// <summary>
         /// Negative input counts as 0, then a flat 15 is added. Example: fist 10 gives 25 primary

@@ -68,7 +68,7 @@ namespace Vampirizm.Abilities {
             _started = Time.time;
             // The jab ends at 55% of the animation, the settle point where the travel curve
             // reaches 1.
-            _until = _started + duration * 0.55f;
+            _until = _started + duration * BloodRageStrikeRules.Settle;
             _active = true;
         }
         internal void Begin(Vector3 aim, Character target, float attackSpeed) {
@@ -87,7 +87,7 @@ namespace Vampirizm.Abilities {
             _attackSpeed = attackSpeed;
             // The charge lasts 0.48 s of animation time divided by attack speed: 0.4 s real at
             // speed 1.2.
-            _until = _started + (0.18f + 0.3f) / attackSpeed;
+            _until = _started + (BloodRageCombatRules.SecondaryDashAt + BloodRageCombatRules.LungeDuration) / attackSpeed;
             _target = target;
             // Grounded charges hop before they dash.
             _hopPending = grounded;
@@ -105,7 +105,7 @@ namespace Vampirizm.Abilities {
             Vector3 point = capsule != null ? capsule.ClosestPoint(_player.GetCenterPoint()) : target != null ? target.GetCenterPoint() : _player.GetCenterPoint() + _direction;
             // Dash length is the forward distance to that point minus the player's radius and a
             // 0.1 m gap, clamped to 0–7 m. Without a target it is the full 7 m.
-            _remaining = target != null ? Mathf.Clamp(Vector3.Dot(point - _player.GetCenterPoint(), _direction) - _player.GetRadius() - 0.1f, 0f, 7f) : 7f;
+            _remaining = target != null ? Mathf.Clamp(Vector3.Dot(point - _player.GetCenterPoint(), _direction) - _player.GetRadius() - 0.1f, 0f, BloodRageCombatRules.LungeDistance) : BloodRageCombatRules.LungeDistance;
             // At attack speed 1, 7 m takes 0.3 s, exactly the 0.18–0.48 dash span.
             _speed = 23.333332f * _attackSpeed;
         }
@@ -137,11 +137,11 @@ namespace Vampirizm.Abilities {
             float elapsed = (Time.time - _started) * _attackSpeed;
             // Elapsed time is scaled by attack speed. The hop fires at 0.12 and returns, so the
             // dash does not overwrite the jump velocity this tick.
-            if (_hopPending && elapsed >= 0.12f) {
+            if (_hopPending && elapsed >= BloodRageCombatRules.SecondaryHopAt) {
                 _hopPending = false;
                 if (_player.IsOnGround()) {
                     var liftedVelocity = body.linearVelocity;
-                    liftedVelocity.y = 3.5f;
+                    liftedVelocity.y = BloodRageCombatRules.SecondaryHopSpeed;
                     _player.ForceJump(liftedVelocity, false);
                     _player.GetZAnim().SetBool("onGround", false);
                     _player.GetZAnim().SetTrigger("jump");
@@ -150,7 +150,7 @@ namespace Vampirizm.Abilities {
                 }
             }
             // The dash begins at scaled time 0.18, after the hop.
-            if (elapsed < 0.18f) return;
+            if (elapsed < BloodRageCombatRules.SecondaryDashAt) return;
             if (!_dashing) StartDash();
             // The last tick is clipped to the time left, so the charge never overruns _until.
             float step = Mathf.Min(_remaining, _speed * Mathf.Min(dt, _until - Time.time));
@@ -177,7 +177,7 @@ namespace Vampirizm.Abilities {
                 return;
             }
             float progress = (Time.time - _started) / _stepDuration;
-            if (progress >= 0.55f) { End("settled"); return; }
+            if (progress >= BloodRageStrikeRules.Settle) { End("settled"); return; }
 
             // The step is the curve's target minus the travel already written, so distance refused
             // by a block is retried on later ticks.
@@ -195,15 +195,15 @@ namespace Vampirizm.Abilities {
             // The vanilla ground-follow projects m_currentVel through the slope under the stance
             // every tick, so cancel its horizontal contribution too — else the slip is halved
             // uphill and doubled downhill.
-            var gravity = body.linearVelocity;
+            var bodyVelocity = body.linearVelocity;
             var followed = CurrentVel(_player);
             // This is the ground-follow feed: the horizontal difference between m_currentVel and
             // the body's velocity. Tiny values and those above 20 m/s are left alone.
-            var carried = new Vector3(followed.x - gravity.x, 0f, followed.z - gravity.z);
+            var carried = new Vector3(followed.x - bodyVelocity.x, 0f, followed.z - bodyVelocity.z);
             if (carried.sqrMagnitude > 0.0001f && carried.magnitude <= 20f)
                 body.AddForce(-carried, ForceMode.VelocityChange);   // only the ground's own feed
 
-            var velocity = gravity;
+            var velocity = bodyVelocity;
             velocity.x = horizontal.x; velocity.z = horizontal.z;
             // Uphill slips keep at least the slope's upward speed.
             if (horizontal.y > 0f) velocity.y = Mathf.Max(velocity.y, horizontal.y);

@@ -31,7 +31,7 @@ namespace Vampirizm.Abilities {
                 leftEnd = new Vector3(-0.4f, 1.3f, 0.4f);
                 // All three points match, so the left hand holds still through the arc.
                 restLeft = leftControl = leftEnd;
-            } else if (phase == 4) {
+            } else if (phase == BloodRageCombatRules.Secondary) {
                 // The double strike raises both fists overhead first, then slams them down forward.
                 restRight = new Vector3(0.55f, 2.3f, -0.2f);
                 rightEnd = new Vector3(0.3f, 0.65f, 1.05f);
@@ -43,7 +43,7 @@ namespace Vampirizm.Abilities {
                 // Before the hit window opens, phase 4 only raises the fists. The raise completes
                 // at progress 0.12 / 0.65 ≈ 0.185.
                 if (progress < setupEnd) {
-                    float raise = Mathf.SmoothStep(0f, 1f, progress * 0.65f / 0.12f);
+                    float raise = Mathf.SmoothStep(0f, 1f, progress * BloodRageCombatRules.SecondaryDuration / BloodRageCombatRules.SecondaryHopAt);
                     right = Vector3.Lerp(new Vector3(0.65f, 1.2f, 0.25f), restRight, raise);
                     left = Vector3.Lerp(new Vector3(-0.65f, 1.2f, 0.25f), restLeft, raise);
                     return;
@@ -62,7 +62,7 @@ namespace Vampirizm.Abilities {
             right = Arc(restRight, rightControl, rightEnd, sweep);
             left = Arc(restLeft, leftControl, leftEnd, sweep);
             // Phase 4 skips the off-hand paths, the settle and the body turn.
-            if (phase == 4) return;
+            if (phase == BloodRageCombatRules.Secondary) return;
 
             // The hand that does not strike follows its own path, and both hands return to
             // their targets over the settle.
@@ -80,7 +80,7 @@ namespace Vampirizm.Abilities {
                 leftTarget = new Vector3(-0.45f, 2.1f, 0.05f);
             }
             // The settle stays at 0 until progress 0.55 and reaches 1 at the end of the swing.
-            float settle = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.55f, 1f, progress));
+            float settle = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(BloodRageStrikeRules.Settle, 1f, progress));
             right = Vector3.Lerp(right, rightTarget, settle);
             left = Vector3.Lerp(left, leftTarget, settle);
 
@@ -115,7 +115,7 @@ namespace Vampirizm.Abilities {
         /// The phase 4 sweep runs from its hit window start to progress 0.4923.
         /// </summary>
         internal static float SecondarySweepProgress(float progress) =>
-            Snap(Mathf.InverseLerp(BloodRageCombatRules.HitWindowStart(4), 0.4923077f, progress));
+            Snap(Mathf.InverseLerp(BloodRageCombatRules.HitWindowStart(BloodRageCombatRules.Secondary), BloodRageCombatRules.SecondaryRakeEnd, progress));
 
         // A cubic ease with a quick start that overshoots slightly before settling at 1.
         internal static float Snap(float x) {

@@ -26,8 +26,8 @@ namespace Vampirizm.Abilities
         {
             if (float.IsNaN(progress) || progress <= 0f || progress >= 1f) return 0f;
             float impact = BloodRageCombatRules.HitWindowStart(phase);
-            float recoveryStart = phase == 4
-                ? 0.4923077f
+            float recoveryStart = phase == BloodRageCombatRules.Secondary
+                ? BloodRageCombatRules.SecondaryRakeEnd
                 : BloodRageCombatRules.HitWindowEnd(phase);
             float dip = Smooth(progress / impact);
             float power = Smooth((progress - impact) / (recoveryStart - impact));

@@ -31,7 +31,6 @@ namespace Vampirizm.Abilities
             {
                 return null;
             }
-            const float lifetime = Lifetime;
             GameObject holder = new GameObject("VampirizmDashTrail");
             holder.transform.SetParent(parent, false);
             holder.transform.localPosition = localOffset;
@@ -48,11 +47,11 @@ namespace Vampirizm.Abilities
             // the parent.
             main.simulationSpace = ParticleSystemSimulationSpace.World;
             main.scalingMode = ParticleSystemScalingMode.Hierarchy;
-            main.startLifetime = lifetime;
+            main.startLifetime = Lifetime;
             main.startSpeed = 0f;
             // The emitter overrides this per puff with the same range: with scale 0.8, from 0.096
             // to 0.176.
-            main.startSize = new ParticleSystem.MinMaxCurve(0.12f * scale, lifetime * scale);
+            main.startSize = new ParticleSystem.MinMaxCurve(0.12f * scale, Lifetime * scale);
             main.startColor = tint;
             main.maxParticles = 512;
             main.gravityModifier = 0f;
@@ -96,9 +95,9 @@ namespace Vampirizm.Abilities
             // m.
             emitter.Spacing = 1f / Mathf.Max(1f, perMetre);
             emitter.MinSize = 0.12f * scale;
-            emitter.MaxSize = lifetime * scale;
+            emitter.MaxSize = Lifetime * scale;
             emitter.Tint = tint;
-            emitter.Lifetime = lifetime;
+            emitter.Lifetime = Lifetime;
             emitter.Stretch = stretch;
             emitter.Manual = manual;
             return particles;

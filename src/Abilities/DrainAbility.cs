@@ -95,7 +95,7 @@ namespace Vampirizm.Abilities
             bool flying = _controller.BatForm.Active;
             // In bat form the search reaches 4 m, but the swoop must end within BatBiteReach for
             // the bite to start.
-            float range = flying ? 4f : config.BiteRange.Value;
+            float range = flying ? DrainRules.BatRange : config.BiteRange.Value;
             Character target = FindTarget(range, flying);
             if (target == null)
             {
@@ -178,8 +178,7 @@ namespace Vampirizm.Abilities
                 // Form or grounding changed mid-swoop: the new form's own rules decide.
                 if (_controller.IsActiveVampire && _controller.BatForm.Active && !_player.IsSwimming() && CanBite())
                 {
-                    float unused;
-                    if (IsCandidate(pending, BatBiteReach, out unused))
+                    if (IsCandidate(pending, BatBiteReach, out _))
                     {
                         StartBite(pending);
                     }
@@ -402,7 +401,7 @@ namespace Vampirizm.Abilities
         private Character FindTarget(float range, bool batForm)
         {
             Character best = null;
-            float bestDistance = float.MaxValue;
+            float bestDistanceSquared = float.MaxValue;
             Vector3 forward = _player.GetLookDir();
             // Looking straight up or down leaves no horizontal direction, so the body's forward is
             // used instead.
@@ -414,9 +413,9 @@ namespace Vampirizm.Abilities
             forward.Normalize();
             foreach (Character character in Character.GetAllCharacters())
             {
-                float distance;
+                float distanceSquared;
                 // This distance is squared, as returned by IsCandidate.
-                if (!IsCandidate(character, range, out distance) || distance >= bestDistance)
+                if (!IsCandidate(character, range, out distanceSquared) || distanceSquared >= bestDistanceSquared)
                 {
                     continue;
                 }
@@ -426,20 +425,20 @@ namespace Vampirizm.Abilities
                     direction.y = 0f;
                     // A target directly on top of the player counts as fully in front.
                     float alignment = direction.sqrMagnitude > 0.0001f ? Vector3.Dot(forward, direction.normalized) : 1f;
-                    if (!DrainRules.IsInScan(distance, alignment, range))
+                    if (!DrainRules.IsInScan(distanceSquared, alignment, range))
                     {
                         continue;
                     }
                 }
-                bestDistance = distance;
+                bestDistanceSquared = distanceSquared;
                 best = character;
             }
             return best;
         }
 
-        private bool IsCandidate(Character character, float range, out float distance)
+        private bool IsCandidate(Character character, float range, out float distanceSquared)
         {
-            distance = float.MaxValue;
+            distanceSquared = float.MaxValue;
             if (character == null || character == _player || character.IsDead())
             {
                 return false;
@@ -454,8 +453,8 @@ namespace Vampirizm.Abilities
             {
                 return false;
             }
-            distance = DrainTargeting.DistanceSquared(_player, character);
-            return distance <= range * range && InSight(character);
+            distanceSquared = DrainTargeting.DistanceSquared(_player, character);
+            return distanceSquared <= range * range && InSight(character);
         }
 
         private bool InSight(Character character)
@@ -575,7 +574,7 @@ namespace Vampirizm.Abilities
             if (_direction.sqrMagnitude >= 0.0001f)
             {
                 _direction.Normalize();
-                LookDir((Character)_player) = _direction;
+                LookDir(_player) = _direction;
                 _player.transform.rotation = Quaternion.LookRotation(_direction);
             }
             else if (!flying)
@@ -586,7 +585,7 @@ namespace Vampirizm.Abilities
             if (flying)
             {
                 // Flight distance is the gap minus clearance, capped at 4 m, the bat search range.
-                _distance = Mathf.Clamp(DrainTargeting.Separation(_player, target).magnitude - Clearance, 0f, 4f);
+                _distance = Mathf.Clamp(DrainTargeting.Separation(_player, target).magnitude - Clearance, 0f, DrainRules.BatRange);
             }
             else
             {
@@ -625,7 +624,7 @@ namespace Vampirizm.Abilities
             {
                 return;
             }
-            Rigidbody body = Body((Character)_player);
+            Rigidbody body = Body(_player);
             CapsuleCollider capsule = _player.GetCollider();
             if (Interrupted() || body == null || capsule == null)
             {
@@ -663,7 +662,7 @@ namespace Vampirizm.Abilities
             else if (_player.IsOnGround())
             {
                 // On the ground the rush follows the slope.
-                direction = Vector3.ProjectOnPlane(_direction, (Vector3)GroundNormal(_player)).normalized;
+                direction = Vector3.ProjectOnPlane(_direction, GroundNormal(_player)).normalized;
             }
 
             float step = ClearDistance(body, capsule, direction, remaining);
@@ -736,10 +735,10 @@ namespace Vampirizm.Abilities
         }
 
         /// On the ground the walking momentum is taken off, then the rush velocity is set.
-        private void Write(Rigidbody body, Vector3 step, Vector3 walkingVelocity)
+        private void Write(Rigidbody body, Vector3 rushVelocity, Vector3 walkingVelocity)
         {
             Vector3 velocity = body.linearVelocity;
-            Vector3 current = (Vector3)CurrentVel(_player);
+            Vector3 current = CurrentVel(_player);
             // Horizontal speed beyond the supplied walking velocity, capped at 20, is removed as
             // an instant velocity change.
             Vector3 walking = new Vector3(current.x - walkingVelocity.x, 0f, current.z - walkingVelocity.z);
@@ -751,18 +750,18 @@ namespace Vampirizm.Abilities
                 }
                 body.AddForce(-walking, ForceMode.VelocityChange);
             }
-            velocity.x = step.x;
-            velocity.z = step.z;
+            velocity.x = rushVelocity.x;
+            velocity.z = rushVelocity.z;
             // Flight sets vertical speed too; on foot, gravity keeps vertical speed unless the
             // step climbs.
             if (_flying)
             {
-                velocity.y = step.y;
+                velocity.y = rushVelocity.y;
             }
-            else if (step.y > 0f)
+            else if (rushVelocity.y > 0f)
             {
                 // Climbing: keep any faster upward speed already present.
-                velocity.y = Mathf.Max(velocity.y, step.y);
+                velocity.y = Mathf.Max(velocity.y, rushVelocity.y);
             }
             body.linearVelocity = velocity;
         }

@@ -377,7 +377,7 @@ namespace Vampirizm.Visuals
             renderer.maxParticleSize = 0.025f;
             _rageLight = emitter.AddComponent<Light>();
             _rageLight.type = LightType.Point;
-            _rageLight.color = new Color(1f, 0.015f, 45f / 1000f);
+            _rageLight.color = new Color(1f, 0.015f, 0.045f);
             _rageLight.range = 3f;
             _rageLight.shadows = LightShadows.None;
             _rageLight.intensity = 0f;
@@ -706,17 +706,17 @@ namespace Vampirizm.Visuals
                 if (_fingerPoses.Exists(pose => pose.Bone == bone) || bone.parent == null
                     || !rest.TryGetValue(bone, out Matrix4x4 current) || !rest.TryGetValue(bone.parent, out Matrix4x4 parent))
                     continue;
-                Matrix4x4 parentInverse = current.inverse;
+                Matrix4x4 currentInverse = current.inverse;
                 Vector3 direction = tip;
                 if (child != null)
                 {
                     if (!rest.TryGetValue(child, out Matrix4x4 childRest)) continue;
-                    direction = parentInverse.MultiplyPoint3x4(childRest.GetColumn(3));
+                    direction = currentInverse.MultiplyPoint3x4(childRest.GetColumn(3));
                 }
                 // The curl axis is perpendicular to both the bone direction and the palm normal,
                 // both expressed in this bone's rest space. A bone lying along the palm normal has
                 // no usable axis and is skipped.
-                Vector3 curl = Vector3.Cross(direction.normalized, parentInverse.MultiplyVector(palm).normalized);
+                Vector3 curl = Vector3.Cross(direction.normalized, currentInverse.MultiplyVector(palm).normalized);
                 if (curl.sqrMagnitude < 0.001f) continue;
                 // Distal bones curl 8°, bones attached to the hand 10°, and bones in between 16°.
                 // The thumb gets 60% of that (4.8°, 6°, 9.6°). Other fingers get 1.5° more per

@@ -275,8 +275,8 @@ namespace Vampirizm.Visuals
             if(bone==null)return;
             // The first child's offset marks the axis the bone extends along. For (0.1, 0.5, 0)
             // that is y.
-            int thicknessAxis=thickness&&bone.childCount>0?DominantAxis(bone.GetChild(0).localPosition):-1;
-            _bones.Add(new BoneScale{Bone=bone,Kind=kind,LengthAxis=thicknessAxis});
+            int lengthAxis=thickness&&bone.childCount>0?DominantAxis(bone.GetChild(0).localPosition):-1;
+            _bones.Add(new BoneScale{Bone=bone,Kind=kind,LengthAxis=lengthAxis});
         }
         private sealed class BoneScale { internal Transform Bone; internal BloodEssenceKind Kind; internal int LengthAxis; internal Vector3 Original,World,Applied; internal bool Scaled; }
     }

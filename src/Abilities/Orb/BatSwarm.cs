@@ -237,7 +237,7 @@ namespace Vampirizm.Abilities.Orb
 
                 Vector3 away = bat.Position - _player.GetCenterPoint();
                 away.y = 0f;
-                // 0.01 squared is 0.1 m.
+                // A squared length of 0.01 is 0.1 m.
                 Leave(bat, Scatter(away.sqrMagnitude > 0.01f ? away.normalized : _player.transform.forward));
             }
 
@@ -300,15 +300,15 @@ namespace Vampirizm.Abilities.Orb
                     return true;
 
                 case BatState.Circle:
-                    Vector3 status = _player.GetCenterPoint();
+                    Vector3 center = _player.GetCenterPoint();
                     float circleAngle = bat.Phase + bat.Spin * now;
                     // The guard spot rotates around the caster at Spin radians per second.
-                    Vector3 guardSpot = status + new Vector3(Mathf.Cos(circleAngle), 0f, Mathf.Sin(circleAngle)) * bat.Radius + Vector3.up * bat.Height;
+                    Vector3 guardSpot = center + new Vector3(Mathf.Cos(circleAngle), 0f, Mathf.Sin(circleAngle)) * bat.Radius + Vector3.up * bat.Height;
                     SteerTo(bat, guardSpot);
 
                     if (now >= bat.NextDive)
                     {
-                        Character threat = OrbTargeting.Nearest(_player, status, GuardRange, true);
+                        Character threat = OrbTargeting.Nearest(_player, center, GuardRange, true);
                         if (threat != null)
                         {
                             bat.DiveTarget = threat;
@@ -534,9 +534,8 @@ namespace Vampirizm.Abilities.Orb
                 return null;
             }
 
-            Vector3 fanOrigin = _player.transform.forward;
             // Up to 0.25 m of jitter keeps bats from stacking at one point.
-            GameObject go = Object.Instantiate(prefab, origin + Random.insideUnitSphere * 0.25f, Quaternion.LookRotation(fanOrigin));
+            GameObject go = Object.Instantiate(prefab, origin + Random.insideUnitSphere * 0.25f, Quaternion.LookRotation(_player.transform.forward));
             SwarmBat bat = go.GetComponent<SwarmBat>();
             if (bat == null)
             {
@@ -589,8 +588,8 @@ namespace Vampirizm.Abilities.Orb
                 bat.Radius = ShieldRadius + Random.Range(-0.15f, 0.15f);
                 // i % 3 - 1 gives -1, 0 or 1, so the heights are -0.25, 0.2 and 0.65. The spin is
                 // 1.8 rad/s.
-                bat.Height = (i % 3 - 1) * (LaunchTime) + 0.2f;
-                bat.Spin = ((i % 2) == 0 ? 1f : -1f) * ShieldRadius;
+                bat.Height = (i % 3 - 1) * 0.45f + 0.2f;
+                bat.Spin = ((i % 2) == 0 ? 1f : -1f) * 1.8f;
                 bat.NextDive = Time.time + 1f + OrbRules.FirstDiveDelay(i, active.Count, interval);
                 bat.DiveTarget = null;
 

@@ -35,7 +35,7 @@ internal static class BloodAltarAccess
             return PrivateArea.CheckAccess(point, 0f, false, false);
         }
 
-        bool ownerless = false;
+        bool denied = false;
         // m_allAreas is static, so no instance is passed.
         foreach (var area in (List<PrivateArea>)Areas.GetValue(null))
         {
@@ -53,9 +53,9 @@ internal static class BloodAltarAccess
             }
             // Covering areas that deny are only remembered, so a later area can still grant
             // access.
-            ownerless = true;
+            denied = true;
         }
         // A point covered by no enabled area is open to everyone.
-        return !ownerless;
+        return !denied;
     }
 }

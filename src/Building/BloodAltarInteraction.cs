@@ -274,11 +274,11 @@ namespace Vampirizm.Building
             if (state == null || !Authenticate(sender, player) || state.RitualId != report.RitualId || state.Revision != report.Revision || state.Operation != report.Operation) return;
             if (kind == "consumed")
             {
-                if (!BloodAltarTransaction.ConfirmConsumption(state, report.Operation, report.Revision, ok, Recovery, out var fromRecovery)) return;
-                // When consumption is confirmed as fromRecovery, the record is cleared and a
+                if (!BloodAltarTransaction.ConfirmConsumption(state, report.Operation, report.Revision, ok, Recovery, out var clear)) return;
+                // When ConfirmConsumption asks for a clear, the record is cleared and a
                 // recovery copy removes itself. Otherwise the state is kept and nearby creatures
                 // are armed.
-                if (fromRecovery) { Write(null); if (Recovery) ZNetScene.instance.Destroy(gameObject); }
+                if (clear) { Write(null); if (Recovery) ZNetScene.instance.Destroy(gameObject); }
                 else { Write(state); ArmDonors(); }
             }
             else if (kind == "delivered" && ok && BloodAltarTransaction.AcknowledgeDelivery(state, report.Revision)) Write(state);

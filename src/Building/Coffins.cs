@@ -21,10 +21,10 @@ public sealed class CoffinBed : MonoBehaviour
         // Occupancy is polled every 0.2 s to limit player scans. The start time resets only when
         // the coffin goes from empty to occupied.
         if (Time.time >= _nextPoll) { _nextPoll = Time.time + .2f; var occupied = IsOccupied(); if (occupied != _occupied) { _occupied = occupied; if (_occupied) _occupiedSince = Time.time; } }
-        bool open = _occupied && Time.time >= _occupiedSince + CloseDelay;
+        bool closed = _occupied && Time.time >= _occupiedSince + CloseDelay;
         // At 100°/s, the full 105° swing takes about 1.05 s. The lid only heads toward 0° after
         // two seconds of occupancy.
-        _angle = Mathf.MoveTowards(_angle, open ? 0f : 105f, Time.deltaTime * 100f);
+        _angle = Mathf.MoveTowards(_angle, closed ? 0f : 105f, Time.deltaTime * 100f);
         Lid.localRotation = Quaternion.AngleAxis(_angle, Vector3.forward);
     }
     private bool IsOccupied()
@@ -66,8 +66,8 @@ internal static class CoffinModels
 {
     internal static void Build(GameObject prefab, string asset, CoffinBed coffin)
     {
-        var parent = prefab.GetComponent<WearNTear>();
-        var source = parent.m_new != null ? parent.m_new.GetComponentInChildren<Renderer>(true) : null;
+        var wear = prefab.GetComponent<WearNTear>();
+        var source = wear.m_new != null ? wear.m_new.GetComponentInChildren<Renderer>(true) : null;
         var shared = source != null ? source.sharedMaterial : null;
         var oldLod = prefab.GetComponentsInChildren<LODGroup>(true);
         // These lists are taken before the staging root exists, so they hold only the vanilla
@@ -91,25 +91,25 @@ internal static class CoffinModels
             {
                 // Parts with the same material name share one Material instance.
                 if (!materials.TryGetValue(part.material, out var material)) materials.Add(part.material, material = CreateMaterial(shared, part.material));
-                var parent2 = root.transform;
+                var parent = root.transform;
                 if (part.lid)
                 {
                     // The hinge is created once for the first lid part, starting at 105° to match
                     // CoffinBed's initial angle.
-                    if (coffin.Lid == null) { coffin.Lid = Child("lid_hinge", parent2).transform; coffin.Lid.localPosition = new Vector3(-.6f, .77f, 0); coffin.Lid.localRotation = Quaternion.AngleAxis(105f, Vector3.forward); }
-                    parent2 = coffin.Lid;
+                    if (coffin.Lid == null) { coffin.Lid = Child("lid_hinge", parent).transform; coffin.Lid.localPosition = new Vector3(-.6f, .77f, 0); coffin.Lid.localRotation = Quaternion.AngleAxis(105f, Vector3.forward); }
+                    parent = coffin.Lid;
                 }
-                var part2 = Child((part.lid ? "lid_" : "body_") + part.material, parent2);
+                var partObject = Child((part.lid ? "lid_" : "body_") + part.material, parent);
                 // Vertices are flat xyz triples, and UVs are read as two floats per vertex.
                 var vertices = new Vector3[part.vertices.Length / 3];
                 var uv = new Vector2[vertices.Length];
                 for (int i = 0; i < vertices.Length; i++) { vertices[i] = new Vector3(part.vertices[i * 3], part.vertices[i * 3 + 1], part.vertices[i * 3 + 2]); uv[i] = new Vector2(part.uv[i * 2], part.uv[i * 2 + 1]); }
-                var mesh = new Mesh { name = asset + "_" + part2.name };
+                var mesh = new Mesh { name = asset + "_" + partObject.name };
                 // Normals are recomputed from the triangles. Bounds are recalculated after all
                 // data is set.
                 mesh.SetVertices(new List<Vector3>(vertices)); mesh.SetUVs(0, new List<Vector2>(uv)); mesh.SetTriangles(part.triangles, 0, false); mesh.RecalculateNormals(); mesh.RecalculateBounds();
-                part2.AddComponent<MeshFilter>().sharedMesh = mesh;
-                part2.AddComponent<MeshRenderer>().sharedMaterial = material;
+                partObject.AddComponent<MeshFilter>().sharedMesh = mesh;
+                partObject.AddComponent<MeshRenderer>().sharedMaterial = material;
             }
             AddColliders(root.transform);
         }
@@ -121,10 +121,10 @@ internal static class CoffinModels
         foreach (var item in oldColliders) if (!item.isTrigger) UnityEngine.Object.DestroyImmediate(item);
         // References to the replaced vanilla visuals are cleared, since those objects no longer
         // hold the model.
-        parent.m_wet = null; parent.m_new = parent.m_worn = parent.m_broken = null;
-        parent.m_snowBroken = null; parent.m_snow = parent.m_snowWorn = null;
-        parent.m_nonSolidRenderers?.Clear();
-        parent.m_fragmentRoots = Array.Empty<GameObject>();
+        wear.m_wet = null; wear.m_new = wear.m_worn = wear.m_broken = null;
+        wear.m_snowBroken = null; wear.m_snow = wear.m_snowWorn = null;
+        wear.m_nonSolidRenderers?.Clear();
+        wear.m_fragmentRoots = Array.Empty<GameObject>();
         root.name = "coffin_model";
     }
     private static Material CreateMaterial(Material source, string name)

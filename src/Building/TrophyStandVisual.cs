@@ -64,15 +64,15 @@ internal sealed class TrophyStandVisual : MonoBehaviour
                 0.55f,
                 1f);
             float scale = targetSize / size;
-            Vector3 preScaleCenter = _trophy.localPosition;
+            Vector3 pivot = _trophy.localPosition;
             // Bounds were measured before rescaling, so their points are scaled about the model's
             // pivot by hand.
-            Vector3 scaledCenter = preScaleCenter + (bounds.center - preScaleCenter) * scale;
-            float scaledBottom = preScaleCenter.y + (bounds.min.y - preScaleCenter.y) * scale;
+            Vector3 scaledCenter = pivot + (bounds.center - pivot) * scale;
+            float scaledBottom = pivot.y + (bounds.min.y - pivot.y) * scale;
             _trophy.localScale *= scale;
             // Shifts the model so the scaled bounds centre on x/z = 0 and their bottom rests at y
             // = 0.
-            _restPosition = preScaleCenter - new Vector3(scaledCenter.x, scaledBottom, scaledCenter.z);
+            _restPosition = pivot - new Vector3(scaledCenter.x, scaledBottom, scaledCenter.z);
         }
         _trophy.localPosition = _restPosition;
         // The bob starts at sin(0) = 0, so the first frame matches the rest position.
@@ -109,7 +109,7 @@ internal sealed class TrophyStandVisual : MonoBehaviour
         _properties ??= new MaterialPropertyBlock();
         // Reading the block first keeps other per-renderer properties on the gem slot.
         _pedestal.GetPropertyBlock(_properties, GemMaterialSlot);
-        _properties.SetColor(EmissionColor, TrophyStandModel.GlowColor * (occupied ? 1.65f : 0.32f));
+        _properties.SetColor(EmissionColor, TrophyStandModel.GlowColor * (occupied ? 1.65f : TrophyStandModel.IdleGlow));
         _pedestal.SetPropertyBlock(_properties, GemMaterialSlot);
     }
 

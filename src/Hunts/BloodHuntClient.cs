@@ -76,7 +76,7 @@ internal static class BloodHuntClient
 
     private static bool AtAssignedHunt(Player player) => player != null && Here &&
         Current.Phase == HuntPhase.Assigned && !player.IsDead() && !player.IsTeleporting() &&
-        Utils.DistanceXZ(player.transform.position, Current.Center) <= 50f;
+        Utils.DistanceXZ(player.transform.position, Current.Center) <= BloodHuntTerrain.Radius;
 
     private static void Sync()
     {
@@ -264,13 +264,13 @@ internal static class BloodHuntClient
         reward.m_stack = 1;
         reward.m_worldLevel = (byte)Game.m_worldLevel;
         var inventory = _player.GetInventory();
-        int inventoryChanges = _profile.EssenceDelivered;
+        int deliveredBefore = _profile.EssenceDelivered;
         // Stops at the full reward or the first item that does not fit.
         while (_profile.EssenceDelivered < hunt.EssenceReward && inventory.CanAddItem(reward, 1) &&
             inventory.AddItem(reward.Clone())) _profile.EssenceDelivered++;
         if (_profile.EssenceDelivered == hunt.EssenceReward) return true;
         // A partial delivery is saved, so a reload cannot hand out the same items again.
-        if (_profile.EssenceDelivered != inventoryChanges) SaveClaim();
+        if (_profile.EssenceDelivered != deliveredBefore) SaveClaim();
         Notify("reward_inventory_full");
         return false;
     }

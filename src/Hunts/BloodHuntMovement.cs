@@ -50,22 +50,22 @@ namespace Vampirizm.Hunts
 
         internal bool Fight(ZDO data, out Player attacker)
         {
-            var zdo = data.GetZDOID(AttackerKey);
+            var attackerId = data.GetZDOID(AttackerKey);
             // An attacker change seen in the ZDO, for example one written by a previous owner,
             // restarts the 9-second window locally.
-            if (zdo != _lastAttacker)
+            if (attackerId != _lastAttacker)
             {
-                _lastAttacker = zdo;
+                _lastAttacker = attackerId;
                 _combatUntil = Time.time + CombatSeconds;
             }
             attacker = null;
-            if (zdo == ZDOID.None) return false;
+            if (attackerId == ZDOID.None) return false;
             // Fights only inside the window, and only while the attacker is alive, not teleporting
             // and within 40 m on XZ. Otherwise the attacker is cleared so the window cannot
             // restart.
             if (Time.time < _combatUntil)
             {
-                var instance = ZNetScene.instance.FindInstance(zdo);
+                var instance = ZNetScene.instance.FindInstance(attackerId);
                 attacker = instance?.GetComponent<Player>();
                 if (attacker != null && !attacker.IsDead() && !attacker.IsTeleporting() &&
                     Utils.DistanceXZ(transform.position, attacker.transform.position) < 40f)
@@ -288,8 +288,8 @@ namespace Vampirizm.Hunts
                 return;
             }
             if (Utils.DistanceXZ(position, _trackPosition) < 3f) return;
-            if (!character.IsSwimming() && BloodHuntTerrain.Ground(position, out var surface, out var height) &&
-                height < 0f && Mathf.Abs(position.y - surface.y) < 2f)
+            if (!character.IsSwimming() && BloodHuntTerrain.Ground(position, out var surface, out var depth) &&
+                depth < 0f && Mathf.Abs(position.y - surface.y) < 2f)
             {
                 _trackPosition = position;
                 BloodHuntNetwork.Track(data, surface);

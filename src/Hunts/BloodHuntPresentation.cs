@@ -85,7 +85,7 @@ namespace Vampirizm.Hunts {
             // Packets must arrive in order: the offset has to equal the points already taken, and
             // the size must be the 8-byte header plus two floats per point, e.g. 3 points give 8 +
             // 3 * 8 = 32 bytes.
-            if (offset != _trailOffset || count < 1 || count > 128 || points.Size() != 8 + count * 8) {
+            if (offset != _trailOffset || count < 1 || count > BloodHuntNetwork.TrailBatchSize || points.Size() != 8 + count * 8) {
                 return;
             }
             for (int i = 0; i < count; ++i) {
@@ -155,9 +155,9 @@ namespace Vampirizm.Hunts {
                 main.startLifetime = 90f;
                 main.startSpeed = 0f;
                 main.startSize3D = true;
-                main.startSizeX = (ParticleSystem.MinMaxCurve)0.66f;
-                main.startSizeY = (ParticleSystem.MinMaxCurve)TrackHeight;
-                main.startSizeZ = (ParticleSystem.MinMaxCurve)1f;
+                main.startSizeX = 0.66f;
+                main.startSizeY = TrackHeight;
+                main.startSizeZ = 1f;
                 main.startColor = new Color(1f, 0.18f, 0.22f, 0.55f);
                 main.simulationSpace = ParticleSystemSimulationSpace.World;
                 main.useUnscaledTime = true;
@@ -215,7 +215,7 @@ namespace Vampirizm.Hunts {
                 float taper = Mathf.SmoothStep(0f, 1f, along * 8f) * Mathf.SmoothStep(0f, 1f, (1f - along) * 4f);
                 for (int x = 0; x < 32; ++x) {
                     float across = 1f - Mathf.Abs(x / 31f * 2f - 1f);
-                    float edge = Mathf.Pow(Mathf.SmoothStep(0f, 1f, across), TrackHeight);
+                    float edge = Mathf.Pow(Mathf.SmoothStep(0f, 1f, across), 1.25f);
                     pixels[y * 32 + x] = new Color(1f, 1f, 1f, edge * taper);
                 }
             }

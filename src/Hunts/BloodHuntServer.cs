@@ -392,7 +392,7 @@ namespace Vampirizm.Hunts
 
             var playerObject = ZNetScene.instance.FindInstance(player);
             return (playerObject == null || playerObject.GetComponent<Player>()?.IsTeleporting() != true) &&
-                Utils.DistanceXZ(player.GetPosition(), state.Center) <= 50f && WithinNight() && !EnvMan.instance.IsTimeSkipping();
+                Utils.DistanceXZ(player.GetPosition(), state.Center) <= BloodHuntTerrain.Radius && WithinNight() && !EnvMan.instance.IsTimeSkipping();
         }
 
         private static void TryStart(HuntRound round)
@@ -413,8 +413,7 @@ namespace Vampirizm.Hunts
 
             round.NextSpawnAt = Time.unscaledTime + 2f;
             var definition = state.Definition;
-            var selectedPrefab = ZNetScene.instance.GetPrefab(definition.Prefab);
-            var template = selectedPrefab?.GetComponent<ZNetView>();
+            var template = ZNetScene.instance.GetPrefab(definition.Prefab)?.GetComponent<ZNetView>();
             if (template == null)
             {
                 return;
@@ -488,7 +487,7 @@ namespace Vampirizm.Hunts
                 var offset = retreat - position;
                 offset.y = 0f;
                 var distance = offset.magnitude;
-                var arrived = data.GetBool("vampirizm_hunt_retreat_arrived") || distance <= 3f;
+                var arrived = data.GetBool("vampirizm_hunt_retreat_arrived") || distance <= BloodHuntMovement.ArrivalDistance;
                 var ahead = arrived ? position : position + offset * (Mathf.Min(RetreatStepLength, distance) / distance);
                 if (NeedsLiveMovement(position, ahead))
                 {
@@ -522,7 +521,7 @@ namespace Vampirizm.Hunts
                     loaded.transform.position = next;
                 }
 
-                if (Utils.DistanceXZ(next, retreat) <= 3f)
+                if (Utils.DistanceXZ(next, retreat) <= BloodHuntMovement.ArrivalDistance)
                 {
                     data.Set("vampirizm_hunt_retreat_arrived", true);
                 }

@@ -15,7 +15,7 @@ namespace Vampirizm.Patches
         /// input goes to the rage combat and is cleared, so vanilla attacks never start.
         /// </summary>
         [HarmonyPrefix]
-        [HarmonyPriority(600)]
+        [HarmonyPriority(Priority.High)]
         [HarmonyPatch(typeof(Player), "SetControls")]
         private static void BeforeControls(Player __instance, ref Vector3 movedir, ref bool attack, ref bool attackHold,
             ref bool secondaryAttack, ref bool secondaryAttackHold, ref bool block, ref bool blockHold,

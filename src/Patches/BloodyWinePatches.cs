@@ -13,7 +13,7 @@ namespace Vampirizm.Patches
         {
             // Added after the game sums food, so the wine adds a flat 100 on top of eaten food.
             if (BloodyWineEffect.IsActive(__instance))
-                eitr += 100f;
+                eitr += BloodyWineEffect.EitrCapacity;
         }
     }
 }

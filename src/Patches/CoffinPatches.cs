@@ -16,8 +16,8 @@ namespace Vampirizm.Patches
             if (__instance.GetComponent<CoffinBed>() == null)
                 return true;
             // A missing controller counts as not a vampire.
-            var state = human.GetComponent<VampireController>();
-            if (state != null && state.IsActiveVampire)
+            var controller = human.GetComponent<VampireController>();
+            if (controller != null && controller.IsActiveVampire)
                 return true;
             // The refusal message appears on the first press only, not while the key is held.
             if (!repeat)

@@ -31,8 +31,8 @@ namespace Vampirizm.Patches
             __state = default;
             if (__instance != Player.m_localPlayer)
                 return;
-            var state = __instance.GetComponent<Core.VampireController>();
-            if (state == null || !state.IsActiveVampire)
+            var controller = __instance.GetComponent<Core.VampireController>();
+            if (controller == null || !controller.IsActiveVampire)
                 return;
             __state = new EnvFlags
             {

@@ -189,7 +189,7 @@ internal static class FoodPatches
             level += VampireFoods.SkillLevelBonus((Player)___m_character, skill);
             // Blood rage adds a flat 20 levels to the skills it buffs, on top of the food bonus.
             if (BloodRageEffect.IsActive((Player)___m_character) && BloodRageEffect.Buffs(skill))
-                level += 20f;
+                level += BloodRageEffect.SkillBonus;
         }
     }
 
@@ -206,7 +206,7 @@ internal static class FoodPatches
             var controller = VampireController.Local;
             if (controller != null && controller.IsActiveVampire)
                 __result += "\n" + global::Localization.instance.Localize("$vampirizm_essence_progress",
-                    controller.State.Essences.Count(kind).ToString(), 10.ToString());
+                    controller.State.Essences.Count(kind).ToString(), BloodEssenceProgression.Limit.ToString());
         }
         string line = BloodFeeding.Tooltip(item);
         if (line != null)

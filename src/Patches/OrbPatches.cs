@@ -63,10 +63,10 @@ namespace Vampirizm.Patches
                 return true;
             }
 
-            var orb = __instance.GetComponent<VampireController>();
+            var controller = __instance.GetComponent<VampireController>();
             // Returning false skips vanilla damage, so a hit the orb intercepts never reaches the
             // player. Without a controller, damage proceeds as usual.
-            return orb == null || !orb.Orb.Intercept(hit);
+            return controller == null || !controller.Orb.Intercept(hit);
         }
 
         [HarmonyPostfix]

@@ -15,7 +15,7 @@ namespace Vampirizm.Patches
         {
             if (SerpentHalloween.IsTransformed(__instance))
             {
-                __result *= 2f;
+                __result *= SerpentHalloween.Health;
             }
         }
     }

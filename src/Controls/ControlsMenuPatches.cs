@@ -52,23 +52,23 @@ namespace Vampirizm.Controls
             if (pending.Count == 0) return;
 
             int columns = Mathf.Max(1, Columns(__instance));
-            int vampireRows = Mathf.Clamp(Rows(__instance), 1, keys.Count);
+            int rows = Mathf.Clamp(Rows(__instance), 1, keys.Count);
             // With 20 keys, 2 columns and 10 rows, adding 3 gives ceil(23/2) = 12. That is 2 new
             // rows: 2 bindings go after the first column's last cell and 1 goes at the end.
-            int continuedInLastVampireRow = Mathf.Clamp(
-                Mathf.CeilToInt((keys.Count + pending.Count) / (float)columns) - vampireRows,
+            int continuedInFirstColumn = Mathf.Clamp(
+                Mathf.CeilToInt((keys.Count + pending.Count) / (float)columns) - rows,
                 0, pending.Count);
-            var lastVampireKey = keys[vampireRows - 1];
+            var lastRowKey = keys[rows - 1];
             // With a single row, both templates are the same cell, and the step is zero.
-            var rowAboveTemplate = keys[Mathf.Max(0, vampireRows - 2)];
+            var rowAboveTemplate = keys[Mathf.Max(0, rows - 2)];
 
-            for (int i = 0; i < continuedInLastVampireRow; i++)
+            for (int i = 0; i < continuedInFirstColumn; i++)
             {
-                var clone = CloneRow(lastVampireKey, rowAboveTemplate, pending[i], i + 1);
+                var clone = CloneRow(lastRowKey, rowAboveTemplate, pending[i], i + 1);
                 // A clone is null when a template has no transform, and that binding is left out.
-                if (clone != null) keys.Insert(vampireRows + i, clone);
+                if (clone != null) keys.Insert(rows + i, clone);
             }
-            for (int i = continuedInLastVampireRow; i < pending.Count; i++)
+            for (int i = continuedInFirstColumn; i < pending.Count; i++)
             {
                 // Each appended clone becomes the last key, so the next one steps from it.
                 var clone = CloneRow(keys[keys.Count - 1], keys[keys.Count - 2], pending[i], 1, true);

@@ -95,7 +95,7 @@ namespace Vampirizm.Controls
             var noneKey = KeyCodeToPath(KeyCode.None, false);
             foreach (KeyCode key in Enum.GetValues(typeof(KeyCode)))
             {
-                if (key == KeyCode.None || (int)key >= 330) continue; // ignore joystick-button duplicates
+                if (key == KeyCode.None || key >= KeyCode.JoystickButton0) continue; // ignore joystick-button duplicates
                 var path = KeyCodeToPath(key, false);
                 // Enum.GetValues returns values in ascending order, so the lowest KeyCode wins
                 // when several share a path; the comparer makes path lookup case-insensitive.

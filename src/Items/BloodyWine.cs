@@ -30,7 +30,7 @@ namespace Vampirizm.Items
             effect.m_name = "$item_vampirizm_bloody_wine";
             effect.m_tooltip = "$vampirizm_se_bloody_wine_tooltip";
             // 900 seconds is 15 minutes.
-            effect.m_ttl = 900f;
+            effect.m_ttl = BloodyWineEffect.Duration;
             effect.m_icon = icon;
             ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(effect, fixReference: false));
 

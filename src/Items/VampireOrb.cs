@@ -151,11 +151,11 @@ namespace Vampirizm.Items
 
             // The root gets one sphere collider matching the visible orb: it is centred on the
             // sphere and has a world radius of 0.1.
-            SphereCollider pitHull = prefab.AddComponent<SphereCollider>();
-            pitHull.center = prefab.transform.InverseTransformPoint(sphere.transform.position);
+            SphereCollider hull = prefab.AddComponent<SphereCollider>();
+            hull.center = prefab.transform.InverseTransformPoint(sphere.transform.position);
             // For example, a root scale of 2 gives a local radius of 0.05. The Max guards against
             // a zero scale.
-            pitHull.radius = (Diameter / 2f) / Mathf.Max(0.0001f, prefab.transform.lossyScale.x);
+            hull.radius = (Diameter / 2f) / Mathf.Max(0.0001f, prefab.transform.lossyScale.x);
         }
 
         private static Material FindMaterial(GameObject fallback)

@@ -110,10 +110,10 @@ namespace Vampirizm.Networking
                 if (receipt.Outcome == "refunded" || player.IsDead() || !controller.IsActiveVampire) return;
                 // Only a grant that was not already recorded shows the reward message, so a
                 // repeated grant stays silent.
-                bool wasRefund = receipt.Outcome != "granted";
+                bool firstGrant = receipt.Outcome != "granted";
                 if (!progress.Grant(offer)) return;   // saved BEFORE any acknowledgement
                 controller.SaveState();
-                if (wasRefund) player.Message(MessageHud.MessageType.Center, BloodAltarInteraction.Text("reward", BloodAltarInteraction.RewardText(offer)));
+                if (firstGrant) player.Message(MessageHud.MessageType.Center, BloodAltarInteraction.Text("reward", BloodAltarInteraction.RewardText(offer)));
                 altar.Reply("delivered", offer, true);
                 return;
             }

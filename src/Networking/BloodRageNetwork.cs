@@ -105,7 +105,7 @@ internal static class BloodRageNetwork
                 double startedAt = remoteZdo.GetLong(SessionStartedKey, 0) / 10000000.0;
                 // Only a session started no later than now and within the last 90 s is adopted,
                 // backdated by its elapsed world time.
-                if (startedAt <= world && world - startedAt <= 90)
+                if (startedAt <= world && world - startedAt <= BloodRageRules.Duration)
                 {
                     state.Begin(session, localNow - (world - startedAt));
                 }
@@ -302,7 +302,7 @@ internal static class BloodRageNetwork
         // Read before Damage, which can change the victim or kill it.
         bool eligible = DonorRegistry.CanFeed(victim);
         float previousHealth = victim.GetHealth();
-        ZDOID sourceId = view.GetZDO().m_uid;
+        ZDOID targetId = view.GetZDO().m_uid;
         victim.Damage(hit);
         // A blocked, dodged or otherwise ineffective hit sends no result back.
         if (victim.GetHealth() >= previousHealth)
@@ -313,7 +313,7 @@ internal static class BloodRageNetwork
         ZPackage result = new ZPackage();
         result.Write(session);
         result.Write(sequence);
-        result.Write(sourceId);
+        result.Write(targetId);
         result.Write(eligible);
         result.Write(targetPoint);
         result.Write(cutDirection);

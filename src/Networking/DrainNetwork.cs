@@ -98,7 +98,7 @@ namespace Vampirizm.Networking
             if (attackerZdo == null || attackerZdo.GetOwner() != sender ||
                 !attackerZdo.GetBool("com.syrizo.vampirizm.vampire")) return false;
             // Bat form uses a fixed reach of 4 instead of the configured bite range.
-            float range = (attackerZdo.GetBool("com.syrizo.vampirizm.batform") ? 4f : Plugin.Instance.Settings.BiteRange.Value) +
+            float range = (attackerZdo.GetBool("com.syrizo.vampirizm.batform") ? DrainRules.BatRange : Plugin.Instance.Settings.BiteRange.Value) +
                 DistanceTolerance;
             Vector3 position = attackerZdo.GetPosition();
             // Measured to the victim's closest point, so large bodies can be reached from their
@@ -184,10 +184,10 @@ namespace Vampirizm.Networking
             // 20 damage and 5 taken, 2.5 blood is granted. The 0.1 floor avoids dividing by zero.
             blood = batForm ? settings.BatBiteBlood.Value * Mathf.Clamp01(taken / Mathf.Max(0.1f, baseDamage)) :
                 DrainRules.Blood(taken, settings.BloodPerDamage.Value);
-            ZDO hp = view.GetZDO();
+            ZDO zdo = view.GetZDO();
             // The running total is kept on the victim's ZDO, so it adds up across sessions.
-            float drained = hp.GetFloat(DrainedKey, 0f) + taken;
-            hp.Set(DrainedKey, drained);
+            float drained = zdo.GetFloat(DrainedKey, 0f) + taken;
+            zdo.Set(DrainedKey, drained);
             // With a max health of 100, 95 drained plus 10 taken gives 105, so no XP is allowed.
             xpAllowed = drained <= victim.GetMaxHealth();   // overflow excludes the fatal surplus
             died = victim.IsDead() || victim.GetHealth() <= 0f;

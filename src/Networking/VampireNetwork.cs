@@ -165,9 +165,9 @@ namespace Vampirizm.Networking
             }
             var view = player.GetComponent<ZNetView>();
             if (view == null || !view.IsValid()) return 0f;
-            var key = view.GetZDO();
+            var zdo = view.GetZDO();
             // The published level counts only while the vampire flag is set.
-            return key.GetBool(VampireKey, false) ? key.GetFloat(LevelKey, 0f) : 0f;
+            return zdo.GetBool(VampireKey, false) ? zdo.GetFloat(LevelKey, 0f) : 0f;
         }
 
         internal static void SetBatForm(ZNetView view, bool active)

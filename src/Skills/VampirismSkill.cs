@@ -29,7 +29,6 @@ namespace Vampirizm.Skills
         /// </summary>
         internal static void SetLevel(Player player, float value)
         {
-            float current = Level(player);
             foreach (global::Skills.Skill skill in player.GetSkills().GetSkillList())
             {
                 if (skill.m_info.m_skill != Type) continue;

@@ -84,8 +84,8 @@ namespace Vampirizm.Creatures
             // the same moment.
             SerpentHalloween.SetTime(zdo, "VampirizmSerpentGrowth", ZNet.instance.GetTimeSeconds());
             // Both values double, keeping the health ratio: 150/300 becomes 300/600.
-            _character.SetMaxHealth(maxHealth * 2f);
-            _character.SetHealth(health * 2f);
+            _character.SetMaxHealth(maxHealth * SerpentHalloween.Health);
+            _character.SetHealth(health * SerpentHalloween.Health);
             ApplyBossSettings();
         }
 
@@ -128,7 +128,7 @@ namespace Vampirizm.Creatures
                 || _character.GetHealth() <= 0f || !_view.GetZDO().GetBool("VampirizmSerpentTransformed"))
                 return;
             // 5 health per second, spread over physics steps: a 0.02 s step heals 0.1.
-            _character.Heal(5f * dt, false);
+            _character.Heal(SerpentHalloween.Regeneration * dt, false);
         }
 
         // True while the one-shot, timed vanilla Serpent_taunt owns animation and attack state.
@@ -190,7 +190,7 @@ namespace Vampirizm.Creatures
             string key = SerpentHalloween.CooldownKey(item);
             if (key != null && _view.IsValid() && _view.IsOwner())
                 SerpentHalloween.SetTime(_view.GetZDO(), key,
-                    ZNet.instance.GetTimeSeconds() + 60.0);
+                    ZNet.instance.GetTimeSeconds() + SerpentHalloween.Cooldown);
         }
 
         internal void SyncCooldowns()
@@ -204,7 +204,7 @@ namespace Vampirizm.Creatures
                 // Converts the network-time cooldown into the local Time.time clock the item uses:
                 // with 20 s remaining, the last attack is set 40 s in the past.
                 float remaining = (float)Math.Max(0.0, SerpentHalloween.GetTime(_view.GetZDO(), key) - now);
-                item.m_lastAttackTime = Time.time - 60f + remaining;
+                item.m_lastAttackTime = Time.time - SerpentHalloween.Cooldown + remaining;
             }
         }
 
@@ -221,9 +221,9 @@ namespace Vampirizm.Creatures
             // smoothing and the scale is 1.5 times normal.
             float time = Mathf.Clamp01((float)(ZNet.instance.GetTimeSeconds()
                 - SerpentHalloween.GetTime(zdo, "VampirizmSerpentGrowth"))
-                / 2.5f);
+                / SerpentHalloween.GrowthSeconds);
             float eased = Mathf.SmoothStep(0f, 1f, time);
-            transform.localScale = _normalScale * Mathf.Lerp(1f, 2f, eased);
+            transform.localScale = _normalScale * Mathf.Lerp(1f, SerpentHalloween.Size, eased);
             _heads.Update(eased);
         }
 
@@ -331,10 +331,9 @@ namespace Vampirizm.Creatures
                 new Vector3((float)random.NextDouble() * Mathf.PI * 2f + Mathf.PI, 0.65f
                     + (float)random.NextDouble() * 0.5f, 0.8f + (float)random.NextDouble() * 0.4f)
             };
-            for (int buildIndex = 0; buildIndex < 2; buildIndex++) {
-                int head2 = buildIndex;
-                var o = new GameObject(head2 == 0 ? "Serpent poison neck" : "Serpent frost neck");
-                _branches[head2] = o;
+            for (int neckIndex = 0; neckIndex < 2; neckIndex++) {
+                var o = new GameObject(neckIndex == 0 ? "Serpent poison neck" : "Serpent frost neck");
+                _branches[neckIndex] = o;
                 // The branch copies the source renderer's parent and local transform so the copied
                 // bones line up with the original mesh.
                 o.transform.SetParent(_source.transform.parent, false);
@@ -349,23 +348,23 @@ namespace Vampirizm.Creatures
                 // Bounds follow the offset copied bones, so the necks are not culled where the
                 // original mesh is out of view.
                 r.updateWhenOffscreen = true;
-                _copies[head2] = new Transform[_bones.Length];
+                _copies[neckIndex] = new Transform[_bones.Length];
                 // Each copy shares the index of its source bone, so the mesh's bone indices map
                 // directly onto the copies.
                 for (int j = 0; j < _bones.Length; j++) {
                     var copy = new GameObject(_bones[j].name + " mirror").transform;
                     copy.SetParent(o.transform, false);
-                    _copies[head2][j] = copy;
+                    _copies[neckIndex][j] = copy;
                 }
-                r.bones = _copies[head2];
-                r.rootBone = _copies[head2][0];
+                r.bones = _copies[neckIndex];
+                r.rootBone = _copies[neckIndex][0];
 
                 // Jaw lives in the copied neck hierarchy, so each mouth moves independently too.
-                var mouth = new GameObject(head2 == 0 ? "VampirizmSerpentPoisonMouth"
+                var mouth = new GameObject(neckIndex == 0 ? "VampirizmSerpentPoisonMouth"
                     : "VampirizmSerpentFrostMouth");
                 mouth.layer = _root.gameObject.layer;
                 mouth.transform.SetParent(character.GetVisual().transform, false);
-                _mouths[head2] = mouth.transform;
+                _mouths[neckIndex] = mouth.transform;
                 var collider = mouth.AddComponent<SphereCollider>();
                 collider.radius = 0.5f;
                 collider.center = Vector3.back * 0.4f;

@@ -36,7 +36,7 @@ namespace Vampirizm.Effects
         public static float TickDamage(int stacks, float perStack)
         {
             // A negative stack count or per-stack damage counts as zero.
-            float damage = (float)Math.Max(0, stacks) * Math.Max(0f, perStack);
+            float damage = Math.Max(0, stacks) * Math.Max(0f, perStack);
             return float.IsNaN(damage) || float.IsInfinity(damage) ? 0f : damage;
         }
     }

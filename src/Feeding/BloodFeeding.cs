@@ -104,7 +104,7 @@ namespace Vampirizm.Feeding
                 if (skills == null) return tooltip;
                 foreach (var skill in skills)
                     tooltip += "\n" + global::Localization.instance.Localize("$vampirizm_tooltip_skill",
-                        15f.ToString("0", CultureInfo.InvariantCulture),
+                        Items.VampireFoods.SkillBonus.ToString("0", CultureInfo.InvariantCulture),
                         global::Localization.instance.Localize("$skill_" + skill.ToString().ToLower()));
                 float eitr = Items.VampireFoods.EitrFor(item);
                 if (eitr > 0f)
@@ -160,7 +160,7 @@ namespace Vampirizm.Feeding
             if (id == "VampirizmBloodyWine") return false;
             // The stew and the vampire foods are checked before the configured table, so table
             // entries cannot override their amounts.
-            if (id == "VampirizmBloodyStew") { blood = 35f; return true; }
+            if (id == "VampirizmBloodyStew") { blood = Items.BloodyStew.Blood; return true; }
             if (Items.VampireFoods.IsFoodId(id)) { blood = Items.VampireFoods.BloodFor(id); return true; }
             return id != null && _table.TryGetValue(id, out blood);
         }

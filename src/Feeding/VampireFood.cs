@@ -73,7 +73,7 @@ namespace Vampirizm.Feeding
         /// </summary>
         private static ItemDrop.ItemData Entry(string id, ItemDrop.ItemData source)
         {
-            var duration = id == "VampirizmBloodyStew" ? 1500f
+            var duration = id == "VampirizmBloodyStew" ? Items.BloodyStew.Duration
                 : Items.VampireFoods.IsFoodId(id) ? 1200f : BurnTime;
             // A cached wrap is reused only while its burn time matches, so changing the drink
             // duration rebuilds the wrap on next use.

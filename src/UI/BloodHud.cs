@@ -48,7 +48,7 @@ namespace Vampirizm.UI
             Image frame = _root.gameObject.AddComponent<Image>();
             frame.color = new Color(0f, 0f, 0f, .6f); frame.raycastTarget = false;
             _fill = CreateRect("Fill", _root);
-            _fill.anchorMin = Vector2.zero; _fill.anchorMax = Vector2.one; _fill.offsetMin = new Vector2(2f, 2f); _fill.offsetMax = new Vector2(-2f, -2f);
+            _fill.anchorMin = Vector2.zero; _fill.anchorMax = Vector2.one; _fill.offsetMin = new Vector2(Inset, Inset); _fill.offsetMax = new Vector2(-Inset, -Inset);
             _fillImage = _fill.gameObject.AddComponent<Image>(); _fillImage.color = FillColor; _fillImage.raycastTarget = false;
             RectTransform valueRect = CreateRect("Value", _root);
             valueRect.anchorMin = Vector2.zero; valueRect.anchorMax = Vector2.one; valueRect.offsetMax = valueRect.offsetMin = Vector2.zero;
@@ -75,16 +75,16 @@ namespace Vampirizm.UI
             if (!visible) return;
             // The health bar is measured through its world corners in the parent's space, so its
             // own anchors, scale and nesting do not matter.
-            RectTransform range = (RectTransform)_root.parent; Bounds(_hud.m_healthBarRoot, range, out Vector2 healthMin, out Vector2 healthMax);
+            RectTransform parent = (RectTransform)_root.parent; Bounds(_hud.m_healthBarRoot, parent, out Vector2 healthMin, out Vector2 healthMax);
             // The bar sits 6 units right of the health bar, or 14 units right of the guardian
             // power icon when that reaches further.
-            float left = healthMax.x + Gap; if (_hud.m_gpRoot != null) { Bounds(_hud.m_gpRoot, range, out _, out Vector2 powerMax); left = Mathf.Max(left, powerMax.x + PowerGap); }
+            float left = healthMax.x + Gap; if (_hud.m_gpRoot != null) { Bounds(_hud.m_gpRoot, parent, out _, out Vector2 powerMax); left = Mathf.Max(left, powerMax.x + PowerGap); }
             VampireConfig settings = Plugin.Instance.Settings; Vector2 size = healthMax - healthMin;
             _root.sizeDelta = new Vector2(size.x + 1f, size.y);
             // The corner position is in parent-local space, so the parent rect's centre is
             // subtracted to make it relative to the centre anchors. The configured offsets shift
             // it afterwards.
-            _root.anchoredPosition = new Vector2(left + settings.HudOffsetX.Value, healthMin.y + settings.HudOffsetY.Value) - range.rect.center;
+            _root.anchoredPosition = new Vector2(left + settings.HudOffsetX.Value, healthMin.y + settings.HudOffsetY.Value) - parent.rect.center;
             // The drop icon is a square sized from the bar width and centred below the bar's
             // bottom edge. For a width of 20, the icon is 16 square and sits 9 below.
             _icon.sizeDelta = new Vector2(size.x * IconScale, size.x * IconScale); _icon.anchoredPosition = new Vector2(0f, -size.x * IconDrop);
@@ -140,11 +140,11 @@ namespace Vampirizm.UI
                 {
                     // A 4x4 supersample anti-aliases the outline.
                     int inside = 0;
-                    for (int sample = 0; sample < 4; sample++)
+                    for (int sy = 0; sy < 4; sy++)
                     for (int sx = 0; sx < 4; sx++)
                     {
                         float sampleX = (x + (sx + .5f) / 4f) / IconResolution - .5f;
-                        float sampleY = (y + (sample + .5f) / 4f) / IconResolution;
+                        float sampleY = (y + (sy + .5f) / 4f) / IconResolution;
                         bool bulb = sampleX * sampleX + (sampleY - .36f) * (sampleY - .36f) <= .09f;
                         bool tip = sampleY >= top && sampleY <= .96f && Mathf.Abs(sampleX) <= (.96f - sampleY) * tangent;
                         if (bulb || tip) inside++;

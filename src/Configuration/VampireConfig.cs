@@ -194,7 +194,7 @@ internal sealed class VampireConfig
         // an ID listed only here is not made a donor.
         NoHoldDonors = AdminString(config, "Bite", "No hold donors", "Bjorn, Lox, GoblinBrute", "Donors that can be drunk from but are too large to immobilize.");
         // Minimum and default are both 1.
-        BiteRange = Bind(config, "Bite", "Range", 1f, 1f, 6f, "Maximum gap between bodies for the closest bite target inside the forward 45 degree cone.");
+        BiteRange = Bind(config, "Bite", "Range", Feeding.DrainRules.DefaultRange, 1f, 6f, "Maximum gap between bodies for the closest bite target inside the forward 45 degree cone.");
         // A stored range of exactly 2.5 is rewritten to 1. Any other value in 1..6 is kept. The
         // exact float comparison is reliable because 2.5 is exactly representable. This check must
         // come after the Bind call, which loads the stored value.

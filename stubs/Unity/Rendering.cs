@@ -27,7 +27,7 @@ namespace UnityEngine
         private static readonly List<string> Names = new List<string>();
 
         public bool isSupported => true;
-        public int renderQueue = 2000;
+        public int renderQueue = (int)RenderQueue.Geometry;
         // The lit Standard shader's slots that the plug-in fills on it.
         internal static readonly string[] StandardSlots = { "_BumpMap", "_MetallicGlossMap", "_EmissionMap", "_EmissionColor", "_Glossiness", "_Metallic" };
 
@@ -82,7 +82,7 @@ namespace UnityEngine
         // -1 means "from the shader", as in Unity.
         public int renderQueue
         {
-            get => _renderQueue >= 0 ? _renderQueue : _shader != null ? _shader.renderQueue : 2000;
+            get => _renderQueue >= 0 ? _renderQueue : _shader != null ? _shader.renderQueue : (int)RenderQueue.Geometry;
             set => _renderQueue = value;
         }
 

@@ -139,11 +139,11 @@ namespace UnityEngine.UI
         public Vector2 velocity { get; set; }
 
         // The position is kept on the scroll bar when there is one, as the scroll rect reports it.
-        private float _vertical = 1f;
+        private float _verticalNormalizedPosition = 1f;
         public float verticalNormalizedPosition
         {
-            get => verticalScrollbar != null ? verticalScrollbar.value : _vertical;
-            set { _vertical = Mathf.Clamp01(value); if (verticalScrollbar != null) verticalScrollbar.value = _vertical; }
+            get => verticalScrollbar != null ? verticalScrollbar.value : _verticalNormalizedPosition;
+            set { _verticalNormalizedPosition = Mathf.Clamp01(value); if (verticalScrollbar != null) verticalScrollbar.value = _verticalNormalizedPosition; }
         }
 
         public void StopMovement() => velocity = Vector2.zero;

@@ -319,17 +319,17 @@ public static class VanillaCreatures
         return renderer;
     }
 
-    private static Transform Arm(Transform spine2, string[] names, float side)
+    private static Transform Arm(Transform spine2, string[] names, float sign)
     {
-        Transform shoulder = Bone(spine2, names[0], new Vector3(0.08f * side, 0.1f, 0f));
-        Transform arm = Bone(shoulder, names[1], new Vector3(0.1f * side, 0f, 0f));
-        Transform forearm = Bone(arm, names[2], new Vector3(0.28f * side, 0f, 0f));
-        Transform hand = Bone(forearm, names[3], new Vector3(0.25f * side, 0f, 0f));
+        Transform shoulder = Bone(spine2, names[0], new Vector3(0.08f * sign, 0.1f, 0f));
+        Transform arm = Bone(shoulder, names[1], new Vector3(0.1f * sign, 0f, 0f));
+        Transform forearm = Bone(arm, names[2], new Vector3(0.28f * sign, 0f, 0f));
+        Transform hand = Bone(forearm, names[3], new Vector3(0.25f * sign, 0f, 0f));
         foreach (string finger in s_fingers)
         {
             Transform joint = hand;
             for (int i = 1; i <= 3; i++)
-                joint = Bone(joint, names[3] + finger + i, new Vector3(0.03f * side, 0f, 0f));
+                joint = Bone(joint, names[3] + finger + i, new Vector3(0.03f * sign, 0f, 0f));
         }
         return hand;
     }

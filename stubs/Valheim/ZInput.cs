@@ -107,7 +107,7 @@ public partial class ZInput
             case KeyCode.Mouse3: return "<Mouse>/backButton";
             case KeyCode.Mouse4: return "<Mouse>/forwardButton";
         }
-        if (isGamepad || (int)key >= 330) return "";
+        if (isGamepad || key >= KeyCode.JoystickButton0) return "";
         string name = key.ToString();
         if (name.StartsWith("Alpha")) return "<Keyboard>/" + name.Substring(5);
         if (name.StartsWith("Keypad") && name.Length == 7 && char.IsDigit(name[6])) return "<Keyboard>/numpad" + name[6];

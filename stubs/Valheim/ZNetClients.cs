@@ -64,9 +64,9 @@ public partial class ZNet
     {
         long current = GetUID();
         var machines = new List<long>();
-        if (target == 0L || target == current) machines.Add(current);
+        if (target == ZRoutedRpc.Everybody || target == current) machines.Add(current);
         foreach (long uid in new List<long>(s_localPlayers.Keys))
-            if (uid != current && (target == 0L || target == uid) && (uid == LocalUID || instance?.GetPeer(uid) != null)) machines.Add(uid);
+            if (uid != current && (target == ZRoutedRpc.Everybody || target == uid) && (uid == LocalUID || instance?.GetPeer(uid) != null)) machines.Add(uid);
         return machines;
     }
 }

@@ -13,7 +13,7 @@ namespace Vampirizm.Tests
         public void SettingsFileIsWrittenWhenMissingKeptWhenBrokenAndReadWhenEdited()
         {
             BloodAltarConfigurationService service = Start();
-            string file = Path.Combine(Path.GetTempPath(), "j13-" + Guid.NewGuid().ToString("N"), Plugin.PluginGuid + ".blood_altar.yaml");
+            string file = Path.Combine(Path.GetTempPath(), "vampirizm-altar-" + Guid.NewGuid().ToString("N"), Plugin.PluginGuid + ".blood_altar.yaml");
             try
             {
                 service.Load(file);
@@ -40,7 +40,7 @@ namespace Vampirizm.Tests
         {
             BloodAltarConfigurationService service = Start();
             ZNet net = ZNet.instance;
-            string file = Path.Combine(Path.GetTempPath(), "j13-" + Guid.NewGuid().ToString("N") + ".yaml");
+            string file = Path.Combine(Path.GetTempPath(), "vampirizm-altar-" + Guid.NewGuid().ToString("N") + ".yaml");
             var client = new ZNetPeer { m_uid = 7702 };
             var server = new ZNetPeer { m_uid = 7703, m_server = true };
             var bad = new ZNetPeer { m_uid = 7704, m_server = true };

@@ -49,7 +49,7 @@ namespace Vampirizm.Tests
             Player player = Player.m_localPlayer;
             double time = ZNet.instance.GetTimeSeconds();
             EnvSetup weather = EnvMan.instance.m_currentEnv;
-            var roof = new GameObject("J8Roof");
+            var roof = new GameObject("Roof");
             try
             {
                 ItemDrop.ItemData rune = GiveRune(player);

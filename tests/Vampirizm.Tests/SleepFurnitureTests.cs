@@ -136,7 +136,7 @@ namespace Vampirizm.Tests
             GameObject fire = Place("fire_pit", Spot + Vector3.right * 2f);
             var peer = new ZNetPeer { m_uid = 777L };
             // The remote character's ZDO, under a name that spawns no second Player here.
-            ZDO other = ZDOMan.instance.CreateNewZDO(Spot, "J14RemoteCharacter".GetStableHashCode());
+            ZDO other = ZDOMan.instance.CreateNewZDO(Spot, "RemoteCharacter".GetStableHashCode());
             IDictionary rounds = (IDictionary)typeof(BloodHuntServer).GetField("Rounds", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             try
             {
@@ -153,7 +153,7 @@ namespace Vampirizm.Tests
                 Assert.False(player.IsSleeping() || EnvMan.instance.IsTimeSkipping());
                 ZNet.instance.Disconnect(peer);
                 // A blood hunt holding the night stops any sleep.
-                rounds[4242L] = new HuntRound { Hunter = 4242L, State = new HuntSnapshot { Id = "j14", Phase = HuntPhase.Active, Remaining = 600f } };
+                rounds[4242L] = new HuntRound { Hunter = 4242L, State = new HuntSnapshot { Id = "night-hunt", Phase = HuntPhase.Active, Remaining = 600f } };
                 SetDayFraction(0.9f);
                 Engine.Step(3);
                 Assert.False(player.IsSleeping() || EnvMan.instance.IsTimeSkipping());
